@@ -1,0 +1,26 @@
+using Newtonsoft.Json.Linq;
+using System.Net;
+using JalveVio.Bottango.Articulation;
+using JalveVio.Bottango.Definitions;
+
+public class APIErrorHandler : APIRequestHandlerBase
+{
+    private readonly int _statusCode;
+    private readonly string _statusDescription;
+    private readonly JObject _responseData;
+
+    public APIErrorHandler(int statusCode = 404,
+                          string statusDescription = null,
+                          JObject responseData = null)
+    {
+        _statusCode = statusCode;
+        _statusDescription = statusDescription;
+        _responseData = responseData;
+    }
+
+    public override IAPIRequestAction HandleRequest(HttpListenerContext context)
+    {
+        SendResponse(context, _responseData, _statusCode, _statusDescription);
+        return null;
+    }
+}

@@ -1,0 +1,9 @@
+using BezierSolution;
+using Newtonsoft.Json;
+using JalveVio.Bottango.Articulation;
+using UnityEngine;
+
+public abstract class CurvedAnimationTrack : BotAnimationTrack
+{
+    protected CurvedAnimationTrack() { }
+}

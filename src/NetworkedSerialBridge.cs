@@ -1,0 +1,318 @@
+using System;
+using System.Collections.Generic;
+using System.Net.Sockets;
+using System.Net;
+using System.Text;
+using IxdeViaSerial;
+
+public class NetworkedSerialBridge : ISerialBridge
+{
+    public class StateObject
+    {
+        // Client  socket.  
+        public TcpClient tcpClient = null;
+        // Size of receive buffer.  
+        public const int BufferSize = 1024;
+        // Receive buffer.  
+        public byte[] buffer = new byte[BufferSize];
+        // Received data string.  
+        public string dataString = string.Empty;
+    }
+
+    int networkPort;
+    volatile bool readStarted = false;
+
+    volatile bool closing = false;
+    volatile bool stopping = false;
+
+    private List<StateObject> stateObjects = new List<StateObject>();
+    TcpListener listener;
+    string controllerName;
+
+    public string PortName
+    {
+        get
+        {
+            return "network port: " + networkPort;
+        }
+    }
+
+    public bool IsOpen
+    {
+        get
+        {
+            return stateObjects.Count > 0;
+        }
+    }
+
+    public bool Blocked
+    {
+        get
+        {
+            return false;
+        }
+    }
+
+    public NetworkedSerialBridge(BridgeStartArguments_Networked args, string controllerName) 
+    {
+        this.networkPort = args.port;
+        this.controllerName = controllerName;
+
+        IPEndPoint ep = new IPEndPoint(IPAddress.Any, networkPort);
+        listener = new TcpListener(ep);
+
+        try
+        {
+            listener.Start();
+
+            Utils.Log("Waiting for incoming network connection on port " + PortName);
+
+            listener.BeginAcceptTcpClient(
+                new AsyncCallback(AcceptCallback), listener);
+        }
+        catch (Exception e)
+        {
+            closing = true;
+            string str = "Cannot open networked port: " + PortName + ": " + e.Message;
+            Utils.Log("ERR: " + str + e.StackTrace);
+            throw new SerialDeviceException(str);
+        }
+    }
+
+    private void AcceptCallback(IAsyncResult ar)
+    {
+        TcpListener listener = (TcpListener)ar.AsyncState;
+
+        TcpClient client = listener.EndAcceptTcpClient(ar);
+
+        // Create the state object.  
+        StateObject state = new StateObject();
+        state.tcpClient = client;
+
+        stateObjects.Add(state);
+        readStarted = true;
+
+        NetworkStream stream = client.GetStream();
+
+        // begin
+        stream.BeginRead(state.buffer, 0, StateObject.BufferSize,
+            new AsyncCallback(ReadCallback), state);
+
+        listener.BeginAcceptTcpClient(
+            new AsyncCallback(AcceptCallback), listener);
+    }
+
+    private void ReadCallback(IAsyncResult ar)
+    {
+        // Retrieve the state object and the handler socket  
+        // from the asynchronous state object.  
+        StateObject state = (StateObject)ar.AsyncState;
+        TcpClient client = state.tcpClient;
+
+        NetworkStream stream = client.GetStream();
+
+        // Read data from the client socket.   
+        int bytesRead = stream.EndRead(ar);
+
+        if (bytesRead > 0)
+        {
+            // There  might be more data, so store the data received so far.  
+            string input = Encoding.ASCII.GetString(
+                state.buffer, 0, bytesRead);
+            state.dataString += input;
+
+            // continue
+            stream.BeginRead(state.buffer, 0, StateObject.BufferSize,
+                new AsyncCallback(ReadCallback), state);
+        }
+        else
+        {
+            closing = true;
+            Utils.Log("Network driver recieved socket closed signal on port :" + networkPort);
+
+            try
+            {
+                client.Close();
+            }
+            catch
+            {
+                //ignored
+            }
+
+            stateObjects.Remove(state);
+        }
+    }
+
+    public object Read()
+    {
+        if(readStarted && stateObjects.Count == 0)
+        {
+            throw new Exception("Socket client closed connection");
+        }
+
+        try
+        {
+            foreach (StateObject state in stateObjects)
+            {
+                if (closing)
+                {
+                    return null;
+                }
+
+                if (state == null)
+                {
+                    Utils.Log("WARN: null state object state");
+                    continue;
+                }
+
+                if (state.dataString.IndexOf('\n') > -1)
+                {
+                    // copy everything up to the index
+                    string[] split = state.dataString.Split(new char[] { '\n' }, 2);
+                    state.dataString = split[1];
+                    return split[0];
+                }
+            }
+        }catch
+        {
+            Utils.Log("WARN: caught read exception");
+
+            return null;
+        }
+
+        return null;
+    }
+
+    public void ClearIncomingBuffer()
+    {
+        if(closing)
+        {
+            return;
+        }
+
+        foreach (StateObject state in stateObjects)
+        {
+            state.dataString = "";
+        }
+    }
+
+    public void ClosePort()
+    {
+        closing = true;
+
+        foreach (StateObject state in stateObjects)
+        {
+            try
+            {
+                if(state.tcpClient != null)
+                {
+                    state.tcpClient.Close();
+                }
+            }
+            catch
+            {
+                //ignored
+            }
+        }
+
+        stateObjects = new List<StateObject>();
+
+        try
+        {
+            if (listener != null)
+            {
+                listener.Stop();
+            }
+        }
+        catch
+        {
+            //ignored
+        }
+    }
+
+    public bool SendStopCommand(IExecutableCommand command)
+    {
+        stopping = true;
+        bool ret = SendCommand(command);
+
+        long now = SerialTime.Now;
+
+        while(stopping && SerialTime.Now - now < 500)
+        {
+            //wait for stopping to be called back in SendCallback
+        }
+
+        return ret;
+    }
+
+    public bool SendCommand(IExecutableCommand command)
+    {
+        if (command == null)
+        {
+            if(stopping)
+            {
+                stopping = false;
+            }
+
+            return false;
+        }
+        else if (!(command is ExecutableCommand_IxdeviaSerialAPI) && !(command is ExecutableCommand_IxdeviaSerialAPISyncWrapper))
+        {
+            if (stopping)
+            {
+                stopping = false;
+            }
+
+            return false;
+        }
+
+        string data = command.Dump;
+
+        data += ",h" + CommandHasher.Hash(data);
+        data += "\n";
+
+        string time = "(t" + SerialTime.Now + ")";
+        string name = "(" + command.Name + ")";
+
+        Utils.Log("  >> " + time + " " + controllerName + " \"" + data + "\" " + name);
+
+        byte [] byte_data = Encoding.ASCII.GetBytes(data);
+
+        foreach (StateObject state in stateObjects)
+        {
+            if (state.tcpClient.Connected == false)
+            {
+                continue;
+            }
+
+            NetworkStream stream = state.tcpClient.GetStream();
+
+            stream.BeginWrite(byte_data, 0, byte_data.Length,
+                new AsyncCallback(SendCallback), state);
+        }
+
+        return true;
+    }
+
+    private void SendCallback(IAsyncResult ar)
+    {
+        // Retrieve the state object and the handler socket  
+        // from the asynchronous state object.  
+        StateObject state = (StateObject)ar.AsyncState;
+
+        try
+        {
+            NetworkStream stream = state.tcpClient.GetStream();
+
+            stream.EndWrite(ar);
+        } catch(Exception e)
+        {
+            Utils.Log(e.ToString());
+        }
+
+        if (stopping)
+        {
+            stopping = false;
+        }
+    }
+}

@@ -1,0 +1,28 @@
+using System;
+using Newtonsoft.Json;
+
+[Serializable]
+public class SerialCommunicationType_Networked_MetaData : ICommunicationTypeMetaData
+{
+    [JsonProperty]
+    public int networkPort = 59225;
+
+    [JsonProperty]
+    public SharedIxdeviaSerialAPIMetaData sharedSerialAPIMetadata { get; set; }
+
+    public SerialCommunicationType_Networked_MetaData()
+    {
+    }
+
+    public SerialCommunicationType_Networked_MetaData(SharedIxdeviaSerialAPIMetaData sharedSerialAPIMetadata)
+    {
+        if (sharedSerialAPIMetadata == null)
+        {
+            this.sharedSerialAPIMetadata = new SharedIxdeviaSerialAPIMetaData();
+        }
+        else
+        {
+            this.sharedSerialAPIMetadata = sharedSerialAPIMetadata;
+        }
+    }
+}
