@@ -90,9 +90,9 @@ public class CommandIntent_SetBezierCurve : ICurveCommandIntent
                             maxSignal = pinStepperHardwareConfiguration.MaxClockSteps;
                             signalLimits = true;
                             break;
-                        case SerializedCustomMotorHardwareConfiguration customMotorHardwareConfiguration:
-                            minSignal = customMotorHardwareConfiguration.minSignal;
-                            maxSignal = customMotorHardwareConfiguration.MaxSpeed;
+                        case CustomMotorHardwareConfiguration customMotorHardwareConfiguration:
+                            minSignal = customMotorHardwareConfiguration.MinSignal;
+                            maxSignal = customMotorHardwareConfiguration.MaxSignal;
                             signalLimits = true;
                             break;
                     }

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using IxdeViaSerial;
+using BotTangoSerial;
 using dynamixel_sdk;
 
 public class DynamixelBridge : ISerialBridge

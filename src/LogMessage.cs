@@ -1,8 +1,5 @@
 using System;
-using JalveVio.Bottango.Articulation;
-using JalveVio.Bottango.Configuration;
 using UnityEngine;
-using UnityEngine.Events;
 
 /// <summary>
 /// A log line classified by its prefix.

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Net.Sockets;
 using System.Net;
 using System.Text;
-using IxdeViaSerial;
+using BotTangoSerial;
 
 public class NetworkedSerialBridge : ISerialBridge
 {
@@ -256,7 +256,7 @@ public class NetworkedSerialBridge : ISerialBridge
 
             return false;
         }
-        else if (!(command is ExecutableCommand_IxdeviaSerialAPI) && !(command is ExecutableCommand_IxdeviaSerialAPISyncWrapper))
+        else if (!(command is ExecutableCommand_BottangoSerialAPI) && !(command is ExecutableCommand_BottangoSerialAPISyncWrapper))
         {
             if (stopping)
             {

@@ -1,6 +1,5 @@
 using System;
 using Newtonsoft.Json;
-using IxdeViaSerial;
 
 [Serializable]
 public class SerialCommunicationType_Dynamixel_MetaData : ICommunicationTypeMetaData
@@ -18,7 +17,7 @@ public class SerialCommunicationType_Dynamixel_MetaData : ICommunicationTypeMeta
     public bool verboseLog;
 
     [JsonIgnore]
-    public SharedIxdeviaSerialAPIMetaData sharedSerialAPIMetadata
+    public SharedBottangoSerialAPIMetaData sharedSerialAPIMetadata
     {
         get
         {

@@ -8,17 +8,17 @@ public class SerialCommunicationType_Networked_MetaData : ICommunicationTypeMeta
     public int networkPort = 59225;
 
     [JsonProperty]
-    public SharedIxdeviaSerialAPIMetaData sharedSerialAPIMetadata { get; set; }
+    public SharedBottangoSerialAPIMetaData sharedSerialAPIMetadata { get; set; }
 
     public SerialCommunicationType_Networked_MetaData()
     {
     }
 
-    public SerialCommunicationType_Networked_MetaData(SharedIxdeviaSerialAPIMetaData sharedSerialAPIMetadata)
+    public SerialCommunicationType_Networked_MetaData(SharedBottangoSerialAPIMetaData sharedSerialAPIMetadata)
     {
         if (sharedSerialAPIMetadata == null)
         {
-            this.sharedSerialAPIMetadata = new SharedIxdeviaSerialAPIMetaData();
+            this.sharedSerialAPIMetadata = new SharedBottangoSerialAPIMetaData();
         }
         else
         {

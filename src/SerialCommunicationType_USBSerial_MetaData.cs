@@ -17,17 +17,17 @@ public class SerialCommunicationType_USBSerial_MetaData : ICommunicationTypeMeta
     public int BaudRate;
 
     [JsonProperty]
-    public SharedIxdeviaSerialAPIMetaData sharedSerialAPIMetadata { get; set; }
+    public SharedBottangoSerialAPIMetaData sharedSerialAPIMetadata { get; set; }
 
     public SerialCommunicationType_USBSerial_MetaData()
     {
     }
 
-    public SerialCommunicationType_USBSerial_MetaData(SharedIxdeviaSerialAPIMetaData sharedSerialAPIMetadata)
+    public SerialCommunicationType_USBSerial_MetaData(SharedBottangoSerialAPIMetaData sharedSerialAPIMetadata)
     {
         if (sharedSerialAPIMetadata == null)
         {
-            this.sharedSerialAPIMetadata = new SharedIxdeviaSerialAPIMetaData();
+            this.sharedSerialAPIMetadata = new SharedBottangoSerialAPIMetaData();
         }
         else
         {

@@ -283,7 +283,7 @@ public static class StudioExport
 
         ICommandConfiguration commandConfiguration = SerialCommsManager.Instance.controllerMetaData[controller].GenerateCommandConfiguration(controller, true);
 
-        if ((commandConfiguration as CommandConfiguration_BottangoSerialAPI).DriverCurveStrategy == CommandConfiguration_BottangoSerialAPI.CurveStrategy.full_curves)
+        if ((commandConfiguration as CommandConfiguration_BottangoSerialAPI).DriverCurveStrategy == DriverCurveStrategy.Upload)
         {
             foreach (IMovementCurve movementCurve in curves)
             {

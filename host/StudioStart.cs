@@ -1,0 +1,33 @@
+using System.IO;
+using JalveVio.Core.Events;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+
+/// <summary>
+/// Does the part of the engine and the studio scene: makes the scene's manager objects with their
+/// components, then opens the project file (or starts an empty project) through the events the
+/// managers listen to.
+/// </summary>
+public static class StudioStart
+{
+    public static void Start(string projectPath)
+    {
+        new GameObject("EventsManager").AddComponent<EventsManager>();
+        new GameObject("LogManager").AddComponent<LogManager>();
+        new GameObject("ProjectDefaults").AddComponent<ProjectDefaults>();
+        new GameObject("StudioEnvironment").AddComponent<StudioEnvironment>();
+        new GameObject("StreamingAssetManager").AddComponent<StreamingAssetManager>();
+
+        if (string.IsNullOrEmpty(projectPath))
+        {
+            EventsManager.Instance.SendEvent(new UIEvent_NewProjectLoaded());
+        }
+        else
+        {
+            EventsManager.Instance.SendEvent(new UIEvent_ClearForFileOpening());
+            EventsManager.Instance.SendEvent(new UIEvent_FileOpened(JObject.Parse(File.ReadAllText(projectPath))));
+        }
+        Event_AppStart.CastEvent(new Event_AppStartArguments());
+        BotTangoSerial.Utils.Log($"Studio started: {(string.IsNullOrEmpty(projectPath) ? "new project" : projectPath)}");
+    }
+}

@@ -1,0 +1,7 @@
+namespace BotTangoSerial
+{
+    public interface ILogger
+    {
+        void log(string msg, long time);
+    }
+}

@@ -1,0 +1,7 @@
+namespace JalveVio.Core.Events
+{
+    public interface IEventResponder
+    {
+        void HandleEvent(BaseEvent baseEvent);
+    }
+}
