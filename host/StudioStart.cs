@@ -1,4 +1,5 @@
 using System.IO;
+using JalveVio.Bottango.Articulation;
 using JalveVio.Core.Events;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
@@ -17,6 +18,11 @@ public static class StudioStart
         new GameObject("ProjectDefaults").AddComponent<ProjectDefaults>();
         new GameObject("StudioEnvironment").AddComponent<StudioEnvironment>();
         new GameObject("StreamingAssetManager").AddComponent<StreamingAssetManager>();
+        new GameObject("StudioUndo").AddComponent<StudioUndo>();
+        new GameObject("DynamixelModelManager").AddComponent<DynamixelModelManager>();
+        new GameObject("SerialCommsManager").AddComponent<SerialCommsManager>();
+        new GameObject("PartDepot").AddComponent<PartDepot>();
+        new GameObject("MediaManager").AddComponent<MediaManager>();
 
         if (string.IsNullOrEmpty(projectPath))
         {
@@ -27,6 +33,7 @@ public static class StudioStart
             EventsManager.Instance.SendEvent(new UIEvent_ClearForFileOpening());
             EventsManager.Instance.SendEvent(new UIEvent_FileOpened(JObject.Parse(File.ReadAllText(projectPath))));
         }
+        SerialCommsManager.Instance.SetLive(ProjectDefaults.Instance.defaults.liveOnLaunch);
         Event_AppStart.CastEvent(new Event_AppStartArguments());
         BotTangoSerial.Utils.Log($"Studio started: {(string.IsNullOrEmpty(projectPath) ? "new project" : projectPath)}");
     }

@@ -1,3 +1,5 @@
+using BotTangoSerial;
+
 /// <summary>
 /// Relay link: commands to the child controller pass through the parent.
 /// </summary>

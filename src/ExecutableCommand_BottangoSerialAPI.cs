@@ -1,4 +1,3 @@
-using BottangoExpressive;
 using BotTangoSerial;
 using System;
 using System.Globalization;

@@ -1,4 +1,3 @@
-using BottangoExpressive;
 using BotTangoSerial;
 using static ExecutableCommand_Dynamixel;
 

@@ -83,6 +83,11 @@ public class NetworkedSerialBridge : ISerialBridge
     {
         TcpListener listener = (TcpListener)ar.AsyncState;
 
+        // A closed port still completes its pending accept, on a closed listener.
+        if (closing)
+        {
+            return;
+        }
         TcpClient client = listener.EndAcceptTcpClient(ar);
 
         // Create the state object.  
@@ -109,10 +114,24 @@ public class NetworkedSerialBridge : ISerialBridge
         StateObject state = (StateObject)ar.AsyncState;
         TcpClient client = state.tcpClient;
 
+        // A read pending when the port closed completes on a closed client; a dropped connection
+        // counts as a closed socket.
+        if (closing)
+        {
+            return;
+        }
         NetworkStream stream = client.GetStream();
 
         // Read data from the client socket.   
-        int bytesRead = stream.EndRead(ar);
+        int bytesRead;
+        try
+        {
+            bytesRead = stream.EndRead(ar);
+        }
+        catch (System.IO.IOException)
+        {
+            bytesRead = 0;
+        }
 
         if (bytesRead > 0)
         {

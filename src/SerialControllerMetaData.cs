@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using BotTangoSerial;
 using JalveVio.Bottango.Articulation;
-using Tools;
 using UnityEngine;
 using Newtonsoft.Json;
 

@@ -1,0 +1,8 @@
+namespace BotTangoSerial
+{
+    public interface ICommandConfiguration
+    {
+        int InstantOnlyTargetHz { get; }
+        int MaxCommandLength { get; }
+    }
+}

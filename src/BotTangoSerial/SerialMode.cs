@@ -1,0 +1,8 @@
+namespace BotTangoSerial
+{
+    public enum SerialMode
+    {
+        Normal,
+        JustLogging
+    }
+}

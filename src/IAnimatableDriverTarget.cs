@@ -1,0 +1,6 @@
+/// <summary>
+/// A value an animation drives an effector toward.
+/// </summary>
+public interface IAnimatableDriverTarget
+{
+}

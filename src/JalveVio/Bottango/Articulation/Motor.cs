@@ -1,0 +1,54 @@
+using BotTangoSerial;
+using Newtonsoft.Json;
+
+namespace JalveVio.Bottango.Articulation
+{
+    /// <summary>
+    /// A servo or stepper moving between its min and max signal, starting at its start signal.
+    /// </summary>
+    public class Motor : EffectorPart
+    {
+        public enum HardwareType
+        {
+            PinServo,
+            I2CServo,
+            PinStepper,
+            StepDirStepper
+        }
+
+        [JsonProperty] public HardwareType hardwareType;
+        [JsonProperty] public int pin;
+        [JsonProperty] public int i2cAddress;
+        [JsonProperty] public int[] stepperPins = new int[4];
+        [JsonProperty] public bool clockwiseIsLow;
+        [JsonProperty] public int minSignal;
+        [JsonProperty] public int maxSignal;
+        [JsonProperty] public int maxSpeed;
+        [JsonProperty] public int startSignal;
+
+        public int GetMinSignal()
+        {
+            return minSignal;
+        }
+
+        public int GetMaxSignal()
+        {
+            return maxSignal;
+        }
+
+        public override ISerialHardwareConfiguration GenerateSerialHardwareConfiguration(IAnimatableDriverTarget target)
+        {
+            switch (hardwareType)
+            {
+                case HardwareType.I2CServo:
+                    return new I2CServoHardwareConfiguration(i2cAddress, pin, GetMinSignal(), GetMaxSignal(), maxSpeed, () => startSignal);
+                case HardwareType.PinStepper:
+                    return new PinStepperHardwareConfiguration(stepperPins[0], stepperPins[1], stepperPins[2], stepperPins[3], GetMinSignal(), GetMaxSignal(), maxSpeed, () => startSignal);
+                case HardwareType.StepDirStepper:
+                    return new StepDirStepperHardwareConfiguration(stepperPins[0], stepperPins[1], clockwiseIsLow, GetMinSignal(), GetMaxSignal(), maxSpeed, () => startSignal);
+                default:
+                    return new PinServoHardwareConfiguration(pin, GetMinSignal(), GetMaxSignal(), maxSpeed, () => startSignal);
+            }
+        }
+    }
+}

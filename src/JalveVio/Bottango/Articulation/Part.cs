@@ -1,0 +1,12 @@
+using Newtonsoft.Json;
+
+namespace JalveVio.Bottango.Articulation
+{
+    /// <summary>
+    /// One piece of the animatronic as the project holds it.
+    /// </summary>
+    public abstract class Part
+    {
+        [JsonProperty] public string Name = string.Empty;
+    }
+}

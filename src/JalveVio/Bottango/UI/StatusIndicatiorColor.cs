@@ -1,0 +1,9 @@
+namespace JalveVio.Bottango.UI
+{
+    public enum StatusIndicatiorColor
+    {
+        Red,
+        Yellow,
+        Green
+    }
+}

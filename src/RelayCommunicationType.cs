@@ -1,0 +1,8 @@
+/// <summary>
+/// How a parent driver passes commands on to a child driver.
+/// </summary>
+public enum RelayCommunicationType
+{
+    None,
+    ESPNOW
+}
