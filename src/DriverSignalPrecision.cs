@@ -1,11 +1,11 @@
 /// <summary>
-/// How curve values are written: scaled integers (Percent), the effector's own signal units
-/// (Signal), or 32 bit floats.
+/// How curve values are written: integers scaled by the driver's int max (Default, also called
+/// Percent), the effector's own signal units (Signal), or 32 bit floats.
 /// </summary>
 public enum DriverSignalPrecision
 {
     Default,
-    Percent,
+    Percent = Default,
     Signal,
     Float_32
 }

@@ -431,6 +431,10 @@ public class SerialCommsManager : MonoBehaviour, IEventResponder, ISerialControl
                 metaData.LastSuccessfulPort = metaData.LastOpenedPort;
             }
             SetStatus(controller, versionMatches ? SerialControllerStatus.Connected : SerialControllerStatus.BadVersion);
+            if (!versionMatches)
+            {
+                StopController(controller);
+            }
         });
     }
 

@@ -98,8 +98,8 @@ namespace BotTangoSerial
         }
 
         /// <summary>
-        /// Called by the handshake intent with the version the driver reports. A driver of another
-        /// version is stopped.
+        /// Called by the handshake intent with the version the driver reports. Only a driver of
+        /// the expected version is given its effectors; the callbacks decide what else follows.
         /// </summary>
         internal void HandleHandshakeResponse(string driverVersion)
         {
@@ -108,7 +108,6 @@ namespace BotTangoSerial
             if (!versionMatches)
             {
                 Utils.Log("ERR: driver " + Name + " reports version " + driverVersion + ", expected " + loopConfiguration.BridgeStartArguments.VersionNumber);
-                loop.Stop();
                 return;
             }
 
@@ -204,15 +203,17 @@ namespace BotTangoSerial
                     IExecutableCommand command = intent.GetNextExecutableCommand(loopConfiguration.serialCommunicationType, commandConfiguration, now);
                     if (command != null)
                     {
-                        activeIntent = intent;
                         return Prepare(command);
                     }
                 }
                 return null;
             }
 
-            ISyncronizableExecutableCommandBase batch = null;
-            int count = 0;
+            CommandIntent_SyncronizedCurveCommandWrapper wrapper = new CommandIntent_SyncronizedCurveCommandWrapper();
+            wrapper.syncWrapperCommand = loopConfiguration.serialCommunicationType == SerialCommunicationType.Dynamixel
+                ? new ExecutableCommand_DynamixelSyncWrapper("Syncronized Curves", wrapper)
+                : new ExecutableCommand_BottangoSerialAPISyncWrapper("Syncronized Curves", wrapper);
+            bool any = false;
             foreach (ICommandIntent intent in curveIntents)
             {
                 if (intent is CommandIntent_SetBezierCurve bezier)
@@ -220,26 +221,17 @@ namespace BotTangoSerial
                     bezier.SetSyncTimeWrappers(syncTimeWrapper);
                 }
                 IExecutableCommand command = intent.GetNextExecutableCommand(loopConfiguration.serialCommunicationType, commandConfiguration, now);
-                if (command == null)
+                if (command != null)
                 {
-                    continue;
+                    wrapper.syncWrapperCommand.AddCommand(command);
+                    any = true;
                 }
-                if (batch == null)
-                {
-                    batch = loopConfiguration.serialCommunicationType == SerialCommunicationType.Dynamixel
-                        ? new ExecutableCommand_DynamixelSyncWrapper("Syncronized Curves", null)
-                        : new ExecutableCommand_BottangoSerialAPISyncWrapper("Syncronized Curves", null);
-                }
-                batch.AddCommand(command);
-                count++;
             }
-            if (batch == null)
+            if (!any)
             {
                 return null;
             }
 
-            CommandIntent_SyncronizedCurveCommandWrapper wrapper = new CommandIntent_SyncronizedCurveCommandWrapper();
-            wrapper.syncWrapperCommand = batch;
             return Begin(wrapper, now);
         }
 
