@@ -13,7 +13,14 @@ public static class Program
             stop.Cancel();
         };
 
-        StudioStart.Start(args.Length > 0 ? args[0] : null);
+        // --just-log runs every driver without a device: its commands are only logged.
+        if (Array.IndexOf(args, "--just-log") >= 0)
+        {
+            BotTangoSerial.Config.SerialMode = BotTangoSerial.SerialMode.JustLogging;
+        }
+        string projectPath = Array.Find(args, arg => !arg.StartsWith("--"));
+
+        StudioStart.Start(projectPath);
         EngineLoop.Run(stop.Token);
         EngineLoop.Reset();
         Console.WriteLine("Studio stopped.");

@@ -2,7 +2,7 @@ using BotTangoSerial;
 
 /// <summary>
 /// Asks the driver who it is: "hRQ,&lt;api version&gt;", answered with "HSK,&lt;driver version&gt;".
-/// A Dynamixel bus has no driver to ask, so it is taken as answered at once.
+/// A Dynamixel bus has no driver to ask, so it is taken as answered once its port is open.
 /// </summary>
 public class CommandIntent_RequestHandshake : ICommandIntent
 {
@@ -34,6 +34,11 @@ public class CommandIntent_RequestHandshake : ICommandIntent
         txCompleted = true;
         if (communicationType == SerialCommunicationType.Dynamixel)
         {
+            // The bus bridge logs and stays closed when its port or baud rate fails.
+            if (!controller.HasOpenBridge)
+            {
+                throw new SerialDeviceException("The Dynamixel bus did not open");
+            }
             rxComplete = true;
             controller.HandleHandshakeResponse(startArguments.VersionNumber);
             return null;

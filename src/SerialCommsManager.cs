@@ -308,6 +308,12 @@ public class SerialCommsManager : MonoBehaviour, IEventResponder, ISerialControl
                     SetStatus(controller, SerialControllerStatus.NoPort);
                     return;
                 }
+                // A child opens once its parent is connected; the parent's handshake opens it.
+                if (controllerMetaData[parent].Status != SerialControllerStatus.Connected)
+                {
+                    SetStatus(controller, SerialControllerStatus.WaitingForHandshake);
+                    return;
+                }
                 lock (parent.childControllers)
                 {
                     if (!parent.childControllers.Contains(controller))
@@ -434,6 +440,11 @@ public class SerialCommsManager : MonoBehaviour, IEventResponder, ISerialControl
             if (!versionMatches)
             {
                 StopController(controller);
+                return;
+            }
+            foreach (SerialController child in controllers.Where(other => controllerMetaData[other].parentControllerMetadata == metaData).ToList())
+            {
+                AttemptOpenSerialController(child);
             }
         });
     }
@@ -542,10 +553,11 @@ public class SerialCommsManager : MonoBehaviour, IEventResponder, ISerialControl
     }
 
     /// <summary>
-    /// A saved driver; its link settings are read as the kind its communicationType names. Its
-    /// effectors come from the parts that name it.
+    /// A saved driver; its link settings are read as the kind its communicationType names, and a
+    /// relay child's parent is the driver loaded before it under the parent's name. Its effectors
+    /// come from the parts that name it.
     /// </summary>
-    private static SerialControllerMetaData ReadMetaData(JObject saved)
+    private SerialControllerMetaData ReadMetaData(JObject saved)
     {
         JObject driver = (JObject)saved.DeepClone();
         JToken comms = driver["communicationTypeMetaData"];
@@ -553,6 +565,11 @@ public class SerialCommsManager : MonoBehaviour, IEventResponder, ISerialControl
         driver.Remove("Effectors");
         driver.Remove("parentControllerMetadata");
         SerialControllerMetaData metaData = driver.ToObject<SerialControllerMetaData>();
+        string parentName = (string)saved["parentControllerMetadata"]?["Name"];
+        if (parentName != null)
+        {
+            metaData.parentControllerMetadata = controllerMetaData.Values.FirstOrDefault(parent => parent.Name == parentName);
+        }
         metaData.Effectors = new List<IHardwareEffector>();
         switch (metaData.communicationType)
         {

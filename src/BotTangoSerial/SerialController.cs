@@ -60,6 +60,8 @@ namespace BotTangoSerial
 
         public bool IsStarted => loop.IsStarted;
 
+        public bool HasOpenBridge => loop.HasOpenBridge;
+
         public SerialController(SerialControllerConfiguration configuration)
         {
             this.configuration = configuration;
@@ -155,6 +157,19 @@ namespace BotTangoSerial
                     return null;
                 }
 
+                // Children reached through this driver have their commands passed on in turn.
+                lock (childControllers)
+                {
+                    foreach (SerialController child in childControllers)
+                    {
+                        IExecutableCommand relayed = child.loop.GetNextQueuedRelayWrite();
+                        if (relayed != null)
+                        {
+                            return relayed;
+                        }
+                    }
+                }
+
                 if (priorityIntents.TryDequeue(out ICommandIntent priority))
                 {
                     return Begin(priority, now);
@@ -230,6 +245,11 @@ namespace BotTangoSerial
             if (!any)
             {
                 return null;
+            }
+            // The relay prefix goes on the batch before it is split, so each packet carries it.
+            if (loopConfiguration.serialCommunicationType == SerialCommunicationType.Relay)
+            {
+                wrapper.syncWrapperCommand.MakeRelay(this);
             }
 
             return Begin(wrapper, now);
