@@ -1,6 +1,8 @@
+using System.Collections.Generic;
 using System.IO;
 using JalveVio.Bottango.Articulation;
 using JalveVio.Core.Events;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 
@@ -19,7 +21,8 @@ public static class StudioStart
         new GameObject("StudioEnvironment").AddComponent<StudioEnvironment>();
         new GameObject("StreamingAssetManager").AddComponent<StreamingAssetManager>();
         new GameObject("StudioUndo").AddComponent<StudioUndo>();
-        new GameObject("DynamixelModelManager").AddComponent<DynamixelModelManager>();
+        DynamixelModelManager models = new GameObject("DynamixelModelManager").AddComponent<DynamixelModelManager>();
+        models.controlTables = JsonConvert.DeserializeObject<List<DynamixelControlTableDataObject>>(File.ReadAllText(Path.Combine(Application.streamingAssetsPath, "DynamixelControlTables.json")));
         new GameObject("SerialCommsManager").AddComponent<SerialCommsManager>();
         new GameObject("PartDepot").AddComponent<PartDepot>();
         new GameObject("MediaManager").AddComponent<MediaManager>();

@@ -295,6 +295,26 @@ namespace dynamixel_sdk
         }
 
         // ---- Bus setup and inspection (not SDK API) ----
+        /// <summary>
+        /// For a run from the start, the bus can be laid out by the DYNAMIXEL_BUS environment
+        /// variable: "port:id/protocol,id/protocol;port2:...", e.g. "/dev/ttyDXL0:1/2,2/2".
+        /// </summary>
+        static dynamixel()
+        {
+            string layout = Environment.GetEnvironmentVariable("DYNAMIXEL_BUS");
+            if (string.IsNullOrEmpty(layout)) return;
+            foreach (string bus in layout.Split(';', StringSplitOptions.RemoveEmptyEntries))
+            {
+                string[] portAndServos = bus.Split(':');
+                AddBusPort(portAndServos[0]);
+                foreach (string servo in portAndServos[1].Split(',', StringSplitOptions.RemoveEmptyEntries))
+                {
+                    string[] idAndProtocol = servo.Split('/');
+                    AddServo(portAndServos[0], byte.Parse(idAndProtocol[0]), int.Parse(idAndProtocol[1]));
+                }
+            }
+        }
+
         /// <summary>Makes a port name known to the bus; no baud rates means any standard rate is accepted.</summary>
         public static void AddBusPort(string portName, params int[] baudRates)
         {

@@ -16,9 +16,18 @@ namespace JalveVio.Bottango.Articulation
         [JsonProperty] public int maxGoal;
         [JsonProperty] public int maxSpeed;
 
+        /// <summary>
+        /// A model missing from the control tables is reported; the servo then has no registers
+        /// to write, and its driver stops with an error when it registers it.
+        /// </summary>
         public override ISerialHardwareConfiguration GenerateSerialHardwareConfiguration(IAnimatableDriverTarget target)
         {
-            return new DynamixelHardwareConfiguration(id, minGoal, maxGoal, maxSpeed, protocol, DynamixelModelManager.Instance.GetControlTableForModel(model), this);
+            DynamixelControlTable controlTable = DynamixelModelManager.Instance.GetControlTableForModel(model);
+            if (controlTable == null)
+            {
+                Utils.Log("ERR: Dynamixel " + Name + " is of model " + model + ", which has no control table");
+            }
+            return new DynamixelHardwareConfiguration(id, minGoal, maxGoal, maxSpeed, protocol, controlTable, this);
         }
     }
 }

@@ -1,0 +1,111 @@
+using System.Linq;
+using BotTangoSerial;
+using dynamixel_sdk;
+using JalveVio.Bottango.Articulation;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+public class DynamixelTests : StudioTest
+{
+    private const string BUS = "/dev/ttyDXLtest";
+
+    public DynamixelTests()
+    {
+        dynamixel.ResetBus();
+        dynamixel.AddBusPort(BUS, 57600);
+        dynamixel.AddServo(BUS, 1, 2);
+        dynamixel.AddServo(BUS, 2, 2);
+        dynamixel.AddServo(BUS, 3, 1);
+    }
+
+    private static JObject BusProject(string port, int baudRate, params (int id, string model, int protocol)[] servos)
+    {
+        JObject project = NetworkedProject(0);
+        JObject driver = (JObject)project["drivers"][0];
+        driver["communicationType"] = "Dynamixel";
+        driver["communicationTypeMetaData"] = new JObject { ["desiredPort"] = port, ["baudRate"] = baudRate, ["JITHz"] = 50 };
+        project["parts"] = new JArray(servos.Select(s => new JObject { ["type"] = "Dynamixel", ["Name"] = "Servo " + s.id, ["driver"] = "Head", ["id"] = s.id, ["model"] = s.model, ["protocol"] = s.protocol, ["minGoal"] = 0, ["maxGoal"] = 1000 }));
+        return project;
+    }
+
+    /// <summary>
+    /// Every servo from 0 to 1 between 100 and 500 ms from now; returns when the curves are over.
+    /// </summary>
+    private static void MoveAll()
+    {
+        SerialController driver = Driver();
+        long now = SerialTime.Now;
+        driver.BeginModifyCurveSet();
+        foreach (Dynamixel servo in PartDepot.Instance.GetParts<Dynamixel>())
+        {
+            driver.AddCurveIntent(new CommandIntent_SetBezierCurve(new BezierCurve(new Point(now + 100, 0f), new Point(now + 500, 1f)), servo.GenerateSerialHardwareConfiguration(null)));
+        }
+        driver.EndModifyCurveSet();
+        Assert.True(Until(() => SerialTime.Now > now + 600));
+    }
+
+    [Fact]
+    public void RegistrationTorquesOnAndGoalsGoOutAsOneSyncWriteAtTheJitRate()
+    {
+        Start(BusProject(BUS, 57600, (1, "XL430-W250", 2), (2, "XL430-W250", 2)));
+        Assert.True(Until(() => StatusOf(Driver()) == SerialControllerStatus.Connected));
+        Assert.True(Until(() => dynamixel.ReadRegister(BUS, 1, 64, 1) == 1 && dynamixel.ReadRegister(BUS, 2, 64, 1) == 1));
+
+        MoveAll();
+
+        Assert.Equal(1000u, dynamixel.ReadRegister(BUS, 1, 116, 4));
+        Assert.Equal(1000u, dynamixel.ReadRegister(BUS, 2, 116, 4));
+        var goals = dynamixel.Packets.Where(p => p.Kind == "SyncWrite" && p.Address == 116).ToList();
+        Assert.InRange(goals.Count, 3, 500 * 50 / 1000 + 3);
+        Assert.All(goals, p => Assert.Equal(new byte[] { 1, 2 }, p.Ids));
+    }
+
+    [Fact]
+    public void ServosOfDifferentProtocolsGetBulkWrites()
+    {
+        Start(BusProject(BUS, 57600, (1, "XL430-W250", 2), (3, "AX-12A", 1)));
+        Assert.True(Until(() => StatusOf(Driver()) == SerialControllerStatus.Connected));
+
+        MoveAll();
+
+        Assert.Equal(1000u, dynamixel.ReadRegister(BUS, 1, 116, 4));
+        Assert.Equal(1000u, dynamixel.ReadRegister(BUS, 3, 30, 2));
+        Assert.Contains(dynamixel.Packets, p => p.Kind == "BulkWrite" && p.Protocol == 1);
+        Assert.Contains(dynamixel.Packets, p => p.Kind == "BulkWrite" && p.Protocol == 2);
+    }
+
+    [Fact]
+    public void ASyncReadReturnsEveryServosValue()
+    {
+        dynamixel.WriteRegister(BUS, 1, 132, 4, 321);
+        dynamixel.WriteRegister(BUS, 2, 132, 4, 654);
+        DynamixelBridge bridge = new DynamixelBridge(new BridgeStartArguments_Dynamixel() { portName = BUS, baudRate = 57600 }, "bus");
+        ExecutableCommand_DynamixelSyncWrapper read = new ExecutableCommand_DynamixelSyncWrapper("read", null);
+        read.AddCommand(new ExecutableCommand_Dynamixel("read", null, 1, 2, 132, ExecutableCommand_Dynamixel.DataLength.len4));
+        read.AddCommand(new ExecutableCommand_Dynamixel("read", null, 2, 2, 132, ExecutableCommand_Dynamixel.DataLength.len4));
+
+        Assert.True(bridge.SendCommand(read));
+
+        Assert.Equal(new[] { 321, 654 }, (int[])bridge.Read());
+        bridge.ClosePort();
+    }
+
+    [Theory]
+    [InlineData("/dev/ttyDXLnone", 57600, "Failed to opened DYNAMIXEL port")]
+    [InlineData(BUS, 1000000, "Failed set DYNAMIXEL baud rate")]
+    public void ABusThatWillNotOpenSaysWhy(string port, int baudRate, string logged)
+    {
+        Start(BusProject(port, baudRate, (1, "XL430-W250", 2)));
+
+        Assert.True(Until(() => StatusOf(Driver()) == SerialControllerStatus.CantOpenPort));
+        Assert.Contains(LogManager.Instance.logMessages, m => m.message.Contains(logged));
+    }
+
+    [Fact]
+    public void AModelMissingFromTheTablesIsReported()
+    {
+        Start(BusProject(BUS, 57600, (1, "XX-999", 2)));
+
+        Assert.True(Until(() => LogManager.Instance.logMessages.Any(m => m.messageType == LogMessage.MessageType.Error && m.message.Contains("XX-999"))));
+    }
+}
