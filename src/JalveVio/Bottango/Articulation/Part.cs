@@ -8,5 +8,6 @@ namespace JalveVio.Bottango.Articulation
     public abstract class Part
     {
         [JsonProperty] public string Name = string.Empty;
+        [JsonIgnore] public PartView partView;
     }
 }

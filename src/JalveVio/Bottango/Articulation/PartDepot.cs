@@ -50,6 +50,24 @@ namespace JalveVio.Bottango.Articulation
             return parts.OfType<T>().ToList();
         }
 
+        /// <summary>
+        /// The parts above the part, from the top-level part down to its direct parent, read from the
+        /// hierarchy of their views.
+        /// </summary>
+        public List<Part> GetAllParentsInAscendingOrderOfPart(Part part)
+        {
+            List<Part> parents = new List<Part>();
+            for (Transform parent = part.partView.transform.parent; parent != null; parent = parent.parent)
+            {
+                PartView parentView = parent.GetComponent<PartView>();
+                if (parentView != null)
+                {
+                    parents.Insert(0, parentView.part);
+                }
+            }
+            return parents;
+        }
+
         public void HandleEvent(BaseEvent baseEvent)
         {
             if (baseEvent is UIEvent_ClearForFileOpening || baseEvent is UIEvent_NewProjectLoaded)
