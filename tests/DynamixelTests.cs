@@ -7,11 +7,11 @@ using Xunit;
 
 public class DynamixelTests : StudioTest
 {
-    private const string BUS = "/dev/ttyDXLtest";
+    // Each test has a bus of its own, so a driver still closing from an earlier test can't touch it.
+    private readonly string BUS = "/dev/ttyDXL" + System.Guid.NewGuid().ToString("N");
 
     public DynamixelTests()
     {
-        dynamixel.ResetBus();
         dynamixel.AddBusPort(BUS, 57600);
         dynamixel.AddServo(BUS, 1, 2);
         dynamixel.AddServo(BUS, 2, 2);
@@ -55,7 +55,7 @@ public class DynamixelTests : StudioTest
 
         Assert.Equal(1000u, dynamixel.ReadRegister(BUS, 1, 116, 4));
         Assert.Equal(1000u, dynamixel.ReadRegister(BUS, 2, 116, 4));
-        var goals = dynamixel.Packets.Where(p => p.Kind == "SyncWrite" && p.Address == 116).ToList();
+        var goals = dynamixel.Packets.Where(p => p.PortName == BUS && p.Kind == "SyncWrite" && p.Address == 116).ToList();
         Assert.InRange(goals.Count, 3, 500 * 50 / 1000 + 3);
         Assert.All(goals, p => Assert.Equal(new byte[] { 1, 2 }, p.Ids));
     }
@@ -70,8 +70,8 @@ public class DynamixelTests : StudioTest
 
         Assert.Equal(1000u, dynamixel.ReadRegister(BUS, 1, 116, 4));
         Assert.Equal(1000u, dynamixel.ReadRegister(BUS, 3, 30, 2));
-        Assert.Contains(dynamixel.Packets, p => p.Kind == "BulkWrite" && p.Protocol == 1);
-        Assert.Contains(dynamixel.Packets, p => p.Kind == "BulkWrite" && p.Protocol == 2);
+        Assert.Contains(dynamixel.Packets, p => p.PortName == BUS && p.Kind == "BulkWrite" && p.Protocol == 1);
+        Assert.Contains(dynamixel.Packets, p => p.PortName == BUS && p.Kind == "BulkWrite" && p.Protocol == 2);
     }
 
     [Fact]
@@ -92,10 +92,10 @@ public class DynamixelTests : StudioTest
 
     [Theory]
     [InlineData("/dev/ttyDXLnone", 57600, "Failed to opened DYNAMIXEL port")]
-    [InlineData(BUS, 1000000, "Failed set DYNAMIXEL baud rate")]
+    [InlineData(null, 1000000, "Failed set DYNAMIXEL baud rate")]
     public void ABusThatWillNotOpenSaysWhy(string port, int baudRate, string logged)
     {
-        Start(BusProject(port, baudRate, (1, "XL430-W250", 2)));
+        Start(BusProject(port ?? BUS, baudRate, (1, "XL430-W250", 2)));
 
         Assert.True(Until(() => StatusOf(Driver()) == SerialControllerStatus.CantOpenPort));
         Assert.Contains(LogManager.Instance.logMessages, m => m.message.Contains(logged));

@@ -66,8 +66,19 @@ public abstract class StudioTest : EngineTest
     {
         Board board = new Board();
         boards.Add(board);
-        board.OpenSerial(path);
-        return board;
+        // socat makes its links a moment before the terminals can be opened through them.
+        for (int attempt = 0; ; attempt++)
+        {
+            try
+            {
+                board.OpenSerial(path);
+                return board;
+            }
+            catch (IOException) when (attempt < 20)
+            {
+                Thread.Sleep(50);
+            }
+        }
     }
 
     protected static SerialController Driver(string name = "Head")

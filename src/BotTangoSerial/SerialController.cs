@@ -175,8 +175,10 @@ namespace BotTangoSerial
                     return Begin(priority, now);
                 }
 
+                // Marked when it is due, as a link with no time sync (a Dynamixel bus) never sets it.
                 if (!timeSyncPaused && now - lastTimeSyncMS >= configuration.TimeSyncInterval)
                 {
+                    lastTimeSyncMS = now;
                     return Begin(new CommandIntent_SyncTime(this), now);
                 }
 

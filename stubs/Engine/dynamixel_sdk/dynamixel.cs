@@ -349,7 +349,5 @@ namespace dynamixel_sdk
         /// <summary>A snapshot of the packets sent, oldest first (the newest MaxPackets are kept).</summary>
         public static List<Packet> Packets { get { lock (Sync) return packets.ToList(); } }
 
-        /// <summary>Forgets every port, servo, handle, group and packet.</summary>
-        public static void ResetBus() { lock (Sync) { buses.Clear(); ports.Clear(); groups.Clear(); packets.Clear(); nextPort = 0; nextGroup = 0; } }
     }
 }
