@@ -1,5 +1,6 @@
 using System.IO;
 using JalveVio.Bottango.Articulation;
+using JalveVio.Bottango.UI;
 using JalveVio.Core.Events;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
@@ -23,6 +24,9 @@ public static class StudioStart
         new GameObject("SerialCommsManager").AddComponent<SerialCommsManager>();
         new GameObject("PartDepot").AddComponent<PartDepot>();
         new GameObject("MediaManager").AddComponent<MediaManager>();
+        new GameObject("MovementManager").AddComponent<MovementManager>();
+        new GameObject("AnimationManager").AddComponent<AnimationManager>();
+        new GameObject("EventsDispatcherManager").AddComponent<EventsDispatcherManager>();
 
         if (string.IsNullOrEmpty(projectPath))
         {

@@ -1,6 +1,5 @@
 using Newtonsoft.Json.Linq;
 using JalveVio.Bottango.Articulation;
-using JalveVio.Bottango.Definitions;
 using JalveVio.Bottango.UI;
 using JalveVio.Core.Events;
 using UnityEngine;

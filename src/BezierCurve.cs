@@ -3,9 +3,10 @@ using UnityEngine;
 
 /// <summary>
 /// A cubic Bezier from Start to End over time. The control points are offsets: StartControl from
-/// Start and EndControl from End, so a curve made from two points alone eases in and out.
+/// Start and EndControl from End, so a curve made from two points alone runs straight from Start
+/// to End.
 /// </summary>
-public class BezierCurve
+public class BezierCurve : ISerialCurve
 {
     public Point Start;
     public Point StartControl;
@@ -43,6 +44,15 @@ public class BezierCurve
             return End.Y;
         }
 
+        float t = ParameterForTime(timeInMS, toleranceMS);
+        return Cubic(Start.Y, Start.Y + StartControl.Y, End.Y + EndControl.Y, End.Y, t);
+    }
+
+    /// <summary>
+    /// The curve parameter (0..1) whose time is within toleranceMS of the one asked for.
+    /// </summary>
+    private float ParameterForTime(float timeInMS, float toleranceMS)
+    {
         float low = 0f;
         float high = 1f;
         float t = 0.5f;
@@ -63,7 +73,98 @@ public class BezierCurve
                 high = t;
             }
         }
-        return Cubic(Start.Y, Start.Y + StartControl.Y, End.Y + EndControl.Y, End.Y, t);
+        return t;
+    }
+
+    /// <summary>
+    /// A curve whose controls lie a third of the way along in time at the end values, so it
+    /// leaves and arrives slowly.
+    /// </summary>
+    public static BezierCurve EaseInOut(Point start, Point end)
+    {
+        float third = (end.X - start.X) / 3f;
+        return new BezierCurve(start, new Point(third, 0), new Point(-third, 0), end);
+    }
+
+    public BezierCurve Clone()
+    {
+        return new BezierCurve(Start, StartControl, EndControl, End);
+    }
+
+    public void OffsetByTime(long offsetMS)
+    {
+        Start.X += offsetMS;
+        End.X += offsetMS;
+    }
+
+    /// <summary>
+    /// Keeps the part between the two times (clamped to the curve), split off with de Casteljau so
+    /// the shape is unchanged; a start past the end leaves a zero-length curve there.
+    /// </summary>
+    public void Trim(long startTimeInMS, long endTimeInMS)
+    {
+        float from = System.Math.Min(System.Math.Max(startTimeInMS, Start.X), End.X);
+        float to = System.Math.Min(System.Math.Max(endTimeInMS, from), End.X);
+        if (from > Start.X)
+        {
+            Split(ParameterForTime(from, 0.01f), false);
+            Start.X = from;
+        }
+        if (to < End.X)
+        {
+            Split(ParameterForTime(to, 0.01f), true);
+            End.X = to;
+        }
+    }
+
+    /// <summary>
+    /// Keeps the half before (keepFirst) or after the parameter t.
+    /// </summary>
+    private void Split(float t, bool keepFirst)
+    {
+        Point p0 = Start;
+        Point p1 = new Point(Start.X + StartControl.X, Start.Y + StartControl.Y);
+        Point p2 = new Point(End.X + EndControl.X, End.Y + EndControl.Y);
+        Point p3 = End;
+        Point p01 = Between(p0, p1, t);
+        Point p12 = Between(p1, p2, t);
+        Point p23 = Between(p2, p3, t);
+        Point p012 = Between(p01, p12, t);
+        Point p123 = Between(p12, p23, t);
+        Point middle = Between(p012, p123, t);
+        if (keepFirst)
+        {
+            SetAbsolute(p0, p01, p012, middle);
+        }
+        else
+        {
+            SetAbsolute(middle, p123, p23, p3);
+        }
+    }
+
+    private void SetAbsolute(Point start, Point startControl, Point endControl, Point end)
+    {
+        Start = start;
+        StartControl = new Point(startControl.X - start.X, startControl.Y - start.Y);
+        EndControl = new Point(endControl.X - end.X, endControl.Y - end.Y);
+        End = end;
+    }
+
+    private static Point Between(Point a, Point b, float t)
+    {
+        return new Point(a.X + (b.X - a.X) * t, a.Y + (b.Y - a.Y) * t);
+    }
+
+    public ISerialCurve CloneAndOffsetByTime(long offsetMS)
+    {
+        BezierCurve clone = Clone();
+        clone.OffsetByTime(offsetMS);
+        return clone;
+    }
+
+    public ICommandIntent GetSetCurveCommandIntent(ISerialHardwareConfiguration hardwareConfiguration)
+    {
+        return new CommandIntent_SetBezierCurve(this, hardwareConfiguration);
     }
 
     private static float Cubic(float p0, float p1, float p2, float p3, float t)

@@ -1,4 +1,3 @@
-using BezierSolution;
 using Newtonsoft.Json;
 using JalveVio.Bottango.Articulation;
 using UnityEngine;

@@ -3,4 +3,10 @@
 /// </summary>
 public interface IAnimatableDriverTarget
 {
+    IAnimatableDriver GetAnimatableDriver();
+
+    /// <summary>
+    /// True when the other target drives the same driver to the same value.
+    /// </summary>
+    bool IsEquivilent(IAnimatableDriverTarget other);
 }

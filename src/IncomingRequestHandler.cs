@@ -1,4 +1,5 @@
 using UnityEngine;
+using BotTangoSerial;
 using JalveVio.Bottango.Articulation;
 using JalveVio.Bottango;
 using JalveVio.Bottango.UI;

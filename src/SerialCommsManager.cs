@@ -218,7 +218,8 @@ public class SerialCommsManager : MonoBehaviour, IEventResponder, ISerialControl
     }
 
     /// <summary>
-    /// Every driver drops the curves it was given.
+    /// Every driver drops the curves it was given, and a running one tells its board to stop
+    /// those it already has.
     /// </summary>
     public void StopAllMovement()
     {
@@ -226,6 +227,10 @@ public class SerialCommsManager : MonoBehaviour, IEventResponder, ISerialControl
         {
             controller.BeginModifyCurveSet();
             controller.EndModifyCurveSet();
+            if (controller.IsStarted)
+            {
+                controller.AddPriorityCommand(new CommandIntent_Stop());
+            }
         }
     }
 
@@ -496,7 +501,7 @@ public class SerialCommsManager : MonoBehaviour, IEventResponder, ISerialControl
 
     public void OnIncomingRequest(SerialController controller, string request)
     {
-        frameActions.Enqueue(() => Utils.Log("WARN: request not handled yet: " + request));
+        frameActions.Enqueue(() => new IncomingRequestHandler().HandleRequest(request));
     }
 
     public void OnEffectorSyncComplete(SerialController controller, string effectorIdentifier)

@@ -1,5 +1,6 @@
 using BotTangoSerial;
 using Newtonsoft.Json;
+using UnityEngine;
 
 namespace JalveVio.Bottango.Articulation
 {
@@ -34,6 +35,14 @@ namespace JalveVio.Bottango.Articulation
         public int GetMaxSignal()
         {
             return maxSignal;
+        }
+
+        /// <summary>
+        /// The start signal's place in the signal range.
+        /// </summary>
+        protected override float GetStartMovement()
+        {
+            return Mathf.InverseLerp(GetMinSignal(), GetMaxSignal(), startSignal);
         }
 
         public override ISerialHardwareConfiguration GenerateSerialHardwareConfiguration(IAnimatableDriverTarget target)

@@ -8,5 +8,10 @@ namespace JalveVio.Bottango.Articulation
     public abstract class Part
     {
         [JsonProperty] public string Name = string.Empty;
+
+        /// <summary>
+        /// The name of the part this one hangs below; empty at the top.
+        /// </summary>
+        [JsonProperty] public string parent = string.Empty;
     }
 }

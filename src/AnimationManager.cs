@@ -1,0 +1,117 @@
+using System.Collections.Generic;
+using System.Linq;
+using JalveVio.Bottango.Articulation;
+using JalveVio.Core.Events;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+
+/// <summary>
+/// Holds the project's animation clips and which one is selected, and owns the player. An opened
+/// project file lists them under "animations": each with name, FPS, durationInFrames and tracks,
+/// a track naming its part and listing keyframes (frame, movement). The first clip is selected.
+/// </summary>
+public class AnimationManager : MonoBehaviour, IEventResponder
+{
+    private static AnimationManager _instance;
+    public static AnimationManager Instance
+    {
+        get
+        {
+            if (_instance == null)
+            {
+                _instance = FindObjectOfType<AnimationManager>();
+            }
+            return _instance;
+        }
+    }
+
+    public List<BotAnimationClip> animationClips = new List<BotAnimationClip>();
+    public BotAnimationClip selectedAnimationClip { get; private set; }
+    public readonly AnimationPlayer animationPlayer = new AnimationPlayer();
+
+    private void Awake() => EventsManager.Instance.RegisterResponder(this, true);
+
+    private void OnDestroy()
+    {
+        if (EventsManager.Instance != null)
+        {
+            EventsManager.Instance.RegisterResponder(this, false);
+        }
+        foreach (BotAnimationClip clip in animationClips)
+        {
+            clip.curveCache.Stop();
+        }
+    }
+
+    /// <summary>
+    /// Pauses, selects the clip and moves to the time in it, then records or plays when asked.
+    /// </summary>
+    public void SelectAnimationClip(BotAnimationClip clip, long timeInMS = 0, bool play = false, bool record = false)
+    {
+        animationPlayer.RequestPause();
+        selectedAnimationClip = clip;
+        animationPlayer.SetPlaytime(timeInMS);
+        if (record)
+        {
+            animationPlayer.StartRecord();
+        }
+        else if (play)
+        {
+            animationPlayer.StartPlay();
+        }
+    }
+
+    public void HandleEvent(BaseEvent baseEvent)
+    {
+        if (baseEvent is UIEvent_ClearForFileOpening || baseEvent is UIEvent_NewProjectLoaded)
+        {
+            animationPlayer.RequestPause();
+            foreach (BotAnimationClip clip in animationClips)
+            {
+                clip.curveCache.Stop();
+            }
+            animationClips.Clear();
+            SelectAnimationClip(null);
+        }
+        else if (baseEvent is UIEvent_FileOpened opened && opened.project["animations"] is JArray savedClips)
+        {
+            foreach (JObject savedClip in savedClips)
+            {
+                animationClips.Add(ReadClip(savedClip));
+            }
+            if (animationClips.Count > 0)
+            {
+                SelectAnimationClip(animationClips[0]);
+            }
+        }
+        else if (baseEvent is UIEvent_AttemptSetPlaytime attempt)
+        {
+            animationPlayer.HandleAttemptSetPlaytime(attempt);
+        }
+    }
+
+    /// <summary>
+    /// A saved clip; each track is tied to the part it names, and the curve cache starts building.
+    /// </summary>
+    private static BotAnimationClip ReadClip(JObject savedClip)
+    {
+        BotAnimationClip clip = savedClip.ToObject<BotAnimationClip>();
+        if (savedClip["tracks"] is JArray savedTracks)
+        {
+            List<Part> parts = PartDepot.Instance.GetAllParts();
+            foreach (JObject savedTrack in savedTracks)
+            {
+                DimensionalAnimationTrack track = savedTrack.ToObject<DimensionalAnimationTrack>();
+                IAnimatable animatable = parts.FirstOrDefault(part => part.Name == track.part) as IAnimatable;
+                if (animatable == null)
+                {
+                    BotTangoSerial.Utils.Log("WARN: animation " + clip.name + " names a missing part " + track.part);
+                }
+                track.RebuildAfterDesierialization(clip, animatable?.GetAnimatableDriver());
+                clip.AddTrack(track);
+            }
+        }
+        clip.curveCache.MarkDirty();
+        return clip;
+    }
+}
