@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using JalveVio.Bottango.Articulation;
+using JalveVio.Bottango.UI;
 using JalveVio.Core.Events;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -26,6 +27,9 @@ public static class StudioStart
         new GameObject("SerialCommsManager").AddComponent<SerialCommsManager>();
         new GameObject("PartDepot").AddComponent<PartDepot>();
         new GameObject("MediaManager").AddComponent<MediaManager>();
+        new GameObject("MovementManager").AddComponent<MovementManager>();
+        new GameObject("AnimationManager").AddComponent<AnimationManager>();
+        new GameObject("EventsDispatcherManager").AddComponent<EventsDispatcherManager>();
 
         if (string.IsNullOrEmpty(projectPath))
         {

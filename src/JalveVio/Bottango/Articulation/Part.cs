@@ -9,5 +9,10 @@ namespace JalveVio.Bottango.Articulation
     {
         [JsonProperty] public string Name = string.Empty;
         [JsonIgnore] public PartView partView;
+
+        /// <summary>
+        /// The name of the part this one hangs below; empty at the top.
+        /// </summary>
+        [JsonProperty] public string parent = string.Empty;
     }
 }
