@@ -14,7 +14,7 @@ using UnityEngine;
 /// follows Eye at half influence). Clips at 15 fps: "Wave" (4000 ms; Jaw keyed 0.5, 1, 0, 0.5 at
 /// frames 0, 15, 30, 60; Neck 0.2, 0.8, 0.2 at 0, 30, 60) and "Nod" (2000 ms; Neck 0.5 to 0.9).
 /// </summary>
-public abstract class DeviceTest : EngineTest
+public abstract class DeviceTest : StudioTest
 {
     protected Board board;
 
@@ -62,15 +62,6 @@ public abstract class DeviceTest : EngineTest
         base.Dispose();
     }
 
-    private static int FreePort()
-    {
-        TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
     private static void Require(bool condition, string what)
     {
         if (!condition) throw new TimeoutException("timed out waiting: " + what);
@@ -82,18 +73,6 @@ public abstract class DeviceTest : EngineTest
     protected bool Until(Func<Board, bool> condition, int timeoutMs = 5000)
     {
         return Until(() => board.WaitFor(condition, 0), timeoutMs);
-    }
-
-    protected static bool Until(Func<bool> condition, int timeoutMs = 5000)
-    {
-        DateTime end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-        while (true)
-        {
-            EngineLoop.Tick();
-            if (condition()) return true;
-            if (DateTime.UtcNow >= end) return false;
-            Thread.Sleep(10);
-        }
     }
 
     protected static void RunFor(int ms)

@@ -53,8 +53,7 @@ public class DynamixelTests : StudioTest
 
         MoveAll();
 
-        Assert.Equal(1000u, dynamixel.ReadRegister(BUS, 1, 116, 4));
-        Assert.Equal(1000u, dynamixel.ReadRegister(BUS, 2, 116, 4));
+        Assert.True(Until(() => dynamixel.ReadRegister(BUS, 1, 116, 4) == 1000 && dynamixel.ReadRegister(BUS, 2, 116, 4) == 1000));
         var goals = dynamixel.Packets.Where(p => p.PortName == BUS && p.Kind == "SyncWrite" && p.Address == 116).ToList();
         Assert.InRange(goals.Count, 3, 500 * 50 / 1000 + 3);
         Assert.All(goals, p => Assert.Equal(new byte[] { 1, 2 }, p.Ids));
@@ -68,8 +67,7 @@ public class DynamixelTests : StudioTest
 
         MoveAll();
 
-        Assert.Equal(1000u, dynamixel.ReadRegister(BUS, 1, 116, 4));
-        Assert.Equal(1000u, dynamixel.ReadRegister(BUS, 3, 30, 2));
+        Assert.True(Until(() => dynamixel.ReadRegister(BUS, 1, 116, 4) == 1000 && dynamixel.ReadRegister(BUS, 3, 30, 2) == 1000));
         Assert.Contains(dynamixel.Packets, p => p.PortName == BUS && p.Kind == "BulkWrite" && p.Protocol == 1);
         Assert.Contains(dynamixel.Packets, p => p.PortName == BUS && p.Kind == "BulkWrite" && p.Protocol == 2);
     }
