@@ -25,23 +25,19 @@ public class DynamixelTests : StudioTest
         driver["communicationType"] = "Dynamixel";
         driver["communicationTypeMetaData"] = new JObject { ["desiredPort"] = port, ["baudRate"] = baudRate, ["JITHz"] = 50 };
         project["parts"] = new JArray(servos.Select(s => new JObject { ["type"] = "Dynamixel", ["Name"] = "Servo " + s.id, ["driver"] = "Head", ["id"] = s.id, ["model"] = s.model, ["protocol"] = s.protocol, ["minGoal"] = 0, ["maxGoal"] = 1000 }));
+        // Sweep: every servo from 0 to 1 over 8 frames at 15 fps.
+        project["animations"] = new JArray { new JObject { ["name"] = "Sweep", ["fps"] = 15, ["durationInFrames"] = 8, ["tracks"] = new JArray(servos.Select(s => new JObject
+        {
+            ["part"] = "Servo " + s.id,
+            ["keyframes"] = new JArray { new JObject { ["frame"] = 0, ["movement"] = 0 }, new JObject { ["frame"] = 8, ["movement"] = 1 } }
+        })) } };
         return project;
     }
 
-    /// <summary>
-    /// Every servo from 0 to 1 between 100 and 500 ms from now; returns when the curves are over.
-    /// </summary>
-    private static void MoveAll()
+    private static void PlaySweep()
     {
-        SerialController driver = Driver();
-        long now = SerialTime.Now;
-        driver.BeginModifyCurveSet();
-        foreach (Dynamixel servo in PartDepot.Instance.GetParts<Dynamixel>())
-        {
-            driver.AddCurveIntent(new CommandIntent_SetBezierCurve(new BezierCurve(new Point(now + 100, 0f), new Point(now + 500, 1f)), servo.GenerateSerialHardwareConfiguration(null)));
-        }
-        driver.EndModifyCurveSet();
-        Assert.True(Until(() => SerialTime.Now > now + 600));
+        AnimationManager.Instance.animationPlayer.StartPlay();
+        Assert.True(Until(() => !AnimationManager.Instance.animationPlayer.Playing));
     }
 
     [Fact]
@@ -51,11 +47,11 @@ public class DynamixelTests : StudioTest
         Assert.True(Until(() => StatusOf(Driver()) == SerialControllerStatus.Connected));
         Assert.True(Until(() => dynamixel.ReadRegister(BUS, 1, 64, 1) == 1 && dynamixel.ReadRegister(BUS, 2, 64, 1) == 1));
 
-        MoveAll();
+        PlaySweep();
 
         Assert.True(Until(() => dynamixel.ReadRegister(BUS, 1, 116, 4) == 1000 && dynamixel.ReadRegister(BUS, 2, 116, 4) == 1000));
         var goals = dynamixel.Packets.Where(p => p.PortName == BUS && p.Kind == "SyncWrite" && p.Address == 116).ToList();
-        Assert.InRange(goals.Count, 3, 500 * 50 / 1000 + 3);
+        Assert.InRange(goals.Count, 3, 533 * 50 / 1000 + 3);
         Assert.All(goals, p => Assert.Equal(new byte[] { 1, 2 }, p.Ids));
     }
 
@@ -65,7 +61,7 @@ public class DynamixelTests : StudioTest
         Start(BusProject(BUS, 57600, (1, "XL430-W250", 2), (3, "AX-12A", 1)));
         Assert.True(Until(() => StatusOf(Driver()) == SerialControllerStatus.Connected));
 
-        MoveAll();
+        PlaySweep();
 
         Assert.True(Until(() => dynamixel.ReadRegister(BUS, 1, 116, 4) == 1000 && dynamixel.ReadRegister(BUS, 3, 30, 2) == 1000));
         Assert.Contains(dynamixel.Packets, p => p.PortName == BUS && p.Kind == "BulkWrite" && p.Protocol == 1);
