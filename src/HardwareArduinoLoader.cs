@@ -3,7 +3,6 @@ using BotTangoSerial;
 using System.Collections;
 using System.Collections.Concurrent;
 using System.IO;
-using JalveVio.Bottango.Serialization;
 using JalveVio.Bottango.UI;
 using JalveVio.Core.Events;
 using UnityEngine;

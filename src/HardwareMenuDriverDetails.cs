@@ -6,7 +6,6 @@ using JalveVio.Core.CoreAnimation;
 using JalveVio.Core.Events;
 using JalveVio.Core.UI;
 using UnityEngine;
-using static UniSerialComms;
 
 /// <summary>
 /// Details panel for the selected driver: the live toggle, the per-section settings, and deletion

@@ -1,7 +1,6 @@
 using BotTangoSerial;
 using TMPro;
 using JalveVio.Bottango.UI;
-using JalveVio.Bottango.UI.Components;
 using JalveVio.Core.Events;
 using UnityEngine;
 

@@ -51,6 +51,19 @@ public class HardwareMenuDriverDetails_Advanced_CurveHandling : MonoBehaviour, I
     private SerialControllerMetaData selectedMetaData;
     private BotTangoSerial.SerialController selectedController;
 
+    public void Awake()
+    {
+        EventsManager.Instance.RegisterResponder(this);
+    }
+
+    public void OnDestroy()
+    {
+        if (EventsManager.Instance != null)
+        {
+            EventsManager.Instance.RegisterResponder(this, false);
+        }
+    }
+
     /// <summary>
     /// The controller must already be a key in controllerMetaData, or the lookup throws. Configure
     /// always has to run before any handler, because every handler reads selectedMetaData.
@@ -483,19 +496,18 @@ public class HardwareMenuDriverDetails_Advanced_CurveHandling : MonoBehaviour, I
 
     /// <summary>
     /// This only responds to undo and redo, not pushes, so the dropdown resyncs with the restored
-    /// value. It does not reregister with EventsManager itself, so it receives events only if
-    /// something else registers it.
+    /// value. It is registered with EventsManager for its whole lifetime, as its sibling sections are.
     /// </summary>
     public void HandleEvent(BaseEvent baseEvent)
     {
         if (baseEvent is UIEvent_UndoStackChanged undoStackChanged)
         {
-            if (undoStackChanged.commandState is ControllerMaxSignalRangeChangedCommandState && undoStackChanged.stackChangeType != UIEnums.UndoStackChangeType.Pushed)
+            if (undoStackChanged.commandState is ControllerMaxSignalRangeChangedCommandState && undoStackChanged.stackChangeType != UIEvent_UndoStackChanged.StackChangeType.Pushed)
             {
                 maxMotorRangeDropdown.SetValueWithoutNotify((int)selectedMetaData.communicationTypeMetaData.sharedSerialAPIMetadata.signalRange);
             }
             else
-            if (undoStackChanged.commandState is ControllerPrecisionChangedCommandState && undoStackChanged.stackChangeType != UIEnums.UndoStackChangeType.Pushed)
+            if (undoStackChanged.commandState is ControllerPrecisionChangedCommandState && undoStackChanged.stackChangeType != UIEvent_UndoStackChanged.StackChangeType.Pushed)
             {
                 signalPrecisionDropdown.SetValueWithoutNotify((int)selectedMetaData.communicationTypeMetaData.sharedSerialAPIMetadata.driverSignalPrecision);
             }

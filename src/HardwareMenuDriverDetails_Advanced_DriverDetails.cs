@@ -51,19 +51,19 @@ public class HardwareMenuDriverDetails_Advanced_DriverDetails : MonoBehaviour, I
     {
         if (baseEvent is UIEvent_UndoStackChanged undoStackChanged)
         {
-            if (undoStackChanged.commandState is ControllerLiveOnLaunchChangedCommandState && undoStackChanged.stackChangeType != UIEnums.UndoStackChangeType.Pushed)
+            if (undoStackChanged.commandState is ControllerLiveOnLaunchChangedCommandState && undoStackChanged.stackChangeType != UIEvent_UndoStackChanged.StackChangeType.Pushed)
             {
                 // On undo or redo, the toggle is set from the metadata that the command state has
                 // already restored.
                 driverLiveOnLaunchToggle.SetState(selectedMetaData.LiveOnLaunch, true);
             }
             else
-            if (undoStackChanged.commandState is ControllerDynamixeVerboseLogCommandState && undoStackChanged.stackChangeType != UIEnums.UndoStackChangeType.Pushed)
+            if (undoStackChanged.commandState is ControllerDynamixeVerboseLogCommandState && undoStackChanged.stackChangeType != UIEvent_UndoStackChanged.StackChangeType.Pushed)
             {
                 dynamixelVerboseLogToggle.SetState((selectedMetaData.communicationTypeMetaData as SerialCommunicationType_Dynamixel_MetaData).verboseLog, true);
             }
             else
-            if (undoStackChanged.commandState is ControllerAudioKeyframeTypeChangedCommandState && undoStackChanged.stackChangeType != UIEnums.UndoStackChangeType.Pushed)
+            if (undoStackChanged.commandState is ControllerAudioKeyframeTypeChangedCommandState && undoStackChanged.stackChangeType != UIEvent_UndoStackChanged.StackChangeType.Pushed)
             {
                 // Any keyframe type other than 0 is shown as dropdown index 1. The metadata cast
                 // assumes USB serial, so on another type it yields null.

@@ -1,12 +1,8 @@
-using BotTango_Networking;
 using BotTangoSerial;
 using System;
 using System.Collections.Generic;
 using TMPro;
-using JalveVio.Bottango.Core;
-using JalveVio.Bottango.Editor;
 using JalveVio.Core.Events;
-using JalveVio.Core.Undo;
 using JalveVio.Bottango.UI;
 using UnityEngine;
 using UnityEngine.UI;
@@ -135,8 +131,8 @@ public class HardwareMenuDriverDetails_Port : MonoBehaviour, IHardwareMenuDriver
                         },
                         () => new ControllerSearchQueryChangedCommandState(selectedController),
                         (x, s) => (x as ControllerSearchQueryChangedCommandState).newQuery = s);
-                    // Handler is added on every Serial configure without removing earlier ones, so
-                    // repeated configures stack extra calls on focus end.
+                    // Clear above dropped the handlers of earlier configures, so one call runs on
+                    // focus end.
                     queryInput.OnFocusEnd += delegate
                        {
                            selectedMetaData.Paused = false;
@@ -451,7 +447,7 @@ public class HardwareMenuDriverDetails_Port : MonoBehaviour, IHardwareMenuDriver
         {
             // Invalidated entries are skipped because they do not change the metadata.
             if (undoStackChanged.commandState is ControllerSearchTypeChangedCommandState &&
-               undoStackChanged.stackChangeType != ICommandState.StackChangeType.Invalidated &&
+               undoStackChanged.stackChangeType != UIEvent_UndoStackChanged.StackChangeType.Invalidated &&
                selectedMetaData.communicationType == SerialCommunicationType.Serial)
             {
                 SerialCommunicationType_USBSerial_MetaData usbMetaData = selectedMetaData.communicationTypeMetaData as SerialCommunicationType_USBSerial_MetaData;

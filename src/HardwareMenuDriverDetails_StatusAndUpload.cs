@@ -1,7 +1,6 @@
 using UnityEngine;
 using BotTangoSerial;
 using UnityEngine.UI;
-using DG.Tweening;
 using TMPro;
 using JalveVio.Core.UI;
 using JalveVio.Core.Transitionable;
@@ -113,7 +112,7 @@ public class HardwareMenuDriverDetails_StatusAndUpload : MonoBehaviour, IHardwar
                     // whatever the communication type.
                     statusText.text = "      Unable to locate a Bottango Kit driver to connect to. Are you sure you've plugged it in via USB?";
                 }
-                else if (selectedMetaData.communicationType != SerialCommunicationType.USBSerial)
+                else if (selectedMetaData.communicationType != SerialCommunicationType.Serial)
                 {
                     statusText.text = "      Could not find a port with the path.";
                 }
@@ -152,7 +151,7 @@ public class HardwareMenuDriverDetails_StatusAndUpload : MonoBehaviour, IHardwar
                 statusText.text = "      Input a query to serach for a matching port.";
                 break;
             case SerialControllerStatus.MultipleQueryHits:
-                if (selectedMetaData.communicationType != SerialCommunicationType.USBSerial)
+                if (selectedMetaData.communicationType != SerialCommunicationType.Serial)
                 {
                     statusText.text = "      There are multiple possible ports for the query. Please create a more specific query.";
                 }

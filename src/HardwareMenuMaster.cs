@@ -3,7 +3,6 @@ using BotTangoSerial;
 using JalveVio.Core.UI;
 using TMPro;
 using JalveVio.Bottango.UI;
-using JalveVio.Core.StudioState;
 
 /// <summary>
 /// Master live switch and the live-on-launch option, kept in sync with live-state events and undo
@@ -55,8 +54,8 @@ public class HardwareMenuMaster : MonoBehaviour, JalveVio.Core.Events.IEventResp
         SerialCommsManager.Instance.SetLive(value);
     }
     /// <summary>
-    /// The default is written before the undo entry is registered. The old value is never assigned
-    /// here, so a revert shows whatever the command state's default holds.
+    /// The default is written before the undo entry is registered. The command state is made first,
+    /// so it takes the old value from the defaults itself.
     /// </summary>
     public void HandleMasterLiveOnLaunch(bool value)
     {

@@ -128,6 +128,17 @@ public class SerialCommsManager : MonoBehaviour, IEventResponder, ISerialControl
         }
         return effectors;
     }
+
+    /// <summary>
+    /// Puts a deleted driver back at its place in the list, with the settings it kept, and starts it
+    /// if it should be live.
+    /// </summary>
+    public void RestoreController(SerialController controller, int index)
+    {
+        controllers.Insert(Math.Clamp(index, 0, controllers.Count), controller);
+        EventsManager.Instance.SendEvent(new UIEvent_ControllerCreated(controller));
+        AttemptOpenSerialController(controller);
+    }
     #endregion
 
     #region lookups

@@ -36,6 +36,27 @@ namespace JalveVio.Bottango.Articulation
             return maxSignal;
         }
 
+        public int GetHomeSignal()
+        {
+            return startSignal;
+        }
+
+        /// <summary>
+        /// On a driver held to the standard signal range, the min, max and home signals are clamped to
+        /// what the stock driver stores, a 16 bit signed number; the extended range holds any.
+        /// </summary>
+        public void ReclampSignalRange()
+        {
+            SerialController controller = SerialCommsManager.Instance.GetControllerForHardwareEffector(this);
+            if (controller == null || SerialCommsManager.Instance.controllerMetaData[controller].communicationTypeMetaData.sharedSerialAPIMetadata?.signalRange != MaxMotorSignalRange.Standard)
+            {
+                return;
+            }
+            minSignal = System.Math.Clamp(minSignal, short.MinValue, short.MaxValue);
+            maxSignal = System.Math.Clamp(maxSignal, short.MinValue, short.MaxValue);
+            startSignal = System.Math.Clamp(startSignal, short.MinValue, short.MaxValue);
+        }
+
         public override ISerialHardwareConfiguration GenerateSerialHardwareConfiguration(IAnimatableDriverTarget target)
         {
             switch (hardwareType)
