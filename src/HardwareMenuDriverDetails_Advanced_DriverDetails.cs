@@ -65,9 +65,8 @@ public class HardwareMenuDriverDetails_Advanced_DriverDetails : MonoBehaviour, I
             else
             if (undoStackChanged.commandState is ControllerAudioKeyframeTypeChangedCommandState && undoStackChanged.stackChangeType != UIEvent_UndoStackChanged.StackChangeType.Pushed)
             {
-                // Any keyframe type other than 0 is shown as dropdown index 1. The metadata cast
-                // assumes USB serial, so on another type it yields null.
-                keyframeTypeDropdown.SetValueWithoutNotify((int)(selectedMetaData.communicationTypeMetaData as SerialCommunicationType_USBSerial_MetaData).sharedSerialAPIMetadata.audioKeyframeType == 0 ? 0 : 1);
+                // Any keyframe type other than 0 is shown as dropdown index 1.
+                keyframeTypeDropdown.SetValueWithoutNotify((int)selectedMetaData.communicationTypeMetaData.sharedSerialAPIMetadata.audioKeyframeType == 0 ? 0 : 1);
                 SerialCommsManager.Instance.StopController(selectedController);
             }
         }
