@@ -158,6 +158,22 @@ public class HardwareArduinoLoader : MonoBehaviour
             }
         }
 
+        // Progress is drained first, even when no logger exists, so the last value is shown before
+        // a final state completes the upload.
+        if (progress != null)
+        {
+            double value;
+
+            while (progress.progressChanges.TryDequeue(out value))
+            {
+                if (onProgressUpdate != null)
+                    onProgressUpdate(value);
+
+
+                lastUpdateTime = Time.realtimeSinceStartup;
+            }
+        }
+
         // Each queued message, state or progress value counts as activity and pushes back the
         // timeout.
         if (logger != null)
@@ -188,21 +204,6 @@ public class HardwareArduinoLoader : MonoBehaviour
             }
 
         }
-        // Progress is still drained even when no logger exists.
-        if (progress != null)
-        {
-            double value;
-
-            while (progress.progressChanges.TryDequeue(out value))
-            {
-                if (onProgressUpdate != null)
-                    onProgressUpdate(value);
-
-
-                lastUpdateTime = Time.realtimeSinceStartup;
-            }
-        }
-
         // The timeout compares against unscaled real time, so a paused or slowed game clock does
         // not hide a stalled upload.
         if (uploadingInProgress && Time.realtimeSinceStartup - lastUpdateTime >= timeOutTime)

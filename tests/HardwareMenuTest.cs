@@ -114,6 +114,8 @@ public abstract class HardwareMenuTest : EngineTest
         curveSection = Build<HardwareMenuDriverDetails_Advanced_CurveHandling>(details.transform);
         driverSection = Build<HardwareMenuDriverDetails_Advanced_DriverDetails>(details.transform);
         Wire(details, "sectionParents", new List<Component> { nameSection, portSection, statusSection, commsSection, curveSection, driverSection }.Select(section => section.gameObject).ToList());
+        UnityEngine.Object.Destroy(Get<Component>(nameSection, "parentHWDetails").gameObject);
+        UnityEngine.Object.Destroy(Get<Component>(portSection, "statusParent").gameObject);
         Wire(nameSection, "parentHWDetails", details);
         Wire(portSection, "statusParent", statusSection);
         return details;
