@@ -496,7 +496,8 @@ public class HardwareMenuDriverDetails_Advanced_CurveHandling : MonoBehaviour, I
 
     /// <summary>
     /// This only responds to undo and redo, not pushes, so the dropdown resyncs with the restored
-    /// value. It is registered with EventsManager for its whole lifetime, as its sibling sections are.
+    /// value. It is registered with EventsManager for its whole lifetime, as its sibling sections
+    /// are.
     /// </summary>
     public void HandleEvent(BaseEvent baseEvent)
     {

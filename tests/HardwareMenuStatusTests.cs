@@ -28,6 +28,13 @@ public class HardwareMenuStatusTests : HardwareMenuTest
 
         live.HandleClick();
         Assert.Equal((true, true, StatusIndicatiorColor.Green), (Comms.live, live.IsOn, light.CurrentColor));
+        ShowDetails();
+        JalveVioToggle driverLive = Get<JalveVioToggle>(details, "liveToggle");
+        driverLive.onValueChanged += details.HandleLiveToggle;
+        driverLive.HandleClick();
+        Assert.Equal((false, SerialControllerStatus.ControllerNotLive), (driverLive.IsOn, Meta(Comms.GetDefaultController()).Status));
+        driverLive.HandleClick();
+        Assert.Equal((true, SerialControllerStatus.NoPort), (driverLive.IsOn, Meta(Comms.GetDefaultController()).Status));
         live.HandleClick();
         Assert.Equal((false, StatusIndicatiorColor.Red, SerialControllerStatus.MasterNotLive), (Comms.live, light.CurrentColor, Meta(Comms.GetDefaultController()).Status));
 
@@ -135,6 +142,39 @@ public class HardwareMenuStatusTests : HardwareMenuTest
     }
 
     [Fact]
+    public void NetworkBoardUploadGoesOverTheAirOnTheDriversLinkAndReconnects()
+    {
+        string folder = Directory.CreateTempSubdirectory().FullName;
+        string assets = Application.streamingAssetsPath;
+        File.WriteAllBytes(Path.Combine(folder, "BottangoArduinoDriver_Impulse.bin"), Enumerable.Range(0, 200).Select(b => (byte)b).ToArray());
+        Config.SerialMode = SerialMode.JustLogging;
+        try
+        {
+            Application.streamingAssetsPath = folder;
+            ShowDetails();
+            SerialController driver = Comms.GetDefaultController();
+            nameSection.HandleCommuncationTypeDropdownChanged((int)SerialCommunicationType.NetworkedSockets);
+            Comms.SetLive(true);
+            Comms.SetControllerLive(driver, true);
+            Assert.True(FramesUntil(() => Meta(driver).Status == SerialControllerStatus.Connected));
+
+            EventsManager.Instance.SendEvent(new UIEvent_SelectedDriverFirmwareUploadType(HardwareArduinoLoader.BoardModel.Bottango_Impulse, false));
+
+            Assert.True(FramesUntil(() => Get<TextMeshProUGUI>(statusSection, "uploadProgressText").text == "100%"));
+            Assert.True(FramesUntil(() => Heard<UIEvent_ControllerStatusChanged>().Any(change => change.status == SerialControllerStatus.UploadingSuccess)
+                && Meta(driver).Status == SerialControllerStatus.Connected));
+            Assert.Contains(LogManager.Instance.logMessages, line => line.message.Contains("\"fwC,57,"));
+            Assert.Contains(LogManager.Instance.logMessages, line => line.message.Contains("\"fwE\""));
+        }
+        finally
+        {
+            Config.SerialMode = SerialMode.Normal;
+            Application.streamingAssetsPath = assets;
+            Directory.Delete(folder, true);
+        }
+    }
+
+    [Fact]
     public void PortListPicksAPortThroughTheIndicationAndShowsTheDriverOnItsRow()
     {
         Config.SerialMode = SerialMode.JustLogging;
@@ -154,6 +194,12 @@ public class HardwareMenuStatusTests : HardwareMenuTest
             portSection.HandleManualSelect();
             Assert.Equal("Cancel", Get<TextMeshProUGUI>(portSection, "selectPortButtonText").text);
             Assert.All(cells.Values, cell => Assert.Equal("BeginIndication", Get<TransitionableObject>(cell, "indcationAnimation").CurrentTransition));
+            portSection.HandleManualSelect();
+            Assert.Equal("Select Port", Get<TextMeshProUGUI>(portSection, "selectPortButtonText").text);
+            Assert.Equal("ReturnFromIndication", ttyIndication.CurrentTransition);
+            tty.HandleClick();
+            Assert.Equal(string.Empty, (Meta(driver).communicationTypeMetaData as SerialCommunicationType_USBSerial_MetaData).SearchExactPath);
+            portSection.HandleManualSelect();
             tty.HandleClick();
             Assert.Equal("/dev/tty", (Meta(driver).communicationTypeMetaData as SerialCommunicationType_USBSerial_MetaData).SearchExactPath);
             Assert.Equal(("/dev/tty", "Select Port"), (Get<TextMeshProUGUI>(portSection, "selectedPortText").text, Get<TextMeshProUGUI>(portSection, "selectPortButtonText").text));

@@ -39,6 +39,8 @@ public class HardwareMenuTests : HardwareMenuTest
     {
         HardwareMenu menu = BuildMenu();
         menu.Configure();
+        menu.SetLog();
+        Assert.Equal((true, false, true), (Get<ModeTab>(menu, "logTab").IsActive, Get<ModeTab>(menu, "statusTab").IsActive, Get<GameObject>(menu, "logGroup").activeSelf));
         menu.SetConfigure();
         SerialController first = Comms.GetDefaultController();
         StudioStringInputField nameField = Get<StudioStringInputField>(nameSection, "nameInputField");
