@@ -9,7 +9,7 @@ namespace JalveVio.Core.Transitionable
     /// </summary>
     public class TransitionableObject : MonoBehaviour
     {
-        public const string HIDE_TRANSITION = "Hide";
+        private const string HIDE_TRANSITION = "Hide";
 
         private bool ignoreNextSetInactive;
 
