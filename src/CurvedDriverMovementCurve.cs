@@ -31,6 +31,8 @@ public class CurvedDriverMovementCurve : IMovementCurve
 
     public List<IHardwareEffector> GetHardwareEffectors() => hardwareEffectors;
 
+    public bool HasHardwareEffectors() => hardwareEffectors.Count > 0;
+
     public void TryEnqueueHardwareRequests()
     {
         ISerialCurve serialCurve = animatableDriver.ConvertMovementCurveToSerialCurve(this);

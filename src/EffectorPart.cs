@@ -82,6 +82,15 @@ public abstract class EffectorPart : Part, IHardwareEffector, IAnimatable
 
     public abstract ISerialHardwareConfiguration GenerateSerialHardwareConfiguration(IAnimatableDriverTarget target);
 
+    /// <summary>
+    /// The curve this part's board plays for a movement curve: the movement curve itself unless
+    /// the part plays something else.
+    /// </summary>
+    public virtual ISerialCurve ConvertCurveToSerialCurve(BezierCurve curve)
+    {
+        return curve;
+    }
+
     public string GetSerialIdentifier()
     {
         return GenerateSerialHardwareConfiguration(null).GetIdentifier();

@@ -33,6 +33,12 @@ public interface IAnimatableDriver
     List<IAnimatable> GetAllSubAnimatables(bool recursive, bool includeSelf);
 
     /// <summary>
+    /// The targets of the animatables below this driver's animatable (all of its descendants with
+    /// recursive) while it is at the target.
+    /// </summary>
+    List<IAnimatableDriverTarget> GetAllSubAnimatableDriverTargetsForThisAnimatableDriverTarget(IAnimatableDriverTarget target, bool recursive);
+
+    /// <summary>
     /// The serial curve a driver board plays for this movement curve, or null when the curve has
     /// nothing to play on hardware.
     /// </summary>

@@ -15,6 +15,11 @@ public interface IMovementCurve
     List<IHardwareEffector> GetHardwareEffectors();
 
     /// <summary>
+    /// True when the curve has effectors to be sent to.
+    /// </summary>
+    bool HasHardwareEffectors();
+
+    /// <summary>
     /// Gives each effector's driver the curve, with times counted from now on the serial clock;
     /// effectors on no driver are skipped.
     /// </summary>

@@ -63,8 +63,17 @@ public class MovementAnimatableDriver : IAnimatableDriver
         return subAnimatables;
     }
 
+    /// <summary>
+    /// A movement target moves its own part only, so the parts below stay at their current targets.
+    /// </summary>
+    public List<IAnimatableDriverTarget> GetAllSubAnimatableDriverTargetsForThisAnimatableDriverTarget(IAnimatableDriverTarget target, bool recursive)
+    {
+        return GetAllSubAnimatables(recursive, false).Select(sub => sub.GetAnimatableDriver().GetCurrentTarget()).ToList();
+    }
+
     public ISerialCurve ConvertMovementCurveToSerialCurve(IMovementCurve movementCurve)
     {
-        return (movementCurve as CurvedDriverMovementCurve)?.curve;
+        BezierCurve curve = (movementCurve as CurvedDriverMovementCurve)?.curve;
+        return curve == null ? null : part.ConvertCurveToSerialCurve(curve);
     }
 }

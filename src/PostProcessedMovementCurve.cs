@@ -24,6 +24,8 @@ public class PostProcessedMovementCurve : IMovementCurve
 
     public List<IHardwareEffector> GetHardwareEffectors() => postProcessedCurve.GetHardwareEffectors();
 
+    public bool HasHardwareEffectors() => postProcessedCurve.HasHardwareEffectors();
+
     public void TryEnqueueHardwareRequests() => postProcessedCurve.TryEnqueueHardwareRequests();
 
     public void EvaluateForView(long timeInMS) => originalCurve.EvaluateForView(timeInMS);

@@ -51,6 +51,11 @@ public class StudioExportConfig
     public bool loopOnStart = true;
     public Format format;
 
+    /// <summary>
+    /// The folder an SD card export writes its files into.
+    /// </summary>
+    public string sdCardFolder;
+
     //create and return a list of animation clips from the given settings
     public List<BotAnimationClip> GetSelectedClips()
     {
@@ -179,6 +184,7 @@ public class StudioExportConfig
         clonedConfig.playOnStart = this.playOnStart;
         clonedConfig.loopOnStart = this.loopOnStart;
         clonedConfig.format = this.format;
+        clonedConfig.sdCardFolder = this.sdCardFolder;
 
         return clonedConfig;
     }
