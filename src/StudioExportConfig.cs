@@ -207,6 +207,25 @@ public class StudioExportConfig
     }
 
     /// <summary>
+    /// The selected effectors that the selected clips move, by driver in order of first
+    /// appearance; a driver with none selected is left out.
+    /// </summary>
+    public Dictionary<SerialController, List<IHardwareEffector>> GetSelectedEffectorsByDriver()
+    {
+        Dictionary<SerialController, List<IHardwareEffector>> selectedByDriver = new Dictionary<SerialController, List<IHardwareEffector>>();
+        Dictionary<SerialController, List<IHardwareEffector>> controllerToEffectorsDict = StudioExport.GetDriversAndEffectorsForAnimations(this.GetSelectedClips());
+        foreach (SerialController controller in controllerToEffectorsDict.Keys)
+        {
+            List<IHardwareEffector> selected = controllerToEffectorsDict[controller].FindAll(selectedEffectors.Contains);
+            if (selected.Count > 0)
+            {
+                selectedByDriver.Add(controller, selected);
+            }
+        }
+        return selectedByDriver;
+    }
+
+    /// <summary>
     /// Drops settings whose clip AnimationManager no longer lists, resets missing start and idle
     /// clips, and keeps only effectors still known as parts or media. The config is changed even
     /// when false is returned.

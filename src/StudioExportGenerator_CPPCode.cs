@@ -19,14 +19,14 @@ public class StudioExportGenerator_CPPCode : IStudioExportGenerator
         buildResult = new Dictionary<string, string>();
         List<BotAnimationClip> clips = exportConfig.GetSelectedClips();
         List<StudioExportConfig.PlaybackClipSetting> settings = exportConfig.playbackClipSettings;
-        Dictionary<SerialController, List<IHardwareEffector>> driversAndEffectors = StudioExport.GetDriversAndEffectorsForAnimations(clips);
-        List<SerialController> controllers = driversAndEffectors.Keys.Where(controller => driversAndEffectors[controller].Any(exportConfig.selectedEffectors.Contains)).ToList();
+        Dictionary<SerialController, List<IHardwareEffector>> driversAndEffectors = exportConfig.GetSelectedEffectorsByDriver();
+        List<SerialController> controllers = driversAndEffectors.Keys.ToList();
         List<string> names = StudioExport.GetUniqueControllerNames(controllers);
 
         for (int i = 0; i < controllers.Count; i++)
         {
             SerialController controller = controllers[i];
-            List<IHardwareEffector> effectors = driversAndEffectors[controller].Where(exportConfig.selectedEffectors.Contains).ToList();
+            List<IHardwareEffector> effectors = driversAndEffectors[controller];
 
             StringBuilder code = new StringBuilder();
             code.AppendLine("// Animations exported for the driver " + names[i] + ".");

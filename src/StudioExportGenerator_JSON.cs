@@ -16,13 +16,13 @@ public class StudioExportGenerator_JSON : IStudioExportGenerator
     {
         buildResult = new JObject();
         List<BotAnimationClip> clips = exportConfig.GetSelectedClips();
-        Dictionary<SerialController, List<IHardwareEffector>> driversAndEffectors = StudioExport.GetDriversAndEffectorsForAnimations(clips);
-        List<SerialController> controllers = driversAndEffectors.Keys.Where(controller => driversAndEffectors[controller].Any(exportConfig.selectedEffectors.Contains)).ToList();
+        Dictionary<SerialController, List<IHardwareEffector>> driversAndEffectors = exportConfig.GetSelectedEffectorsByDriver();
+        List<SerialController> controllers = driversAndEffectors.Keys.ToList();
         List<string> names = StudioExport.GetUniqueControllerNames(controllers);
 
         for (int i = 0; i < controllers.Count; i++)
         {
-            List<IHardwareEffector> effectors = driversAndEffectors[controllers[i]].Where(exportConfig.selectedEffectors.Contains).ToList();
+            List<IHardwareEffector> effectors = driversAndEffectors[controllers[i]];
             JArray animations = new JArray();
             foreach (StudioExportConfig.PlaybackClipSetting setting in exportConfig.playbackClipSettings)
             {

@@ -25,14 +25,14 @@ public class StudioExportGenerator_SDCard : IStudioExportGenerator
         buildResult = new List<string>();
         List<BotAnimationClip> clips = exportConfig.GetSelectedClips();
         List<StudioExportConfig.PlaybackClipSetting> settings = exportConfig.playbackClipSettings;
-        Dictionary<SerialController, List<IHardwareEffector>> driversAndEffectors = StudioExport.GetDriversAndEffectorsForAnimations(clips);
-        List<SerialController> controllers = driversAndEffectors.Keys.Where(controller => driversAndEffectors[controller].Any(exportConfig.selectedEffectors.Contains)).ToList();
+        Dictionary<SerialController, List<IHardwareEffector>> driversAndEffectors = exportConfig.GetSelectedEffectorsByDriver();
+        List<SerialController> controllers = driversAndEffectors.Keys.ToList();
         List<string> names = StudioExport.GetUniqueControllerNames(controllers);
 
         for (int i = 0; i < controllers.Count; i++)
         {
             SerialController controller = controllers[i];
-            List<IHardwareEffector> effectors = driversAndEffectors[controller].Where(exportConfig.selectedEffectors.Contains).ToList();
+            List<IHardwareEffector> effectors = driversAndEffectors[controller];
             string folder = Path.Combine(exportConfig.sdCardFolder, names[i]);
             Directory.CreateDirectory(folder);
 
