@@ -51,6 +51,11 @@ public class StudioExportConfig
     public bool loopOnStart = true;
     public Format format;
 
+    /// <summary>
+    /// The folder an SD card export writes its files into.
+    /// </summary>
+    public string sdCardFolder;
+
     //create and return a list of animation clips from the given settings
     public List<BotAnimationClip> GetSelectedClips()
     {
@@ -179,6 +184,7 @@ public class StudioExportConfig
         clonedConfig.playOnStart = this.playOnStart;
         clonedConfig.loopOnStart = this.loopOnStart;
         clonedConfig.format = this.format;
+        clonedConfig.sdCardFolder = this.sdCardFolder;
 
         return clonedConfig;
     }
@@ -198,6 +204,25 @@ public class StudioExportConfig
                 selectedEffectors.Add(effector);
             }
         }
+    }
+
+    /// <summary>
+    /// The selected effectors that the selected clips move, by driver in order of first
+    /// appearance; a driver with none selected is left out.
+    /// </summary>
+    public Dictionary<SerialController, List<IHardwareEffector>> GetSelectedEffectorsByDriver()
+    {
+        Dictionary<SerialController, List<IHardwareEffector>> selectedByDriver = new Dictionary<SerialController, List<IHardwareEffector>>();
+        Dictionary<SerialController, List<IHardwareEffector>> controllerToEffectorsDict = StudioExport.GetDriversAndEffectorsForAnimations(this.GetSelectedClips());
+        foreach (SerialController controller in controllerToEffectorsDict.Keys)
+        {
+            List<IHardwareEffector> selected = controllerToEffectorsDict[controller].FindAll(selectedEffectors.Contains);
+            if (selected.Count > 0)
+            {
+                selectedByDriver.Add(controller, selected);
+            }
+        }
+        return selectedByDriver;
     }
 
     /// <summary>
