@@ -42,8 +42,9 @@ public class MovementTests : DeviceTest
         Assert.Equal(jawCurvesResent, jaw.Count);
         if (jawCurvesResent > 0)
         {
-            Assert.InRange(int.Parse(jaw[0][3]), 300, 800);
-            Assert.InRange(int.Parse(jaw[0][4]), 1100, 1700);
+            // What is left of the first second-long line, from where the jaw had got to.
+            Assert.InRange(int.Parse(jaw[0][3]), 1, 899);
+            Assert.InRange(int.Parse(jaw[0][4]), 1001, 1999);
         }
         if (!newRuns)
         {
