@@ -4,8 +4,6 @@ using JalveVio.Bottango.Serialization;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
-using DG.Tweening;
-using UnityEngine.Events;
 
 
 /// <summary>

@@ -1,7 +1,6 @@
 using UnityEngine;
 using JalveVio.Bottango.Articulation;
 using JalveVio.Core.Events;
-using JalveVio.Bottango.Serialization;
 using JalveVio.Core.UI;
 using JalveVio.Bottango.UI;
 

@@ -27,14 +27,20 @@ namespace JalveVio.Bottango.Articulation
         [JsonProperty] public int maxSpeed;
         [JsonProperty] public int startSignal;
 
+        /// <summary>
+        /// A kit servo's calibration: how far each of its signals is shifted to suit the servo as
+        /// mounted. Null while uncalibrated. It comes from the saved calibration, not the part.
+        /// </summary>
+        [JsonIgnore] public int? boltCalibrationOffset;
+
         public int GetMinSignal()
         {
-            return minSignal;
+            return minSignal + boltCalibrationOffset.GetValueOrDefault();
         }
 
         public int GetMaxSignal()
         {
-            return maxSignal;
+            return maxSignal + boltCalibrationOffset.GetValueOrDefault();
         }
 
         /// <summary>
@@ -42,12 +48,45 @@ namespace JalveVio.Bottango.Articulation
         /// </summary>
         protected override float GetStartMovement()
         {
-            return Mathf.InverseLerp(GetMinSignal(), GetMaxSignal(), startSignal);
+            return Mathf.InverseLerp(GetMinSignal(), GetMaxSignal(), GetHomeSignal());
         }
 
         public int GetHomeSignal()
         {
-            return startSignal;
+            return startSignal + boltCalibrationOffset.GetValueOrDefault();
+        }
+
+        public void SetBoltCalibration(int offset)
+        {
+            boltCalibrationOffset = offset;
+            SendSignalBounds();
+        }
+
+        public void ResetBoltCalibration()
+        {
+            boltCalibrationOffset = null;
+            SendSignalBounds();
+        }
+
+        /// <summary>
+        /// A running driver takes the servo's shifted signal bounds at once.
+        /// </summary>
+        private void SendSignalBounds()
+        {
+            SerialController controller = SerialCommsManager.Instance.GetControllerForHardwareEffector(this);
+            if (controller != null && controller.IsStarted)
+            {
+                controller.AddPriorityCommand(new CommandIntent_UpdateSignalBounds(GenerateSerialHardwareConfiguration(null)));
+            }
+        }
+
+        /// <summary>
+        /// The servo's driver is live and its board has answered the handshake.
+        /// </summary>
+        public bool LiveAndFullyConnected()
+        {
+            SerialController controller = SerialCommsManager.Instance.GetControllerForHardwareEffector(this);
+            return controller != null && SerialCommsManager.Instance.live && SerialCommsManager.Instance.controllerMetaData[controller].Status == SerialControllerStatus.Connected;
         }
 
         /// <summary>
@@ -71,13 +110,13 @@ namespace JalveVio.Bottango.Articulation
             switch (hardwareType)
             {
                 case HardwareType.I2CServo:
-                    return new I2CServoHardwareConfiguration(i2cAddress, pin, GetMinSignal(), GetMaxSignal(), maxSpeed, () => startSignal);
+                    return new I2CServoHardwareConfiguration(i2cAddress, pin, GetMinSignal(), GetMaxSignal(), maxSpeed, GetHomeSignal);
                 case HardwareType.PinStepper:
-                    return new PinStepperHardwareConfiguration(stepperPins[0], stepperPins[1], stepperPins[2], stepperPins[3], GetMinSignal(), GetMaxSignal(), maxSpeed, () => startSignal);
+                    return new PinStepperHardwareConfiguration(stepperPins[0], stepperPins[1], stepperPins[2], stepperPins[3], GetMinSignal(), GetMaxSignal(), maxSpeed, GetHomeSignal);
                 case HardwareType.StepDirStepper:
-                    return new StepDirStepperHardwareConfiguration(stepperPins[0], stepperPins[1], clockwiseIsLow, GetMinSignal(), GetMaxSignal(), maxSpeed, () => startSignal);
+                    return new StepDirStepperHardwareConfiguration(stepperPins[0], stepperPins[1], clockwiseIsLow, GetMinSignal(), GetMaxSignal(), maxSpeed, GetHomeSignal);
                 default:
-                    return new PinServoHardwareConfiguration(pin, GetMinSignal(), GetMaxSignal(), maxSpeed, () => startSignal);
+                    return new PinServoHardwareConfiguration(pin, GetMinSignal(), GetMaxSignal(), maxSpeed, GetHomeSignal);
             }
         }
     }

@@ -80,6 +80,15 @@ namespace JalveVio.Bottango.Articulation
                 {
                     AddPart(savedPart);
                 }
+                // A kit project's saved calibration is applied once its servos are there.
+                if (opened.project["boltCalibration"] is JObject savedCalibration && ProjectDefaults.Instance.BoltProject)
+                {
+                    SerializedBoltCalibrationPreference calibration = savedCalibration.ToObject<SerializedBoltCalibrationPreference>();
+                    if (calibration.boltKey == ProjectDefaults.Instance.defaults.BoltKey)
+                    {
+                        calibration.Apply();
+                    }
+                }
             }
         }
 

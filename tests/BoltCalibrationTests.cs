@@ -1,0 +1,184 @@
+using System.IO;
+using System.Linq;
+using DeviceEmulator;
+using JalveVio.Bottango.Articulation;
+using JalveVio.Core.Events;
+using JalveVio.Core.UI;
+using Newtonsoft.Json.Linq;
+using TMPro;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// A kit project ("Maxwell" unless said) with a networked driver, Jaw on pin 9 and Neck on pin 10
+/// (both 1000..2000); the kit data file lists both. The calibration menu and the status view's
+/// calibrate button are built as the scene holds them.
+/// </summary>
+public class BoltCalibrationTests : StudioTest
+{
+    private Board board;
+    private Motor jaw;
+    private Motor neck;
+    private GameObject check, cross, reset;
+    private JalveVioButton calibrate;
+
+    private void StartKit(bool live = true, int jawStart = 1500, string boltKey = "Maxwell", JObject calibration = null)
+    {
+        int port = FreePort();
+        JObject project = NetworkedProject(port, new JObject { ["driverSignalPrecision"] = "Signal" });
+        project["defaults"]["BoltKey"] = boltKey;
+        project["defaults"]["liveOnLaunch"] = live;
+        JObject neckPart = (JObject)project["parts"][0].DeepClone();
+        neckPart["Name"] = "Neck";
+        neckPart["pin"] = 10;
+        project["parts"][0]["startSignal"] = jawStart;
+        ((JArray)project["parts"]).Add(neckPart);
+        if (calibration != null)
+        {
+            project["boltCalibration"] = calibration;
+        }
+        Start(project);
+        jaw = PartDepot.Instance.GetParts<Motor>().Single(m => m.Name == "Jaw");
+        neck = PartDepot.Instance.GetParts<Motor>().Single(m => m.Name == "Neck");
+        if (live)
+        {
+            ConnectBoard(port);
+        }
+    }
+
+    private void ConnectBoard(int port)
+    {
+        board = Connect(port);
+        Assert.True(Until(() => board.WaitFor(b => b.Effectors.Count == 2, 0)));
+    }
+
+    private static T Under<T>(Component parent, string name) where T : Component
+    {
+        T child = new GameObject(name).AddComponent<T>();
+        child.transform.SetParent(parent.transform, false);
+        return child;
+    }
+
+    private BoltHardwareStatusCalibrationButton CalibrateButton(Motor motor)
+    {
+        BoltHardwareStatusCalibrationButton button = Make<BoltHardwareStatusCalibrationButton>();
+        Wire(button, "calibratedCheck", check = Under<Transform>(button, "check").gameObject);
+        Wire(button, "calibratedX", cross = Under<Transform>(button, "x").gameObject);
+        Wire(button, "resetButton", reset = Under<Transform>(button, "reset").gameObject);
+        Wire(button, "thisButton", calibrate = Under<JalveVioButton>(button, "button"));
+        button.Configure(motor);
+        return button;
+    }
+
+    private static void CalibrationSpawner()
+    {
+        GameObject template = new GameObject("BoltCalibrationMenu");
+        template.SetActive(false);
+        BoltCalibrationMenu menu = template.AddComponent<BoltCalibrationMenu>();
+        BoltCalibrationStep_Wiggle wiggle = Under<BoltCalibrationStep_Wiggle>(menu, "wiggleStep");
+        Wire(wiggle, "instructionText", Under<TextMeshProUGUI>(wiggle, "instruction"));
+        Wire(menu, "wiggleStep", wiggle);
+        Wire(menu, "doneButton", Under<JalveVioButton>(menu, "done"));
+        Wire(Make<MenuSpawner_BoltCalibration>(), "menuTemplate", menu);
+    }
+
+    private static BoltCalibrationMenu OpenMenu() => Object.FindObjectOfType<BoltCalibrationMenu>();
+
+    private static bool Done(BoltCalibrationMenu menu) => ((JalveVioButton)typeof(BoltCalibrationMenu).GetField("doneButton", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(menu)).desiredInteractableState;
+
+    private (bool, bool, bool) Icons() => (check.activeSelf, cross.activeSelf, reset.activeSelf);
+
+    [Fact]
+    public void CalibrationWigglesTheServoToTheKitsSignalsInOrderThenMarksTheStepDone()
+    {
+        StartKit(jawStart: 1000);
+        CalibrationSpawner();
+        BoltHardwareStatusCalibrationButton button = CalibrateButton(jaw);
+        int mark = board.ReceivedSnapshot().Length;
+
+        button.HandleClick();
+        BoltCalibrationMenu menu = OpenMenu();
+        BoltCalibrationStep_Wiggle wiggle = Object.FindObjectOfType<BoltCalibrationStep_Wiggle>();
+        Assert.StartsWith("Press Wiggle: the servo on pin 9", Object.FindObjectOfType<TextMeshProUGUI>().text);
+        Assert.True(Until(() => MovementManager.Instance.inProgressSequence == null));
+        Assert.False(Done(menu));
+
+        wiggle.Wiggle();
+        Assert.True(Until(() => Done(menu)));
+        string[] ends = board.ReceivedSnapshot().Skip(mark).Select(line => line.Split(',')).Where(t => t[0] == "sC" && t[1] == "9").Select(t => t[7]).ToArray();
+        Assert.Equal(new[] { "1500", "1350", "1650", "1500" }, ends);
+
+        menu.HandleDone();
+        Assert.Null(OpenMenu());
+        Assert.Equal((false, true, false), Icons());
+    }
+
+    [Fact]
+    public void CalibrateButtonIsEnabledOnlyWhileTheServoIsLiveAndConnected()
+    {
+        StartKit(live: false);
+        CalibrationSpawner();
+        BoltHardwareStatusCalibrationButton button = CalibrateButton(jaw);
+        Assert.False(calibrate.desiredInteractableState);
+
+        SerialCommsManager.Instance.SetLive(true);
+        Frames(2);
+        Assert.False(calibrate.desiredInteractableState);
+        ConnectBoard(((SerialCommunicationType_Networked_MetaData)SerialCommsManager.Instance.controllerMetaData[Driver()].communicationTypeMetaData).networkPort);
+        Assert.True(Until(() => calibrate.desiredInteractableState));
+
+        // A menu open for the servo closes when it drops off, as the button turns off.
+        button.HandleClick();
+        Assert.NotNull(OpenMenu());
+        SerialCommsManager.Instance.SetControllerLive(Driver(), false);
+        Frames(1);
+        Assert.False(calibrate.desiredInteractableState);
+        Assert.Null(OpenMenu());
+    }
+
+    [Fact]
+    public void ResetAsksFirstThenClearsTheOffsetAndSendsTheBoardTheServosOwnBounds()
+    {
+        StartKit(calibration: new JObject { ["boltKey"] = "Maxwell", ["calibration"] = new JObject { ["9"] = 20 } });
+        Assert.Equal(new[] { "1020", "2020", "300", "1520" }, board.Effectors["9"].Skip(2).ToArray());
+        BoltHardwareStatusCalibrationButton button = CalibrateButton(jaw);
+        Assert.Equal((true, false, true), Icons());
+
+        button.HandleReset();
+        GenericModalData modal = EventsManager.Instance.GetLastSentEvent<UIEvent_ShowGenericModal>().genericModalData;
+        Assert.Equal(("Reset Calibration?", GenericModalData.ButtonType.TwoButton, 20), (modal.titleText, modal.buttonType, jaw.boltCalibrationOffset.Value));
+
+        int mark = board.ReceivedSnapshot().Length;
+        modal.onConfirm();
+        Assert.Null(jaw.boltCalibrationOffset);
+        Assert.Equal((false, true, false), Icons());
+        Assert.True(Until(() => board.ReceivedSnapshot().Skip(mark).Any(line => line.StartsWith("upE,9,1000,2000,300,"))));
+    }
+
+    [Theory]
+    [InlineData("Maxwell", "Maxwell", 20)]
+    [InlineData("Maxwell", "Cogbrow", null)]
+    [InlineData("", "", null)]
+    public void SavedOffsetsApplyOnLoadToServosWhoseIdentifiersMatchInTheirKitsProject(string projectKey, string savedKey, int? jawOffset)
+    {
+        StartKit(live: false, boltKey: projectKey, calibration: new JObject { ["boltKey"] = savedKey, ["calibration"] = new JObject { ["9"] = 20, ["12"] = 5 } });
+
+        Assert.Equal(jawOffset, jaw.boltCalibrationOffset);
+        Assert.Null(neck.boltCalibrationOffset);
+        Assert.Equal(1000 + jawOffset.GetValueOrDefault(), jaw.GetMinSignal());
+    }
+
+    [Theory]
+    [InlineData("Louie_p1", "BoltProjectAssets/louie")]
+    [InlineData("Maxwell", "BoltProjectAssets/bird")]
+    [InlineData("Cogbrow", "BoltProjectAssets/pirate")]
+    [InlineData("Unknown", "")]
+    [InlineData("", "")]
+    public void KitBundlePathFollowsTheProjectsKitKey(string boltKey, string path)
+    {
+        StartKit(live: false, boltKey: boltKey);
+
+        Assert.Equal(path, StreamingAssetManager.Instance.GetBoltProjectAssetBundlePath());
+        Assert.True(path == "" || File.Exists(Path.Combine(Application.streamingAssetsPath, path)));
+    }
+}
