@@ -1,6 +1,6 @@
 // Stand-in for a driver board (a device), written from what the studio sends and expects:
 // it checks each line's ",h<hash>", answers the handshake, acknowledges commands, keeps the
-// effectors and curves it was sent, and can send requests to the studio on demand.
+// effectors, curves and firmware image it was sent, and can send requests to the studio on demand.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -28,6 +28,8 @@ namespace DeviceEmulator
         public Dictionary<string, string[]> Effectors { get; } = new Dictionary<string, string[]>();
         public long LastSyncTime { get; private set; }
         public int FirmwareChunks { get; private set; }
+        /// <summary>The firmware image begun by "fwB,&lt;size&gt;" and filled by the "fwC" chunks.</summary>
+        public byte[] Firmware { get; private set; }
         public bool AutoAnswer { get; set; } = true;
         public bool IsClosed => closed.IsSet;
 
@@ -232,9 +234,19 @@ namespace DeviceEmulator
                 {
                     foreach (string key in Curves.Keys.Where(k => k.StartsWith(prefix, StringComparison.Ordinal)).ToList()) Curves.Remove(key);
                 }
+                else if (word == "fwB" && t.Length > 1 && int.TryParse(t[1], out int size))
+                {
+                    Firmware = new byte[size];
+                }
                 else if (word == "fwC")
                 {
                     FirmwareChunks++;
+                    byte[] chunk = t.Length > 2 ? Convert.FromBase64String(t[2]) : new byte[0];
+                    if (Firmware == null || !int.TryParse(t[1], out int offset) || offset < 0 || offset + chunk.Length > Firmware.Length)
+                    {
+                        return "fwF,chunk outside the image";
+                    }
+                    Array.Copy(chunk, 0, Firmware, offset, chunk.Length);
                 }
             }
             return "OK";
