@@ -83,7 +83,7 @@ public class HardwareArduinoLoader : MonoBehaviour
         }
 
         // The controller is taken offline first so normal comms do not hold the port the uploader
-        // needs.
+        // needs; its loop lets the port go on its own thread, so the upload waits for that.
         if (model == BoardModel.UnoNano || model == BoardModel.Mega)
         {
             SerialCommsManager.Instance.SetControllerLive(controller, false);
@@ -111,7 +111,7 @@ public class HardwareArduinoLoader : MonoBehaviour
 
             // Runs on a worker thread. The uploader's callbacks must therefore only enqueue data,
             // which Update reads later.
-            this.StartCoroutineAsync(UploadSketch(), out uploadingTask);
+            this.StartCoroutineAsync(UploadSketch(controller), out uploadingTask);
         }
         else if (model == BoardModel.Bottango_Impulse)
         {
@@ -126,8 +126,13 @@ public class HardwareArduinoLoader : MonoBehaviour
 
     // This is a Coroutine in order to avoid that it blocks the Unity main thread
     // Without a coroutine, the app will run quickly into "Not responding"
-    IEnumerator UploadSketch()
+    IEnumerator UploadSketch(SerialController controller)
     {
+        while (controller.HasOpenBridge)
+        {
+            System.Threading.Thread.Sleep(10);
+        }
+
         // This call blocks until the upload ends. The yield after it exists only to make this a
         // coroutine.
         arduinoUploader.UploadSketch();
