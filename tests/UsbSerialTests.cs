@@ -5,7 +5,7 @@ using Xunit;
 
 public class UsbSerialTests : StudioTest
 {
-    private static JObject UsbProject(JObject usb)
+    internal static JObject UsbProject(JObject usb)
     {
         JObject project = NetworkedProject(0);
         JObject driver = (JObject)project["drivers"][0];
