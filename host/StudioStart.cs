@@ -30,6 +30,8 @@ public static class StudioStart
         new GameObject("MovementManager").AddComponent<MovementManager>();
         new GameObject("AnimationManager").AddComponent<AnimationManager>();
         new GameObject("EventsDispatcherManager").AddComponent<EventsDispatcherManager>();
+        new GameObject("ControlSchemeManager").AddComponent<ControlSchemeManager>();
+        new GameObject("APIManager").AddComponent<JalveVio.Bottango.APIManager>();
 
         if (string.IsNullOrEmpty(projectPath))
         {
@@ -42,6 +44,12 @@ public static class StudioStart
         }
         SerialCommsManager.Instance.SetLive(ProjectDefaults.Instance.defaults.liveOnLaunch);
         Event_AppStart.CastEvent(new Event_AppStartArguments());
+        // The scene's Start calls run before the first frame; the REST API makes its handlers there.
+        EngineLoop.Tick();
+        if (ProjectDefaults.Instance.defaults.apiPort > 0)
+        {
+            JalveVio.Bottango.APIManager.Instance.StartServer();
+        }
         BotTangoSerial.Utils.Log($"Studio started: {(string.IsNullOrEmpty(projectPath) ? "new project" : projectPath)}");
     }
 }

@@ -1,7 +1,6 @@
 using Newtonsoft.Json.Linq;
 using System.Net;
 using JalveVio.Bottango.Articulation;
-using JalveVio.Bottango.Definitions;
 
 public class APIErrorHandler : APIRequestHandlerBase
 {

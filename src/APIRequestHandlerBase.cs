@@ -4,7 +4,6 @@ using System.IO;
 using System.Net;
 using System.Text;
 using JalveVio.Bottango.Articulation;
-using JalveVio.Bottango.Definitions;
 
 public abstract class APIRequestHandlerBase : IAPIRequestHandler
 {

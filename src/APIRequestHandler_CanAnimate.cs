@@ -1,7 +1,6 @@
 using BotTangoSerial;
 using Newtonsoft.Json.Linq;
 using System.Net;
-using JalveVio.Bottango.Definitions;
 using JalveVio.Bottango.UI;
 
 public class APIRequestHandler_CanAnimate : APIRequestHandlerBase

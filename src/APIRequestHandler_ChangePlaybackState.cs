@@ -2,7 +2,6 @@ using BotTangoSerial;
 using Newtonsoft.Json.Linq;
 using System.Net;
 using JalveVio.Bottango.Articulation;
-using JalveVio.Bottango.Definitions;
 using JalveVio.Bottango.UI;
 using JalveVio.Core.Events;
 using UnityEngine;

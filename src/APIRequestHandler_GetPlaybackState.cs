@@ -86,7 +86,7 @@ public class APIRequestHandler_GetPlaybackState : APIRequestHandlerBase
                 if(controller != null)
                 {
                     effectorItem.Add("driverName", controller.Name);
-                    effectorItem.Add("driverLiver", controller.IsStarted);
+                    effectorItem.Add("driverLive", controller.IsStarted);
 
                     IAnimatableDriverTarget target = bme.GetAnimatableDriver().GetCurrentTarget();
                     // A null target means nothing is playing. Movement and signal are then -1, and
@@ -95,15 +95,14 @@ public class APIRequestHandler_GetPlaybackState : APIRequestHandlerBase
                     {
                         effectorItem.Add("playingMedia", true);
                         MediaDriverTarget castTarget = (target as MediaDriverTarget);
-                        // A non-positive elapsed time reports 0 instead of being used as a
-                        // divisor.
+                        // Movement is the share of the media played; before it starts it is 0.
                         if (castTarget.timeFromStart <= 0)
                         {
                             effectorItem.Add("movement", 0.0f);
                         }
                         else
                         {
-                            effectorItem.Add("movement", ((double)bme.lengthInMS / castTarget.timeFromStart));
+                            effectorItem.Add("movement", ((double)castTarget.timeFromStart / bme.lengthInMS));
                         }
                         // The signal field carries the elapsed media time.
                         effectorItem.Add("signal", castTarget.timeFromStart);

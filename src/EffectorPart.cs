@@ -26,7 +26,7 @@ public abstract class EffectorPart : Part, IHardwareEffector, IAnimatable
     private MovementAnimatableDriver animatableDriver;
     private IMovementPostProcessor followerPostProcessor;
 
-    public IAnimatableDriver GetAnimatableDriver()
+    public virtual IAnimatableDriver GetAnimatableDriver()
     {
         if (animatableDriver == null)
         {
@@ -77,6 +77,20 @@ public abstract class EffectorPart : Part, IHardwareEffector, IAnimatable
                 .Select(p => p.postProcessorAsFollower)
                 .Where(postProcessor => postProcessor != null && postProcessor.Leader == this)
                 .ToList();
+        }
+    }
+
+    /// <summary>
+    /// True while the driver this part is on is connected to its board, so its motion reaches the
+    /// hardware.
+    /// </summary>
+    [JsonIgnore]
+    public bool live
+    {
+        get
+        {
+            SerialController controller = SerialCommsManager.Instance.GetControllerForHardwareEffector(this);
+            return controller != null && SerialCommsManager.Instance.controllerMetaData[controller].Status == SerialControllerStatus.Connected;
         }
     }
 

@@ -18,7 +18,7 @@ public abstract class DeviceTest : EngineTest
 {
     protected Board board;
 
-    private const string Project = @"{'defaults':{'apiPort':1,'liveOnLaunch':LIVE},
+    private const string Project = @"{'defaults':{'apiPort':0,'liveOnLaunch':LIVE},
  'drivers':[{'Name':'Head','LiveOnLaunch':true,'communicationType':'NetworkedSockets',
    'communicationTypeMetaData':{'networkPort':PORT,'sharedSerialAPIMetadata':{'driverSignalPrecision':'Signal'}}}],
  'parts':[SERVO('Jaw',9,1500),SERVO('Neck',10,1500),SERVO('Eye',11,1000),SERVO('Lid',12,1000)],

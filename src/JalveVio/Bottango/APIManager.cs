@@ -7,8 +7,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using JalveVio.Bottango.Articulation;
-using JalveVio.Bottango.Definitions;
-using JalveVio.Bottango.Services.FileIO;
 using JalveVio.Bottango.UI;
 using JalveVio.Core.Events;
 using UnityEngine;
