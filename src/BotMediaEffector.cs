@@ -55,24 +55,11 @@ public class BotMediaEffector : IHardwareEffector, IAnimatable
 
     public void RegisterWithSerialController(SerialController controller)
     {
-        SerialCommsManager.Instance.controllerMetaData[controller].AddEffector(this);
-        if (controller.IsStarted)
-        {
-            controller.AddPriorityCommand(GenerateSerialHardwareConfiguration(null).GetRegisterCommandIntent());
-        }
+        SerialCommsManager.Instance.RegisterEffector(this, controller);
     }
 
     public void DeregisterWithSerialController()
     {
-        SerialController controller = SerialCommsManager.Instance.GetControllerForHardwareEffector(this);
-        if (controller == null)
-        {
-            return;
-        }
-        SerialCommsManager.Instance.controllerMetaData[controller].RemoveEffector(this);
-        if (controller.IsStarted)
-        {
-            controller.AddPriorityCommand(GenerateSerialHardwareConfiguration(null).GetDeregisterCommandIntent());
-        }
+        SerialCommsManager.Instance.DeregisterEffector(this);
     }
 }

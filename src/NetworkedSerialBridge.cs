@@ -83,12 +83,16 @@ public class NetworkedSerialBridge : ISerialBridge
     {
         TcpListener listener = (TcpListener)ar.AsyncState;
 
-        // A closed port still completes its pending accept, on a closed listener.
-        if (closing)
+        TcpClient client;
+        try
         {
+            client = listener.EndAcceptTcpClient(ar);
+        }
+        catch (ObjectDisposedException)
+        {
+            // A closed port still completes its pending accept, on a stopped listener.
             return;
         }
-        TcpClient client = listener.EndAcceptTcpClient(ar);
 
         // Create the state object.  
         StateObject state = new StateObject();
@@ -120,15 +124,16 @@ public class NetworkedSerialBridge : ISerialBridge
         {
             return;
         }
-        NetworkStream stream = client.GetStream();
+        NetworkStream stream = null;
 
         // Read data from the client socket.   
         int bytesRead;
         try
         {
+            stream = client.GetStream();
             bytesRead = stream.EndRead(ar);
         }
-        catch (System.IO.IOException)
+        catch (Exception e) when (e is System.IO.IOException || e is ObjectDisposedException || e is InvalidOperationException)
         {
             bytesRead = 0;
         }
@@ -219,7 +224,8 @@ public class NetworkedSerialBridge : ISerialBridge
     {
         closing = true;
 
-        foreach (StateObject state in stateObjects)
+        // A copy, as a connection accepted on the thread pool may still be joining the list.
+        foreach (StateObject state in stateObjects.ToArray())
         {
             try
             {

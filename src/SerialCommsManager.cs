@@ -141,6 +141,35 @@ public class SerialCommsManager : MonoBehaviour, IEventResponder, ISerialControl
     }
     #endregion
 
+    /// <summary>
+    /// Puts an effector on a driver, registering it on the board at once when the driver runs.
+    /// </summary>
+    public void RegisterEffector(IHardwareEffector effector, SerialController controller)
+    {
+        controllerMetaData[controller].AddEffector(effector);
+        if (controller.IsStarted)
+        {
+            controller.AddPriorityCommand(effector.GenerateSerialHardwareConfiguration(null).GetRegisterCommandIntent());
+        }
+    }
+
+    /// <summary>
+    /// Takes an effector off its driver, deregistering it on the board when the driver runs.
+    /// </summary>
+    public void DeregisterEffector(IHardwareEffector effector)
+    {
+        SerialController controller = GetControllerForHardwareEffector(effector);
+        if (controller == null)
+        {
+            return;
+        }
+        controllerMetaData[controller].RemoveEffector(effector);
+        if (controller.IsStarted)
+        {
+            controller.AddPriorityCommand(effector.GenerateSerialHardwareConfiguration(null).GetDeregisterCommandIntent());
+        }
+    }
+
     #region lookups
     public SerialController GetControllerForHardwareEffector(IHardwareEffector effector)
     {
