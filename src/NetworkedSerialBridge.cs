@@ -88,7 +88,7 @@ public class NetworkedSerialBridge : ISerialBridge
         {
             client = listener.EndAcceptTcpClient(ar);
         }
-        catch (ObjectDisposedException)
+        catch (Exception e) when (e is ObjectDisposedException || e is SocketException)
         {
             // A closed port still completes its pending accept, on a stopped listener.
             return;
