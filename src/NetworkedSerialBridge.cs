@@ -83,32 +83,32 @@ public class NetworkedSerialBridge : ISerialBridge
     {
         TcpListener listener = (TcpListener)ar.AsyncState;
 
-        TcpClient client;
+        // A closed port still completes its pending accept, on a stopped listener; whatever was
+        // accepted goes with it.
         try
         {
-            client = listener.EndAcceptTcpClient(ar);
+            TcpClient client = listener.EndAcceptTcpClient(ar);
+
+            // Create the state object.  
+            StateObject state = new StateObject();
+            state.tcpClient = client;
+
+            stateObjects.Add(state);
+            readStarted = true;
+
+            NetworkStream stream = client.GetStream();
+
+            // begin
+            stream.BeginRead(state.buffer, 0, StateObject.BufferSize,
+                new AsyncCallback(ReadCallback), state);
+
+            listener.BeginAcceptTcpClient(
+                new AsyncCallback(AcceptCallback), listener);
         }
-        catch (Exception e) when (e is ObjectDisposedException || e is SocketException)
+        catch (Exception e) when (e is ObjectDisposedException || e is SocketException || e is InvalidOperationException)
         {
-            // A closed port still completes its pending accept, on a stopped listener.
-            return;
+            Utils.Log("Network port " + networkPort + " closed while accepting: " + e.Message);
         }
-
-        // Create the state object.  
-        StateObject state = new StateObject();
-        state.tcpClient = client;
-
-        stateObjects.Add(state);
-        readStarted = true;
-
-        NetworkStream stream = client.GetStream();
-
-        // begin
-        stream.BeginRead(state.buffer, 0, StateObject.BufferSize,
-            new AsyncCallback(ReadCallback), state);
-
-        listener.BeginAcceptTcpClient(
-            new AsyncCallback(AcceptCallback), listener);
     }
 
     private void ReadCallback(IAsyncResult ar)
@@ -145,9 +145,16 @@ public class NetworkedSerialBridge : ISerialBridge
                 state.buffer, 0, bytesRead);
             state.dataString += input;
 
-            // continue
-            stream.BeginRead(state.buffer, 0, StateObject.BufferSize,
-                new AsyncCallback(ReadCallback), state);
+            // continue, unless the port closed meanwhile
+            try
+            {
+                stream.BeginRead(state.buffer, 0, StateObject.BufferSize,
+                    new AsyncCallback(ReadCallback), state);
+            }
+            catch (Exception e) when (e is System.IO.IOException || e is ObjectDisposedException)
+            {
+                Utils.Log("Network port " + networkPort + " closed while reading: " + e.Message);
+            }
         }
         else
         {
