@@ -56,6 +56,15 @@ public class SerialCommsManager : MonoBehaviour, IEventResponder, ISerialControl
 
     private void Awake() => EventsManager.Instance.RegisterResponder(this, true);
 
+    /// <summary>
+    /// Loops started and not yet ended; a loop ends on its own thread after it sent STOP.
+    /// </summary>
+    private int runningLoops;
+
+    /// <summary>
+    /// Closing the studio stops every driver and waits a moment for their loops to send STOP and
+    /// let their ports go.
+    /// </summary>
     private void OnDestroy()
     {
         if (EventsManager.Instance != null)
@@ -66,6 +75,7 @@ public class SerialCommsManager : MonoBehaviour, IEventResponder, ISerialControl
         {
             controller.Stop();
         }
+        SpinWait.SpinUntil(() => Volatile.Read(ref runningLoops) == 0, 3000);
     }
 
     private void Update()
@@ -378,6 +388,7 @@ public class SerialCommsManager : MonoBehaviour, IEventResponder, ISerialControl
         metaData.LastOpenedPort = loopConfiguration.portDisplayName;
         SetStatus(controller, startStatus);
         List<ISerialHardwareConfiguration> effectors = metaData.Effectors.Select(effector => effector.GenerateSerialHardwareConfiguration(null)).ToList();
+        Interlocked.Increment(ref runningLoops);
         controller.Start(loopConfiguration, metaData.GenerateCommandConfiguration(controller, false), effectors, this);
     }
 
@@ -498,7 +509,9 @@ public class SerialCommsManager : MonoBehaviour, IEventResponder, ISerialControl
     {
         frameActions.Enqueue(() =>
         {
-            if (exception is ThreadInterruptedException || !controllerMetaData.ContainsKey(controller))
+            // A driver being stopped may trip over its own stop on the way out; its status is
+            // already what the stop set.
+            if (exception is ThreadInterruptedException || !controllerMetaData.ContainsKey(controller) || closingControllers.Contains(controller))
             {
                 return;
             }
@@ -529,6 +542,7 @@ public class SerialCommsManager : MonoBehaviour, IEventResponder, ISerialControl
 
     public void OnControllerStopped(SerialController controller, string portDisplayName)
     {
+        Interlocked.Decrement(ref runningLoops);
         frameActions.Enqueue(() =>
         {
             closingControllers.Remove(controller);

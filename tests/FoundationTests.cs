@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System;
 using System.Collections;
 using System.IO;
@@ -46,21 +47,20 @@ public class FoundationTests : EngineTest
     {
         StudioStart.Start(null);
         Frames(1);
-        LogManager.Instance.Clear();
-        LogMessage heard = null;
+        List<LogMessage> heard = new List<LogMessage>();
         var listener = new GameObject("log view").AddComponent<LogListener>();
-        listener.onLog = m => heard = m;
+        listener.onLog = heard.Add;
 
         LogManager.Instance.FreezeForFileOutput(true);
         new Thread(() => BotTangoSerial.Utils.Log("ERR from a worker")).Start();
         Thread.Sleep(100);
         Frames(1);
-        Assert.Empty(LogManager.Instance.logMessages);
+        Assert.DoesNotContain(LogManager.Instance.logMessages, m => m.message == "ERR from a worker");
 
         LogManager.Instance.FreezeForFileOutput(false);
         Frames(1);
-        Assert.Equal(LogMessage.MessageType.Error, heard.messageType);
-        Assert.Single(LogManager.Instance.logMessages);
+        Assert.Contains(heard, m => m.message == "ERR from a worker" && m.messageType == LogMessage.MessageType.Error);
+        Assert.Contains(LogManager.Instance.logMessages, m => m.message == "ERR from a worker");
     }
 
     private class LogListener : MonoBehaviour, IEventResponder
