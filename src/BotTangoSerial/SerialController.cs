@@ -257,12 +257,17 @@ namespace BotTangoSerial
             return Begin(wrapper, now);
         }
 
+        /// <summary>
+        /// Each pass of a running link: finished curves leave the set, and the loop rests a
+        /// millisecond, as a USB link's loop does, so a driver does not hold a core to itself.
+        /// </summary>
         public void HandleActiveLoopTick()
         {
             lock (intentLock)
             {
                 curveIntents.RemoveAll(intent => intent.IsTxComplete && intent != activeIntent);
             }
+            System.Threading.Thread.Sleep(1);
         }
 
         /// <summary>
