@@ -105,7 +105,9 @@ public class BoltCalibrationTests : StudioTest
 
         wiggle.Wiggle();
         Assert.True(Until(() => Done(menu)));
-        string[] ends = board.ReceivedSnapshot().Skip(mark).Select(line => line.Split(',')).Where(t => t[0] == "sC" && t[1] == "9").Select(t => t[7]).ToArray();
+        // The board may still be taking the last curve when the studio's jog ends.
+        string[] ends = null;
+        Until(() => (ends = board.ReceivedSnapshot().Skip(mark).Select(line => line.Split(',')).Where(t => t[0] == "sC" && t[1] == "9").Select(t => t[7]).ToArray()).Length >= 4);
         Assert.Equal(new[] { "1500", "1350", "1650", "1500" }, ends);
 
         menu.HandleDone();
