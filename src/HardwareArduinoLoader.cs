@@ -201,6 +201,11 @@ public class HardwareArduinoLoader : MonoBehaviour
 
                 if (state == State.Failed || state == State.Succeeded)
                 {
+                    // Lines the upload queued while its states were being read still reach the log.
+                    while (logger.messages.TryDequeue(out msgLine))
+                    {
+                        LogManager.Instance.Log(msgLine, 0);
+                    }
                     Complete();
                     return; //once we complete we setup a null reference exception to logger, so the next thing we need to do is leave the method
                 }
