@@ -283,6 +283,24 @@ public class ApiTests : StudioTest
     }
 
     [Fact]
+    public void TheStudioRunsOnWithoutTheServerWhenAnotherProgramHoldsThePort()
+    {
+        System.Net.Sockets.TcpListener other = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Any, apiPort);
+        other.Start();
+        try
+        {
+            StartApi();
+        }
+        finally
+        {
+            other.Stop();
+        }
+        Assert.False(APIManager.Instance.ServerLive);
+        Assert.Equal("Server Start Failed", EventsManager.Instance.GetLastSentEvent<UIEvent_ShowGenericModal>().genericModalData.titleText);
+        Assert.Contains(LogManager.Instance.logMessages, m => m.message.StartsWith("ERROR: Server start failed"));
+    }
+
+    [Fact]
     public void TheServerStopsWhenAFileIsOpened()
     {
         StartApi(connect: false);

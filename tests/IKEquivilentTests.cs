@@ -101,16 +101,25 @@ public class IKEquivilentTests : EngineTest
         Assert.True(Vector3.Distance(tip.partView.transform.position, chain.partView.transform.position) > 0.1f);
     }
 
-    [Fact]
-    public void DestroyRemovesTheCopy()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void DestroyRemovesTheCopyAndItsSyncStops(bool rootHasParent)
     {
         BuildArm();
+        if (!rootHasParent)
+        {
+            shoulder.partView.transform.parent = null;
+        }
         IKEquivilent copy = new IKEquivilent(chain, null);
+        copy.SetSyncronizeWithParts(true);
 
         copy.Destroy();
+        shoulder.partView.transform.localRotation = Quaternion.AngleAxis(50f, Vector3.forward);
+        Frames(2);
 
         Assert.True(copy.topLevelParent == null);
         Assert.True(copy.rootObject == null);
-        Assert.True(shoulder.partView != null);
+        Assert.Equal(50f, shoulder.partView.transform.localRotation.eulerAngles.z, 0.01f);
     }
 }

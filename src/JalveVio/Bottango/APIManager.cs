@@ -158,6 +158,15 @@ namespace JalveVio.Bottango
                         return;
                     }
                 }
+                else
+                {
+                    Utils.Log($"ERROR: Server start failed: {ex.Message}");
+                    EventsManager.Instance.SendEvent(new UIEvent_ShowGenericModal(new GenericModalData(
+                        "Server Start Failed",
+                        $"Unable to start server: {ex.Message}")));
+                    listener = null;
+                    return;
+                }
             }
 
             // Send event after successful server start

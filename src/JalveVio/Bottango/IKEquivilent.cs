@@ -190,13 +190,17 @@ namespace JalveVio.Bottango
 
         /// <summary>
         /// Destroying the top-level holder also removes the simulated chain beneath it. When the
-        /// root joint has no parents, topLevelParent stays null and nothing is destroyed.
+        /// root joint has no parents, topLevelParent stays null and the chain's root object goes instead.
         /// </summary>
         public void Destroy()
         {
             if(topLevelParent != null)
             {
                 GameObject.Destroy(topLevelParent.gameObject);
+            }
+            else
+            {
+                GameObject.Destroy(rootObject);
             }
         }
 
