@@ -8,7 +8,8 @@ using UnityEngine;
 /// <summary>
 /// Holds the project's animation clips and which one is selected, and owns the player. An opened
 /// project file lists them under "animations": each with name, FPS, durationInFrames and tracks,
-/// a track naming its part and listing keyframes (frame, movement). The first clip is selected.
+/// a track naming its part and listing keyframes (frame, movement; on/off events switch on at 1 and
+/// off at 0), or naming a media and the frame it starts at. The first clip is selected.
 /// </summary>
 public class AnimationManager : MonoBehaviour, IEventResponder
 {
@@ -101,8 +102,20 @@ public class AnimationManager : MonoBehaviour, IEventResponder
             List<Part> parts = PartDepot.Instance.GetAllParts();
             foreach (JObject savedTrack in savedTracks)
             {
-                DimensionalAnimationTrack track = savedTrack.ToObject<DimensionalAnimationTrack>();
-                IAnimatable animatable = parts.FirstOrDefault(part => part.Name == track.part) as IAnimatable;
+                if (savedTrack["media"] != null)
+                {
+                    MediaAnimationTrack mediaTrack = savedTrack.ToObject<MediaAnimationTrack>();
+                    BotMediaEffector media = MediaManager.Instance.GetAllMediaEffectors().FirstOrDefault(m => m.GetName() == mediaTrack.media);
+                    if (media == null)
+                    {
+                        BotTangoSerial.Utils.Log("WARN: animation " + clip.name + " names a missing media " + mediaTrack.media);
+                    }
+                    mediaTrack.RebuildAfterDesierialization(clip, media?.GetAnimatableDriver());
+                    clip.AddTrack(mediaTrack);
+                    continue;
+                }
+                IAnimatable animatable = parts.FirstOrDefault(part => part.Name == (string)savedTrack["part"]) as IAnimatable;
+                DimensionalAnimationTrack track = animatable is OnOffEventCaster ? savedTrack.ToObject<OnOffAnimationTrack>() : savedTrack.ToObject<DimensionalAnimationTrack>();
                 if (animatable == null)
                 {
                     BotTangoSerial.Utils.Log("WARN: animation " + clip.name + " names a missing part " + track.part);

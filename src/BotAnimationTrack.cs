@@ -22,7 +22,8 @@ public abstract class BotAnimationTrack
     public abstract List<IMovementCurve> GetAllCurves(CancellationToken cancellationToken, Action keyframeCallback);
 
     /// <summary>
-    /// Where the track puts its animatable at the time, or null when it has no keyframes.
+    /// Where the track puts its animatable at the time, or null when it puts it nowhere then (no
+    /// keyframes, or its media not playing).
     /// </summary>
     public abstract IAnimatableDriverTarget GetTargetForPlaytime(long timeInMS);
 }

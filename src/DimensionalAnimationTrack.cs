@@ -55,7 +55,7 @@ public class DimensionalAnimationTrack : CurvedAnimationTrack
         }
     }
 
-    private List<AnimationKeyframe> GetOrderedKeyframes()
+    protected List<AnimationKeyframe> GetOrderedKeyframes()
     {
         lock (keyframes)
         {

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 /// <summary>
 /// Drives a media effector: holds where in its media it plays (no target while nothing plays), and
-/// carries the effector. No movement curve plays on it.
+/// carries the effector. Its curves trigger the media at their start.
 /// </summary>
 public class MediaAnimatableDriver : IAnimatableDriver
 {
@@ -48,6 +48,6 @@ public class MediaAnimatableDriver : IAnimatableDriver
 
     public ISerialCurve ConvertMovementCurveToSerialCurve(IMovementCurve movementCurve)
     {
-        return null;
+        return movementCurve is MediaDriverMovementCurve media ? new TriggerCurve(media.StartTime, media.mediaOffsetMS) : null;
     }
 }

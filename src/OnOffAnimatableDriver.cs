@@ -2,8 +2,8 @@ using System.Collections.Generic;
 using JalveVio.Bottango.Articulation;
 
 /// <summary>
-/// Drives an on/off event: holds whether it is on, and carries its one effector. No movement curve
-/// plays on it.
+/// Drives an on/off event: holds whether it is on, and carries its one effector. Its curves switch
+/// it on or off at their start.
 /// </summary>
 public class OnOffAnimatableDriver : IAnimatableDriver
 {
@@ -50,6 +50,6 @@ public class OnOffAnimatableDriver : IAnimatableDriver
 
     public ISerialCurve ConvertMovementCurveToSerialCurve(IMovementCurve movementCurve)
     {
-        return null;
+        return movementCurve is OnOffDriverMovementCurve onOff ? new OnOffCurve(onOff.StartTime, onOff.on) : null;
     }
 }

@@ -11,7 +11,8 @@ using Xunit;
 /// <summary>
 /// The REST API server as the start runs it, called over HTTP on 127.0.0.1. Project: driver Head
 /// (board stand-in), servos Jaw (pin 9) and Neck (pin 10), on/off event Lamp (on), media Song
-/// (4000 ms, on hardware); clips Talk (Jaw, 2000 ms), Nod (Neck, 4000 ms) and a second Nod; control
+/// (4000 ms, on hardware); clips Talk (Jaw, 2000 ms), Nod (Neck, 4000 ms), a second Nod and Show
+/// (4000 ms: Lamp on at 0 and off at 1000 ms, Song from 2000 ms); control
 /// scheme binding "jaw" to Jaw (after an unassigned binding) and "ghost" to a missing part.
 /// </summary>
 public class ApiTests : StudioTest
@@ -38,7 +39,8 @@ public class ApiTests : StudioTest
         project["animations"] = JArray.Parse(@"[
             {name:'Talk',fps:15,durationInFrames:30,tracks:[{part:'Jaw',keyframes:[{frame:0,movement:0.5},{frame:15,movement:1},{frame:30,movement:0.5}]}]},
             {name:'Nod',fps:15,durationInFrames:60,tracks:[{part:'Neck',keyframes:[{frame:0,movement:0.2},{frame:60,movement:0.9}]}]},
-            {name:'Nod',fps:15,durationInFrames:15,tracks:[]}]");
+            {name:'Nod',fps:15,durationInFrames:15,tracks:[]},
+            {name:'Show',fps:15,durationInFrames:60,tracks:[{part:'Lamp',keyframes:[{frame:0,movement:1},{frame:15,movement:0}]},{media:'Song',frame:30}]}]");
         if (scheme)
         {
             project["controlScheme"] = JObject.Parse("{name:'Live',controlMaps:[{part:'Jaw',inputProviders:[null,{inputIdentifier:'jaw'}]},{part:'Ghost',inputProviders:[{inputIdentifier:'ghost'}]}]}");
@@ -85,7 +87,7 @@ public class ApiTests : StudioTest
     {
         StartApi();
         Assert.True((bool)Get("/CanAnimate/")["canAnimate"]);
-        Assert.Equal(new[] { "Talk", "Nod", "Nod" }, Get("/Animations/")["animations"].Values<string>());
+        Assert.Equal(new[] { "Talk", "Nod", "Nod", "Show" }, Get("/Animations/")["animations"].Values<string>());
         Assert.Equal("{\"selectedAnimationIndex\":0,\"selectedAnimationName\":\"Talk\"}", Get("/Animations/Selected/").ToString(Newtonsoft.Json.Formatting.None));
 
         BotMediaEffector song = MediaManager.Instance.GetAllMediaEffectors().Single();
@@ -129,6 +131,26 @@ public class ApiTests : StudioTest
         Assert.True(Until(() => !Player.Playing && Player.GetCurrentPlaytime() == 2000));
     }
 
+    [Fact]
+    public void AClipsOnOffSwitchesAndMediaPlayOnTheBoardAndExport()
+    {
+        StartApi();
+        int mark = board.ReceivedSnapshot().Length;
+        Put("/PlaybackState/", "{selectedAnimationName:'Show',isPlaying:true}");
+        string[][] sent = null;
+        Assert.True(Until(() => (sent = board.ReceivedSnapshot().Skip(mark).Select(line => line.Split(',')).Where(t => t[0] == "sCO" || t[0] == "sCT").ToArray()).Length == 3));
+        Assert.Equal(new[] { "sCO lamp 1", "sCO lamp 0", "sCT song 0" }, sent.Select(t => $"{t[0]} {t[1]} {t[3]}"));
+        Assert.InRange(long.Parse(sent[1][2]) - long.Parse(sent[0][2]), 995, 1005);
+        Assert.InRange(long.Parse(sent[2][2]) - long.Parse(sent[0][2]), 1995, 2005);
+
+        Assert.True(Until(() => Player.GetCurrentPlaytime() > 2100));
+        JToken media = Get("/PlaybackState/")["effectors"][3];
+        Assert.True((bool)media["playingMedia"] && (double)media["movement"] > 0 && (double)media["movement"] < 1);
+
+        JObject head = (JObject)JObject.Parse((string)Get("/AnimationCommands/", "{animationNames:['Show']}")["animation commands"])["Head"];
+        Assert.Equal("sCO,lamp,0,1\nsCO,lamp,1000,0\nsCT,song,2000,0\n", (string)head["animations"][0]["commands"]);
+    }
+
     [Theory]
     [InlineData(null, 400, "Missing request data", true)]
     [InlineData("{selectedAnimationIndex:'x'}", 422, "index not given as an int", true)]
@@ -137,7 +159,7 @@ public class ApiTests : StudioTest
     [InlineData("{isRecording:{}}", 422, "isRecording", true)]
     [InlineData("{playbackTimeInMS:'soon'}", 422, "playbackTimeInMS", true)]
     [InlineData("{other:1}", 422, "no relevant data", true)]
-    [InlineData("{selectedAnimationIndex:3}", 422, "Invalid animation index", true)]
+    [InlineData("{selectedAnimationIndex:4}", 422, "Invalid animation index", true)]
     [InlineData("{selectedAnimationIndex:-1}", 422, "Invalid animation index", true)]
     [InlineData("{selectedAnimationName:'Nod'}", 422, "More than one animation", true)]
     [InlineData("{selectedAnimationName:'Zip'}", 422, "No matching animation", true)]
@@ -151,7 +173,7 @@ public class ApiTests : StudioTest
     }
 
     [Theory]
-    [InlineData(null, "Talk,Nod,Nod", 0, "9,10")]
+    [InlineData(null, "Talk,Nod,Nod,Show", 0, "9,10,lamp,song")]
     [InlineData("{animationIdexes:[1,0,1],animationNames:['Zip']}", "Nod,Talk", 0, "10,9")]
     [InlineData("{animationNames:['Talk']}", "Talk", 0, "9")]
     [InlineData("{animationIdexes:[1,0],startingAnimationIndex:0}", "Talk,Nod", 0, "9,10")]
