@@ -6,7 +6,8 @@ using BotTangoSerial;
 /// Sends a firmware image to a networked board over its own link, holding the link until done:
 /// "fwB,&lt;size&gt;" begins, "fwC,&lt;offset&gt;,&lt;base64 bytes&gt;" carries each chunk (sized to
 /// the driver's longest command) and "fwE" ends. The board answers each with OK, or refuses with a
-/// line starting "fwF". Progress is reported as chunks are taken; onComplete tells how it ended.
+/// line starting "fwF". Progress is reported as chunks are taken, Uploading and then Succeeded once
+/// the board took the end; onComplete tells how it ended.
 /// </summary>
 public class CommandIntent_FlashFirmware : ICommandIntent
 {
@@ -52,7 +53,6 @@ public class CommandIntent_FlashFirmware : ICommandIntent
         if (!beginSent)
         {
             beginSent = true;
-            logger?.SetState(State.Uploading);
             progress?.Report(0);
             return new ExecutableCommand_BottangoSerialAPI(NAME, this, BEGIN, image.Length);
         }
@@ -84,6 +84,7 @@ public class CommandIntent_FlashFirmware : ICommandIntent
             {
                 finished = true;
                 logger?.Info("Firmware of " + image.Length + " bytes flashed");
+                logger?.SetState(State.Uploading);
                 logger?.SetState(State.Succeeded);
                 onComplete(true);
             }

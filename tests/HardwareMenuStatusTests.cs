@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using BotTangoSerial;
+using DeviceEmulator;
 using JalveVio.Bottango.UI;
 using JalveVio.Core.Events;
 using JalveVio.Core.Transitionable;
@@ -79,16 +80,26 @@ public class HardwareMenuStatusTests : HardwareMenuTest
     public void UploadAsksForTheBoardAndConfirmsFirstWhenConnected()
     {
         ShowDetails();
+        BuildSpawners();
         statusSection.HandleUpload();
-        Assert.Single(Heard<UIEvent_BeginSelectArduinoUploadType>());
-        Assert.Null(LastModal());
+        Assert.Null(Shown<GenericModalMenu>());
+        Shown<ArduinoUploadTypeMenu>().HandleCancel();
+        Assert.Null(Shown<ArduinoUploadTypeMenu>());
 
         Meta(Comms.GetDefaultController()).Status = SerialControllerStatus.Connected;
         statusSection.HandleUpload();
-        Assert.Equal("Reupload Arduino Driver?", LastModal().titleText);
+        GenericModalMenu modal = Shown<GenericModalMenu>();
+        Assert.Equal(("Reupload Arduino Driver?", "Yes", true, false), (Get<TextMeshProUGUI>(modal, "titleText").text,
+            Get<TextMeshProUGUI>(modal, "buttonOneText").text, Get<GameObject>(modal, "buttonTwo").activeSelf, Get<GameObject>(modal, "closeButton").activeSelf));
+        modal.HandleClose();
+        Assert.Null(Shown<GenericModalMenu>());
         Assert.Single(Heard<UIEvent_BeginSelectArduinoUploadType>());
-        LastModal().onConfirm();
+        statusSection.HandleUpload();
+        Shown<GenericModalMenu>().HandleButtonOne();
         Assert.Equal(2, Heard<UIEvent_BeginSelectArduinoUploadType>().Count);
+        Assert.Null(Shown<GenericModalMenu>());
+        Assert.NotNull(Shown<ArduinoUploadTypeMenu>());
+        Assert.Empty(Heard<UIEvent_SelectedDriverFirmwareUploadType>());
     }
 
     [Theory]
@@ -112,7 +123,12 @@ public class HardwareMenuStatusTests : HardwareMenuTest
             Meta(driver).LastOpenedPort = portOpens ? port : Path.Combine(folder, "ttyNone");
             Animator progress = Get<Animator>(statusSection, "uploadProgressAnimator");
 
-            EventsManager.Instance.SendEvent(new UIEvent_SelectedDriverFirmwareUploadType(HardwareArduinoLoader.BoardModel.UnoNano, false));
+            long receivedAtSuccess = -1;
+            OnHeard(heard => receivedAtSuccess = heard is UIEvent_ControllerStatusChanged { status: SerialControllerStatus.UploadingSuccess } ? new FileInfo(received).Length : receivedAtSuccess);
+            BuildSpawners();
+            statusSection.HandleUpload();
+            Shown<ArduinoUploadTypeMenu>().HandleUnoNano();
+            Assert.Null(Shown<ArduinoUploadTypeMenu>());
             Assert.Equal(SerialControllerStatus.Uploading, Meta(driver).Status);
             Assert.False(Get<JalveVioButton>(statusSection, "uploadButton").desiredInteractableState);
             Assert.False(Get<CanvasGroup>(statusSection, "disableOnUploadCanvasGroup").interactable);
@@ -124,7 +140,7 @@ public class HardwareMenuStatusTests : HardwareMenuTest
             Assert.Contains(portOpens ? "Successfully uploaded driver" : "Failed to upload", Get<TextMeshProUGUI>(statusSection, "statusText").text);
             if (portOpens)
             {
-                Assert.True(FramesUntil(() => new FileInfo(received).Length == 32));
+                Assert.Equal(32, receivedAtSuccess);
                 Assert.Equal(Enumerable.Range(0, 32).Select(b => (byte)b), File.ReadAllBytes(received));
             }
             else
@@ -146,29 +162,37 @@ public class HardwareMenuStatusTests : HardwareMenuTest
     {
         string folder = Directory.CreateTempSubdirectory().FullName;
         string assets = Application.streamingAssetsPath;
-        File.WriteAllBytes(Path.Combine(folder, "BottangoArduinoDriver_Impulse.bin"), Enumerable.Range(0, 200).Select(b => (byte)b).ToArray());
-        Config.SerialMode = SerialMode.JustLogging;
+        byte[] image = Enumerable.Range(0, 2000).Select(b => (byte)b).ToArray();
+        File.WriteAllBytes(Path.Combine(folder, "BottangoArduinoDriver_Impulse.bin"), image);
+        Board board = new Board();
         try
         {
             Application.streamingAssetsPath = folder;
             ShowDetails();
+            BuildSpawners();
             SerialController driver = Comms.GetDefaultController();
             nameSection.HandleCommuncationTypeDropdownChanged((int)SerialCommunicationType.NetworkedSockets);
+            int port = ((SerialCommunicationType_Networked_MetaData)Meta(driver).communicationTypeMetaData).networkPort = StudioTest.FreePort();
             Comms.SetLive(true);
             Comms.SetControllerLive(driver, true);
+            board.ConnectTcp("127.0.0.1", port);
             Assert.True(FramesUntil(() => Meta(driver).Status == SerialControllerStatus.Connected));
+            bool wholeImageAtSuccess = false;
+            OnHeard(heard => wholeImageAtSuccess |= heard is UIEvent_ControllerStatusChanged { status: SerialControllerStatus.UploadingSuccess }
+                && board.WaitFor(b => image.SequenceEqual(b.Firmware ?? new byte[0]), 0));
 
-            EventsManager.Instance.SendEvent(new UIEvent_SelectedDriverFirmwareUploadType(HardwareArduinoLoader.BoardModel.Bottango_Impulse, false));
+            statusSection.HandleUpload();
+            Shown<GenericModalMenu>().HandleButtonOne();
+            Shown<ArduinoUploadTypeMenu>().HandleImpulse();
 
-            Assert.True(FramesUntil(() => Get<TextMeshProUGUI>(statusSection, "uploadProgressText").text == "100%"));
-            Assert.True(FramesUntil(() => Heard<UIEvent_ControllerStatusChanged>().Any(change => change.status == SerialControllerStatus.UploadingSuccess)
-                && Meta(driver).Status == SerialControllerStatus.Connected));
-            Assert.Contains(LogManager.Instance.logMessages, line => line.message.Contains("\"fwC,57,"));
-            Assert.Contains(LogManager.Instance.logMessages, line => line.message.Contains("\"fwE\""));
+            Assert.True(FramesUntil(() => wholeImageAtSuccess && Get<TextMeshProUGUI>(statusSection, "uploadProgressText").text == "100%"));
+            Assert.True(FramesUntil(() => board.IsClosed && Meta(driver).Status == SerialControllerStatus.WaitingForNetworkConnection));
+            board.ConnectTcp("127.0.0.1", port);
+            Assert.True(FramesUntil(() => Meta(driver).Status == SerialControllerStatus.Connected));
         }
         finally
         {
-            Config.SerialMode = SerialMode.Normal;
+            board.Close();
             Application.streamingAssetsPath = assets;
             Directory.Delete(folder, true);
         }

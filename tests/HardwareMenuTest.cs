@@ -40,11 +40,27 @@ public abstract class HardwareMenuTest : EngineTest
     protected GenericModalData LastModal() => Heard<UIEvent_ShowGenericModal>().LastOrDefault()?.genericModalData;
 
     /// <summary>
+    /// Runs the action on each event from now on, as it is sent.
+    /// </summary>
+    protected void OnHeard(Action<BaseEvent> action) => recorder.then = action;
+
+    /// <summary>
+    /// The spawners of the generic modal and of the board picker, each with its menu template.
+    /// </summary>
+    internal static void BuildSpawners()
+    {
+        Wire(Make<MenuSpawner_GenericModal>(), "menuTemplate", Build<GenericModalMenu>());
+        Wire(Make<MenuSpawner_ArduinoUploadType>(), "menuTemplate", Build<ArduinoUploadTypeMenu>());
+    }
+
+    internal static T Shown<T>() => UnityEngine.Object.FindObjectOfType<T>();
+
+    /// <summary>
     /// Builds a T on a hidden object (or under a given parent) as the scene holds it: each unset
     /// serialized field of an object or component type gets a child object of its own, filled the
     /// same way a few levels down; a list of components gets six.
     /// </summary>
-    protected static T Build<T>(Transform parent = null, int depth = 3) where T : Component
+    internal static T Build<T>(Transform parent = null, int depth = 3) where T : Component
     {
         GameObject go = new GameObject(typeof(T).Name);
         if (parent != null)
@@ -139,7 +155,7 @@ public abstract class HardwareMenuTest : EngineTest
         details.OnAnimationEvent(null, "refresh");
     }
 
-    protected static T Get<T>(object target, string field)
+    internal static T Get<T>(object target, string field)
     {
         for (Type type = target.GetType(); type != null; type = type.BaseType)
         {
@@ -169,9 +185,14 @@ public abstract class HardwareMenuTest : EngineTest
     private class EventRecorder : MonoBehaviour, IEventResponder
     {
         public readonly List<BaseEvent> heard = new List<BaseEvent>();
+        public Action<BaseEvent> then;
 
         private void Awake() => EventsManager.Instance.RegisterResponder(this);
 
-        public void HandleEvent(BaseEvent baseEvent) => heard.Add(baseEvent);
+        public void HandleEvent(BaseEvent baseEvent)
+        {
+            heard.Add(baseEvent);
+            then?.Invoke(baseEvent);
+        }
     }
 }

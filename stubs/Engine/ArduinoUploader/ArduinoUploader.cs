@@ -56,9 +56,9 @@ namespace ArduinoUploader
         }
 
         /// <summary>
-        /// Blocks until the image is written. On success the states go Uploading, then Succeeded, with
-        /// progress from 0 to 1 a page at a time; any failure (a missing or bad file, a port that will
-        /// not open or write) reports Failing and then the error.
+        /// Blocks until the image is written. Progress goes from 0 to 1 a page at a time; once the whole
+        /// image is written and the port let go, the states go Uploading, then Succeeded. Any failure (a
+        /// missing or bad file, a port that will not open or write) reports Failing and then the error.
         /// </summary>
         public void UploadSketch()
         {
@@ -72,7 +72,6 @@ namespace ArduinoUploader
                 {
                     port.WriteTimeout = 1000;
                     port.Open();
-                    logger?.SetState(State.Uploading);
                     progress?.Report(0);
                     for (int offset = 0; offset < image.Length; offset += pageSize)
                     {
@@ -83,6 +82,7 @@ namespace ArduinoUploader
                     }
                 }
                 logger?.Info("Wrote " + image.Length + " bytes to " + options.PortName);
+                logger?.SetState(State.Uploading);
                 logger?.SetState(State.Succeeded);
             }
             catch (Exception e)

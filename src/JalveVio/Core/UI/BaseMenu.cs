@@ -3,8 +3,8 @@ using UnityEngine;
 namespace JalveVio.Core.UI
 {
     /// <summary>
-    /// A menu a BaseMenuSpawner puts on screen as a clone of its template. Each menu says what it lets
-    /// go of when it is destroyed.
+    /// A menu a BaseMenuSpawner puts on screen as a clone of its template. A menu that holds something
+    /// lets go of it when it is destroyed.
     /// </summary>
     public abstract class BaseMenu : MonoBehaviour
     {
@@ -16,6 +16,16 @@ namespace JalveVio.Core.UI
             gameObject.SetActive(true);
         }
 
-        public abstract void OnDestroy();
+        /// <summary>
+        /// Takes the menu off screen through the spawner it was shown under.
+        /// </summary>
+        protected void Hide()
+        {
+            transform.parent.GetComponent<BaseMenuSpawner>().Hide();
+        }
+
+        public virtual void OnDestroy()
+        {
+        }
     }
 }
