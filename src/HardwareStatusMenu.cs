@@ -6,12 +6,15 @@ using UnityEngine;
 
 /// <summary>
 /// The hardware menu's status view: a row for each driver, with its name and status light, followed
-/// by a row for each of its effectors. Rows are clones of the two hidden templates.
+/// by a row for each of its effectors. Rows are clones of the two hidden templates. Where the kit's
+/// calibrate button is given as a template (the kit view), each servo's row holds a clone of it for
+/// that servo.
 /// </summary>
 public class HardwareStatusMenu : MonoBehaviour
 {
     [SerializeField] private HardwareMenuDriverCell driverRowTemplate;
     [SerializeField] private TextMeshProUGUI effectorRowTemplate;
+    [SerializeField] private BoltHardwareStatusCalibrationButton calibrationButtonTemplate;
 
     private readonly List<GameObject> rows = new List<GameObject>();
 
@@ -46,6 +49,13 @@ public class HardwareStatusMenu : MonoBehaviour
                 effectorRow.gameObject.SetActive(true);
                 effectorRow.text = effector is Part part ? part.Name : effector.GetSerialIdentifier();
                 rows.Add(effectorRow.gameObject);
+
+                if (calibrationButtonTemplate != null && effector is Motor motor)
+                {
+                    BoltHardwareStatusCalibrationButton calibrationButton = Instantiate(calibrationButtonTemplate, effectorRow.transform);
+                    calibrationButton.gameObject.SetActive(true);
+                    calibrationButton.Configure(motor);
+                }
             }
         }
     }

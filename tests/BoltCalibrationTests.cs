@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using DeviceEmulator;
@@ -10,22 +11,26 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// A kit project ("Maxwell" unless said) with a networked driver, Jaw on pin 9 and Neck on pin 10
-/// (both 1000..2000); the kit data file lists both. The calibration menu and the status view's
-/// calibrate button are built as the scene holds them.
+/// A kit project ("Maxwell" unless said) with a networked driver (or a USB one on a pty), Jaw on pin 9
+/// and Neck on pin 10 (both 1000..2000); the kit data file lists both. The calibration menu and the
+/// kit status view with its calibrate buttons are built as the scene holds them.
 /// </summary>
 public class BoltCalibrationTests : StudioTest
 {
     private Board board;
     private Motor jaw;
     private Motor neck;
-    private GameObject check, cross, reset;
-    private JalveVioButton calibrate;
 
-    private void StartKit(bool live = true, int jawStart = 1500, string boltKey = "Maxwell", JObject calibration = null)
+    private void StartKit(bool live = true, int jawStart = 1500, string boltKey = "Maxwell", JObject calibration = null, bool usb = false)
     {
         int port = FreePort();
-        JObject project = NetworkedProject(port, new JObject { ["driverSignalPrecision"] = "Signal" });
+        JObject shared = new JObject { ["driverSignalPrecision"] = "Signal" };
+        JObject project = usb ? UsbSerialTests.UsbProject(new JObject { ["SearchQuery"] = "EMUi17Studio", ["sharedSerialAPIMetadata"] = shared }) : NetworkedProject(port, shared);
+        if (usb)
+        {
+            PtyPair("/dev/ttyEMUi17Board", "/dev/ttyEMUi17Studio");
+            board = OpenBoard("/dev/ttyEMUi17Board");
+        }
         project["defaults"]["BoltKey"] = boltKey;
         project["defaults"]["liveOnLaunch"] = live;
         JObject neckPart = (JObject)project["parts"][0].DeepClone();
@@ -48,7 +53,7 @@ public class BoltCalibrationTests : StudioTest
 
     private void ConnectBoard(int port)
     {
-        board = Connect(port);
+        board ??= Connect(port);
         Assert.True(Until(() => board.WaitFor(b => b.Effectors.Count == 2, 0)));
     }
 
@@ -59,15 +64,16 @@ public class BoltCalibrationTests : StudioTest
         return child;
     }
 
-    private BoltHardwareStatusCalibrationButton CalibrateButton(Motor motor)
+    /// <summary>
+    /// The kit status view with the calibrate button as its template: the buttons its rows hold.
+    /// </summary>
+    private static List<BoltHardwareStatusCalibrationButton> KitView()
     {
-        BoltHardwareStatusCalibrationButton button = Make<BoltHardwareStatusCalibrationButton>();
-        Wire(button, "calibratedCheck", check = Under<Transform>(button, "check").gameObject);
-        Wire(button, "calibratedX", cross = Under<Transform>(button, "x").gameObject);
-        Wire(button, "resetButton", reset = Under<Transform>(button, "reset").gameObject);
-        Wire(button, "thisButton", calibrate = Under<JalveVioButton>(button, "button"));
-        button.Configure(motor);
-        return button;
+        HardwareStatusMenu view = HardwareMenuTest.Build<HardwareStatusMenu>();
+        view.gameObject.SetActive(true);
+        view.Rebuild();
+        return view.transform.Cast<Transform>().SelectMany(row => row.Cast<Transform>())
+            .Select(child => child.GetComponent<BoltHardwareStatusCalibrationButton>()).Where(button => button != null).ToList();
     }
 
     private static void CalibrationSpawner()
@@ -86,20 +92,25 @@ public class BoltCalibrationTests : StudioTest
 
     private static bool Done(BoltCalibrationMenu menu) => ((JalveVioButton)typeof(BoltCalibrationMenu).GetField("doneButton", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(menu)).desiredInteractableState;
 
-    private (bool, bool, bool) Icons() => (check.activeSelf, cross.activeSelf, reset.activeSelf);
+    private static bool Showing(BoltHardwareStatusCalibrationButton button, string icon) => HardwareMenuTest.Get<GameObject>(button, icon).activeSelf;
+
+    private static (bool, bool, bool) Icons(BoltHardwareStatusCalibrationButton button) => (Showing(button, "calibratedCheck"), Showing(button, "calibratedX"), Showing(button, "resetButton"));
+
+    private static bool Enabled(BoltHardwareStatusCalibrationButton button) => HardwareMenuTest.Get<JalveVioButton>(button, "thisButton").desiredInteractableState;
 
     [Fact]
     public void CalibrationWigglesTheServoToTheKitsSignalsInOrderThenMarksTheStepDone()
     {
-        StartKit(jawStart: 1000);
+        StartKit(jawStart: 1000, usb: true);
         CalibrationSpawner();
-        BoltHardwareStatusCalibrationButton button = CalibrateButton(jaw);
+        List<BoltHardwareStatusCalibrationButton> buttons = KitView();
+        Assert.Equal(2, buttons.Count);
         int mark = board.ReceivedSnapshot().Length;
 
-        button.HandleClick();
+        buttons[0].HandleClick();
         BoltCalibrationMenu menu = OpenMenu();
         BoltCalibrationStep_Wiggle wiggle = Object.FindObjectOfType<BoltCalibrationStep_Wiggle>();
-        Assert.StartsWith("Press Wiggle: the servo on pin 9", Object.FindObjectOfType<TextMeshProUGUI>().text);
+        Assert.StartsWith("Press Wiggle: the servo on pin 9", HardwareMenuTest.Get<TextMeshProUGUI>(wiggle, "instructionText").text);
         Assert.True(Until(() => MovementManager.Instance.inProgressSequence == null));
         Assert.False(Done(menu));
 
@@ -112,7 +123,7 @@ public class BoltCalibrationTests : StudioTest
 
         menu.HandleDone();
         Assert.Null(OpenMenu());
-        Assert.Equal((false, true, false), Icons());
+        Assert.Equal((false, true, false), Icons(buttons[0]));
     }
 
     [Fact]
@@ -120,40 +131,41 @@ public class BoltCalibrationTests : StudioTest
     {
         StartKit(live: false);
         CalibrationSpawner();
-        BoltHardwareStatusCalibrationButton button = CalibrateButton(jaw);
-        Assert.False(calibrate.desiredInteractableState);
+        BoltHardwareStatusCalibrationButton button = KitView()[0];
+        Assert.False(Enabled(button));
 
         SerialCommsManager.Instance.SetLive(true);
         Frames(2);
-        Assert.False(calibrate.desiredInteractableState);
+        Assert.False(Enabled(button));
         ConnectBoard(((SerialCommunicationType_Networked_MetaData)SerialCommsManager.Instance.controllerMetaData[Driver()].communicationTypeMetaData).networkPort);
-        Assert.True(Until(() => calibrate.desiredInteractableState));
+        Assert.True(Until(() => Enabled(button)));
 
         // A menu open for the servo closes when it drops off, as the button turns off.
         button.HandleClick();
         Assert.NotNull(OpenMenu());
         SerialCommsManager.Instance.SetControllerLive(Driver(), false);
         Frames(1);
-        Assert.False(calibrate.desiredInteractableState);
+        Assert.False(Enabled(button));
         Assert.Null(OpenMenu());
     }
 
     [Fact]
     public void ResetAsksFirstThenClearsTheOffsetAndSendsTheBoardTheServosOwnBounds()
     {
-        StartKit(calibration: new JObject { ["boltKey"] = "Maxwell", ["calibration"] = new JObject { ["9"] = 20 } });
+        StartKit(usb: true, calibration: new JObject { ["boltKey"] = "Maxwell", ["calibration"] = new JObject { ["9"] = 20 } });
         Assert.Equal(new[] { "1020", "2020", "300", "1520" }, board.Effectors["9"].Skip(2).ToArray());
-        BoltHardwareStatusCalibrationButton button = CalibrateButton(jaw);
-        Assert.Equal((true, false, true), Icons());
+        HardwareMenuTest.BuildSpawners();
+        List<BoltHardwareStatusCalibrationButton> buttons = KitView();
+        Assert.Equal(((true, false, true), (false, true, false)), (Icons(buttons[0]), Icons(buttons[1])));
 
-        button.HandleReset();
-        GenericModalData modal = EventsManager.Instance.GetLastSentEvent<UIEvent_ShowGenericModal>().genericModalData;
-        Assert.Equal(("Reset Calibration?", GenericModalData.ButtonType.TwoButton, 20), (modal.titleText, modal.buttonType, jaw.boltCalibrationOffset.Value));
+        buttons[0].HandleReset();
+        GenericModalMenu modal = HardwareMenuTest.Shown<GenericModalMenu>();
+        Assert.Equal(("Reset Calibration?", 20), (HardwareMenuTest.Get<TextMeshProUGUI>(modal, "titleText").text, jaw.boltCalibrationOffset.Value));
 
         int mark = board.ReceivedSnapshot().Length;
-        modal.onConfirm();
+        modal.HandleButtonOne();
         Assert.Null(jaw.boltCalibrationOffset);
-        Assert.Equal((false, true, false), Icons());
+        Assert.Equal((false, true, false), Icons(buttons[0]));
         Assert.True(Until(() => board.ReceivedSnapshot().Skip(mark).Any(line => line.StartsWith("upE,9,1000,2000,300,"))));
     }
 
