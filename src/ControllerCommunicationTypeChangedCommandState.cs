@@ -44,9 +44,9 @@ public class ControllerCommunicationTypeChangedCommandState : ICommandState
 
     private void Set(SerialCommunicationType communicationType, ICommunicationTypeMetaData commsMetadata)
     {
-        SerialCommsManager.Instance.StopController(controller);
         SerialControllerMetaData metaData = SerialCommsManager.Instance.controllerMetaData[controller];
         metaData.communicationType = communicationType;
         metaData.communicationTypeMetaData = commsMetadata;
+        SerialCommsManager.Instance.StopController(controller);
     }
 }

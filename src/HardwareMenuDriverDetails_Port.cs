@@ -170,6 +170,11 @@ public class HardwareMenuDriverDetails_Port : MonoBehaviour, IHardwareMenuDriver
                         (x) => networkedMetadata.networkPort = x,
                         () => null,
                         (x, y) => { });
+                    // The driver is restarted so it listens on the new port.
+                    networkPort.OnFocusEnd += () =>
+                    {
+                        SerialCommsManager.Instance.StopController(selectedController);
+                    };
 
                     serverIPParent.SetActive(true);
                     // Looks up an IPv4 address of this machine to show for networked connections.

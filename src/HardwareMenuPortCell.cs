@@ -69,7 +69,7 @@ public class HardwareMenuPortCell : MonoBehaviour, JalveVio.Core.Events.IEventRe
         {
             // A driver claims this row when its last opened port matches and it is started. The
             // name is written only when the row first appears; later renames arrive through name
-            // events.
+            // and undo events.
             if (SerialCommsManager.Instance.controllerMetaData[statusEvent.serialController].LastOpenedPort == portName && statusEvent.serialController.IsStarted)
             {
                 if(!connectedDriverParent.gameObject.activeSelf)
@@ -93,6 +93,21 @@ public class HardwareMenuPortCell : MonoBehaviour, JalveVio.Core.Events.IEventRe
             if(nameEvent.controller == associatedController)
             {
                 connectedDriverText.text = nameEvent.Name;
+            }
+        }
+        else if(baseEvent is UIEvent_UndoStackChanged undoEvent)
+        {
+            // Undo and redo of a rename of this row's driver show the name it goes back to.
+            if (undoEvent.commandState is SerialControllerNameChangedCommandState nameState && nameState.controller == associatedController)
+            {
+                if (undoEvent.stackChangeType == UIEvent_UndoStackChanged.StackChangeType.Apply)
+                {
+                    connectedDriverText.text = nameState.newName;
+                }
+                else if (undoEvent.stackChangeType == UIEvent_UndoStackChanged.StackChangeType.Revert)
+                {
+                    connectedDriverText.text = nameState.oldName;
+                }
             }
         }
         else if(baseEvent is UIEvent_PortIndicationBegun beginEvent)

@@ -20,7 +20,7 @@ public class SerialCommsManager : MonoBehaviour, IEventResponder, ISerialControl
     /// The driver version a board must answer the handshake with, and the serial API it is asked
     /// for.
     /// </summary>
-    public const string DRIVER_VERSION = "1.0.0";
+    public const string DRIVER_VERSION = "0.7.0a1";
     public const int API_VERSION = 1;
 
     private static SerialCommsManager _instance;
@@ -122,7 +122,7 @@ public class SerialCommsManager : MonoBehaviour, IEventResponder, ISerialControl
     /// </summary>
     public List<IHardwareEffector> DeleteController(SerialController controller, bool reassignEffectors, bool sendEvent)
     {
-        StopController(controller);
+        StopController(controller, false);
         controllers.Remove(controller);
         List<IHardwareEffector> effectors = new List<IHardwareEffector>(controllerMetaData[controller].Effectors);
         if (reassignEffectors)
@@ -235,7 +235,7 @@ public class SerialCommsManager : MonoBehaviour, IEventResponder, ISerialControl
             }
             else
             {
-                StopController(controller);
+                StopController(controller, false);
                 SetStatus(controller, SerialControllerStatus.MasterNotLive);
             }
         }
@@ -250,20 +250,30 @@ public class SerialCommsManager : MonoBehaviour, IEventResponder, ISerialControl
         }
         else
         {
-            StopController(controller);
+            StopController(controller, false);
             SetStatus(controller, live ? SerialControllerStatus.ControllerNotLive : SerialControllerStatus.MasterNotLive);
         }
     }
 
     /// <summary>
     /// Asks a running driver's loop to end; it sends STOP and closes its link on its own thread.
+    /// A driver stopped to take new settings opens again with them once its loop has closed (at
+    /// once when it was not running); one stopped to go off line does not.
     /// </summary>
-    public void StopController(SerialController controller)
+    public void StopController(SerialController controller, bool reopen = true)
     {
         if (controller.IsStarted)
         {
             closingControllers.Add(controller);
             controller.Stop();
+        }
+        if (reopen)
+        {
+            AttemptOpenSerialController(controller);
+        }
+        else
+        {
+            reopenWhenClosed.Remove(controller);
         }
     }
 
@@ -291,20 +301,13 @@ public class SerialCommsManager : MonoBehaviour, IEventResponder, ISerialControl
     {
         foreach (SerialController controller in controllers)
         {
-            if (controller.IsStarted)
-            {
-                reopenWhenClosed.Add(controller);
-                StopController(controller);
-            }
-            else
-            {
-                AttemptOpenSerialController(controller);
-            }
+            StopController(controller);
         }
     }
 
     /// <summary>
-    /// Starts a driver's link when it should be live, or says in its status why it can't.
+    /// Starts a driver's link when it should be live, or says in its status why it can't. A driver
+    /// whose search query is being typed (paused) waits for the edit to end.
     /// </summary>
     public void AttemptOpenSerialController(SerialController controller)
     {
@@ -325,7 +328,7 @@ public class SerialCommsManager : MonoBehaviour, IEventResponder, ISerialControl
             SetStatus(controller, SerialControllerStatus.PortStillClosing);
             return;
         }
-        if (controller.IsStarted)
+        if (controller.IsStarted || metaData.Paused)
         {
             return;
         }
@@ -495,7 +498,7 @@ public class SerialCommsManager : MonoBehaviour, IEventResponder, ISerialControl
             SetStatus(controller, versionMatches ? SerialControllerStatus.Connected : SerialControllerStatus.BadVersion);
             if (!versionMatches)
             {
-                StopController(controller);
+                StopController(controller, false);
                 return;
             }
             foreach (SerialController child in controllers.Where(other => controllerMetaData[other].parentControllerMetadata == metaData).ToList())

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using BotTangoSerial;
+using DeviceEmulator;
 using JalveVio.Bottango.Articulation;
 using JalveVio.Bottango.UI;
 using JalveVio.Core.UI;
@@ -109,24 +111,59 @@ public class HardwareMenuSettingsTests : HardwareMenuTest
     }
 
     [Fact]
-    public void EndingAnEditStopsARunningDriver()
+    public void ANetworkPortEditRestartsAConnectedDriverOnTheNewPort()
     {
-        Config.SerialMode = SerialMode.JustLogging;
+        SwitchTo(SerialCommunicationType.NetworkedSockets);
+        SerialCommunicationType_Networked_MetaData networked = Meta(driver).communicationTypeMetaData as SerialCommunicationType_Networked_MetaData;
+        networked.networkPort = StudioTest.FreePort();
+        Comms.SetLive(true);
+        Comms.SetControllerLive(driver, true);
+        Board board = new Board(), moved = new Board();
         try
         {
-            SerialCommunicationType_USBSerial_MetaData usb = Meta(driver).communicationTypeMetaData as SerialCommunicationType_USBSerial_MetaData;
-            usb.UseExactPath = true;
-            usb.SearchExactPath = "/dev/tty";
+            board.ConnectTcp("127.0.0.1", networked.networkPort);
+            Assert.True(FramesUntil(() => Meta(driver).Status == SerialControllerStatus.Connected));
+            int port = StudioTest.FreePort();
+
+            Get<StudioIntInputField>(portSection, "networkPort").HandleEndEdit(port.ToString());
+
+            Assert.True(FramesUntil(() => board.IsClosed && Meta(driver).Status == SerialControllerStatus.WaitingForNetworkConnection));
+            moved.ConnectTcp("127.0.0.1", port);
+            Assert.True(FramesUntil(() => Meta(driver).Status == SerialControllerStatus.Connected));
+            Assert.DoesNotContain(Heard<UIEvent_ControllerStatusChanged>(), change => change.status == SerialControllerStatus.MiscError);
+        }
+        finally
+        {
+            board.Close();
+            moved.Close();
+        }
+    }
+
+    [Fact]
+    public void AQueryBeingTypedKeepsItsDriverClosedUntilFocusEnds()
+    {
+        Config.SerialMode = SerialMode.JustLogging;
+        File.CreateSymbolicLink("/dev/ttyEMU15query", "/dev/tty");
+        try
+        {
+            StudioStringInputField query = Get<StudioStringInputField>(portSection, "queryInput");
+            query.HandleEndEdit("EMU15query");
             Comms.SetLive(true);
             Assert.True(FramesUntil(() => Meta(driver).Status == SerialControllerStatus.Connected));
 
+            Get<Action<string>>(query, "setter")("EMU15");
             Get<StudioIntInputField>(commsSection, "baudRateInputField").HandleEndEdit("9600");
-
+            Assert.True(FramesUntil(() => LogManager.Instance.logMessages.Exists(line => line.message.Contains(" stopped on /dev/ttyEMU15query"))));
+            Frames(5);
             Assert.False(driver.IsStarted);
+
+            query.HandleEndEdit("");
+            Assert.Equal((false, SerialControllerStatus.EmptyQuery), (Meta(driver).Paused, Meta(driver).Status));
         }
         finally
         {
             Config.SerialMode = SerialMode.Normal;
+            File.Delete("/dev/ttyEMU15query");
         }
     }
 

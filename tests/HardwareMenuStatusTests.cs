@@ -212,6 +212,10 @@ public class HardwareMenuStatusTests : HardwareMenuTest
             Assert.Equal(StatusIndicatiorColor.Green, Get<ControllerStatusIndicator>(tty, "statusIndicator").CurrentColor);
             Get<StudioStringInputField>(nameSection, "nameInputField").HandleEndEdit("Arm");
             Assert.Equal("Arm", Get<TextMeshProUGUI>(tty, "connectedDriverText").text);
+            Undo.Undo();
+            Assert.Equal("New Driver", Get<TextMeshProUGUI>(tty, "connectedDriverText").text);
+            Undo.Redo();
+            Assert.Equal("Arm", Get<TextMeshProUGUI>(tty, "connectedDriverText").text);
 
             Comms.SetLive(false);
             Assert.True(FramesUntil(() => !Get<GameObject>(tty, "connectedDriverParent").activeSelf));

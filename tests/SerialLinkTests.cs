@@ -22,7 +22,7 @@ public class SerialLinkTests : StudioTest
 
         Assert.True(Until(() => Got(board, l => l.StartsWith("rSVPin,9,1000,2000,300,1500,h"))));
         Assert.True(Got(board, l => l.StartsWith("tSYN,")));
-        Assert.Equal("1.0.0", SerialCommsManager.Instance.controllerMetaData[Driver()].DriverVersion);
+        Assert.Equal("0.7.0a1", SerialCommsManager.Instance.controllerMetaData[Driver()].DriverVersion);
 
         board.Close();
         Assert.True(Until(() => !Driver().IsStarted && StatusOf(Driver()) == SerialControllerStatus.MiscError));

@@ -19,7 +19,7 @@ public abstract class StudioTest : EngineTest
     private readonly List<Board> boards = new List<Board>();
     private readonly List<Process> processes = new List<Process>();
 
-    protected static int FreePort()
+    internal static int FreePort()
     {
         TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();

@@ -36,7 +36,7 @@ namespace DeviceEmulator
         /// <summary>Raised on the reader thread for each line received, after the board has handled it.</summary>
         public event Action<string> LineReceived;
 
-        public Board(string driverVersion = "1.0.0")
+        public Board(string driverVersion = "0.7.0a1")
         {
             this.driverVersion = driverVersion;
         }

@@ -14,7 +14,7 @@ namespace DeviceEmulator
 
         public static int Main(string[] args)
         {
-            string version = "1.0.0";
+            string version = "0.7.0a1";
             int v = Array.IndexOf(args, "--version");
             if (v >= 0)
             {
