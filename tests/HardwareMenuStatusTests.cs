@@ -123,8 +123,9 @@ public class HardwareMenuStatusTests : HardwareMenuTest
             Meta(driver).LastOpenedPort = portOpens ? port : Path.Combine(folder, "ttyNone");
             Animator progress = Get<Animator>(statusSection, "uploadProgressAnimator");
 
-            long receivedAtSuccess = -1;
-            OnHeard(heard => receivedAtSuccess = heard is UIEvent_ControllerStatusChanged { status: SerialControllerStatus.UploadingSuccess } ? new FileInfo(received).Length : receivedAtSuccess);
+            // The pty's far end writes its file on its own time, so the last page is seen by the progress the view shows.
+            float progressAtSuccess = -1;
+            OnHeard(heard => progressAtSuccess = heard is UIEvent_ControllerStatusChanged { status: SerialControllerStatus.UploadingSuccess } ? progress.GetFloat("Progress") : progressAtSuccess);
             BuildSpawners();
             statusSection.HandleUpload();
             Shown<ArduinoUploadTypeMenu>().HandleUnoNano();
@@ -140,7 +141,8 @@ public class HardwareMenuStatusTests : HardwareMenuTest
             Assert.Contains(portOpens ? "Successfully uploaded driver" : "Failed to upload", Get<TextMeshProUGUI>(statusSection, "statusText").text);
             if (portOpens)
             {
-                Assert.Equal(32, receivedAtSuccess);
+                Assert.Equal(1f, progressAtSuccess);
+                Assert.True(FramesUntil(() => new FileInfo(received).Length == 32));
                 Assert.Equal(Enumerable.Range(0, 32).Select(b => (byte)b), File.ReadAllBytes(received));
             }
             else
