@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using BotTangoSerial;
 
 /// <summary>
 /// An animatable's movement (0..1) along a Bezier over time, played on the effectors it was made
@@ -33,24 +32,7 @@ public class CurvedDriverMovementCurve : IMovementCurve
 
     public bool HasHardwareEffectors() => hardwareEffectors.Count > 0;
 
-    public void TryEnqueueHardwareRequests()
-    {
-        ISerialCurve serialCurve = animatableDriver.ConvertMovementCurveToSerialCurve(this);
-        if (serialCurve == null)
-        {
-            return;
-        }
-
-        serialCurve = serialCurve.CloneAndOffsetByTime(SerialTime.Now);
-        foreach (IHardwareEffector effector in hardwareEffectors)
-        {
-            SerialController controller = SerialCommsManager.Instance.GetControllerForHardwareEffector(effector);
-            if (controller != null)
-            {
-                controller.AddCurveIntent(serialCurve.GetSetCurveCommandIntent(effector.GenerateSerialHardwareConfiguration(null)));
-            }
-        }
-    }
+    public void TryEnqueueHardwareRequests() => IMovementCurve.EnqueueHardwareRequests(this);
 
     public void EvaluateForView(long timeInMS)
     {

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using BotTangoSerial;
 
 /// <summary>
 /// A span of time in ms over which an event animatable (an on/off event, a media effector) is in
@@ -30,14 +29,7 @@ public abstract class EventDriverMovementCurve : IMovementCurve
 
     public bool HasHardwareEffectors() => hardwareEffectors.Count > 0;
 
-    public void TryEnqueueHardwareRequests()
-    {
-        ISerialCurve serialCurve = animatableDriver.ConvertMovementCurveToSerialCurve(this).CloneAndOffsetByTime(SerialTime.Now);
-        foreach (IHardwareEffector effector in hardwareEffectors)
-        {
-            SerialCommsManager.Instance.GetControllerForHardwareEffector(effector)?.AddCurveIntent(serialCurve.GetSetCurveCommandIntent(effector.GenerateSerialHardwareConfiguration(null)));
-        }
-    }
+    public void TryEnqueueHardwareRequests() => IMovementCurve.EnqueueHardwareRequests(this);
 
     public void EvaluateForView(long timeInMS)
     {

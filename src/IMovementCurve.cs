@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using BotTangoSerial;
 
 /// <summary>
 /// One stretch of an animatable's motion on a timeline in ms: shown in the studio as time passes
@@ -46,4 +47,28 @@ public interface IMovementCurve
     void OffsetStartTimeInMS(long offsetInMS);
 
     IAnimatableDriverTarget GetDriverTargetForPlaybackTimeInMS(long timeInMS);
+
+    /// <summary>
+    /// What TryEnqueueHardwareRequests does for a curve whose driver converts it to a serial curve:
+    /// the serial curve, moved onto the serial clock, goes to each effector's driver (none when the
+    /// driver makes no serial curve of it).
+    /// </summary>
+    static void EnqueueHardwareRequests(IMovementCurve movementCurve)
+    {
+        ISerialCurve serialCurve = movementCurve.GetAnimatableDriver().ConvertMovementCurveToSerialCurve(movementCurve);
+        if (serialCurve == null)
+        {
+            return;
+        }
+
+        serialCurve = serialCurve.CloneAndOffsetByTime(SerialTime.Now);
+        foreach (IHardwareEffector effector in movementCurve.GetHardwareEffectors())
+        {
+            SerialController controller = SerialCommsManager.Instance.GetControllerForHardwareEffector(effector);
+            if (controller != null)
+            {
+                controller.AddCurveIntent(serialCurve.GetSetCurveCommandIntent(effector.GenerateSerialHardwareConfiguration(null)));
+            }
+        }
+    }
 }
