@@ -349,8 +349,8 @@ public class HardwareMenuDriverDetails_Port : MonoBehaviour, IHardwareMenuDriver
                     selectPortButtonText.text = "Cancel";
                     EventsManager.Instance.SendEvent(new UIEvent_PortIndicationBegun((string portName) =>
                     {
-                        // The callback ends indication itself, stores the reported port and resets
-                        // the button, so an empty name shows as "None".
+                        // The callback ends indication itself, stores the reported port, resets
+                        // the button (an empty name shows as "None") and opens the driver on the port.
                         EventsManager.Instance.SendEvent(new UIEvent_PortIndicationEnd());
                         {
                             usbMetaData.SearchExactPath = portName;
@@ -358,6 +358,7 @@ public class HardwareMenuDriverDetails_Port : MonoBehaviour, IHardwareMenuDriver
                             indicationInProgress = false;
                             selectedPortText.text = usbMetaData.SearchExactPath == string.Empty ? "None" : usbMetaData.SearchExactPath;
                         }
+                        SerialCommsManager.Instance.AttemptOpenSerialController(selectedController);
                     }));
                     // Set after sending the event so the next press goes to the cancel branch.
                     indicationInProgress = true;
@@ -377,6 +378,7 @@ public class HardwareMenuDriverDetails_Port : MonoBehaviour, IHardwareMenuDriver
                             indicationInProgress = false;
                             selectedPortText.text = dynamixel_MetaData.desiredPort == string.Empty ? "None" : dynamixel_MetaData.desiredPort;
                         }
+                        SerialCommsManager.Instance.AttemptOpenSerialController(selectedController);
                     }));
                     indicationInProgress = true;
                     break;

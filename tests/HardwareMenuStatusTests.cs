@@ -201,55 +201,80 @@ public class HardwareMenuStatusTests : HardwareMenuTest
     }
 
     [Fact]
-    public void PortListPicksAPortThroughTheIndicationAndShowsTheDriverOnItsRow()
+    public void PortListPicksABoardsPortThroughTheIndicationConnectsItAndShowsTheDriverOnItsRow()
     {
-        Config.SerialMode = SerialMode.JustLogging;
-        try
-        {
-            ShowDetails();
-            SerialController driver = Comms.GetDefaultController();
-            HardwareMenuPortsList list = Build<HardwareMenuPortsList>();
-            list.gameObject.SetActive(true);
-            list.Configure();
-            Dictionary<string, HardwareMenuPortCell> cells = Get<Dictionary<string, HardwareMenuPortCell>>(list, "stringsToPortCells");
-            Assert.Equal(SerialPortsUtility.GetAllPossiblePorts().OrderBy(p => p), cells.Keys.OrderBy(p => p));
-            HardwareMenuPortCell tty = cells["/dev/tty"];
-            TransitionableObject ttyIndication = Get<TransitionableObject>(tty, "indcationAnimation");
+        PtyPair("/dev/ttyEMU22Board", "/dev/ttyEMU22Studio");
+        OpenBoard("/dev/ttyEMU22Board");
+        ShowDetails();
+        SerialController driver = Comms.GetDefaultController();
+        HardwareMenuPortsList list = Build<HardwareMenuPortsList>();
+        list.gameObject.SetActive(true);
+        list.Configure();
+        Dictionary<string, HardwareMenuPortCell> cells = Get<Dictionary<string, HardwareMenuPortCell>>(list, "stringsToPortCells");
+        Assert.Equal(SerialPortsUtility.GetAllPossiblePorts().OrderBy(p => p), cells.Keys.OrderBy(p => p));
+        HardwareMenuPortCell studio = cells["/dev/ttyEMU22Studio"];
+        TransitionableObject studioIndication = Get<TransitionableObject>(studio, "indcationAnimation");
+        Comms.SetLive(true);
 
-            portSection.HandleConnectionTypeDropdownChanged(1);
-            portSection.HandleManualSelect();
-            Assert.Equal("Cancel", Get<TextMeshProUGUI>(portSection, "selectPortButtonText").text);
-            Assert.All(cells.Values, cell => Assert.Equal("BeginIndication", Get<TransitionableObject>(cell, "indcationAnimation").CurrentTransition));
-            portSection.HandleManualSelect();
-            Assert.Equal("Select Port", Get<TextMeshProUGUI>(portSection, "selectPortButtonText").text);
-            Assert.Equal("ReturnFromIndication", ttyIndication.CurrentTransition);
-            tty.HandleClick();
-            Assert.Equal(string.Empty, (Meta(driver).communicationTypeMetaData as SerialCommunicationType_USBSerial_MetaData).SearchExactPath);
-            portSection.HandleManualSelect();
-            tty.HandleClick();
-            Assert.Equal("/dev/tty", (Meta(driver).communicationTypeMetaData as SerialCommunicationType_USBSerial_MetaData).SearchExactPath);
-            Assert.Equal(("/dev/tty", "Select Port"), (Get<TextMeshProUGUI>(portSection, "selectedPortText").text, Get<TextMeshProUGUI>(portSection, "selectPortButtonText").text));
-            Assert.Equal(("SetAsIndicated", true), (ttyIndication.CurrentTransition, ttyIndication.gameObject.activeSelf));
-            Assert.All(cells.Values.Where(cell => cell != tty), cell => Assert.Equal("ReturnFromIndication", Get<TransitionableObject>(cell, "indcationAnimation").CurrentTransition));
+        portSection.HandleConnectionTypeDropdownChanged(1);
+        portSection.HandleManualSelect();
+        Assert.Equal("Cancel", Get<TextMeshProUGUI>(portSection, "selectPortButtonText").text);
+        Assert.All(cells.Values, cell => Assert.Equal("BeginIndication", Get<TransitionableObject>(cell, "indcationAnimation").CurrentTransition));
+        portSection.HandleManualSelect();
+        Assert.Equal("Select Port", Get<TextMeshProUGUI>(portSection, "selectPortButtonText").text);
+        Assert.Equal("ReturnFromIndication", studioIndication.CurrentTransition);
+        studio.HandleClick();
+        Assert.Equal(string.Empty, (Meta(driver).communicationTypeMetaData as SerialCommunicationType_USBSerial_MetaData).SearchExactPath);
+        Assert.True(FramesUntil(() => Meta(driver).Status == SerialControllerStatus.BadExactPort));
+        portSection.HandleManualSelect();
+        studio.HandleClick();
+        Assert.Equal("/dev/ttyEMU22Studio", (Meta(driver).communicationTypeMetaData as SerialCommunicationType_USBSerial_MetaData).SearchExactPath);
+        Assert.Equal(("/dev/ttyEMU22Studio", "Select Port"), (Get<TextMeshProUGUI>(portSection, "selectedPortText").text, Get<TextMeshProUGUI>(portSection, "selectPortButtonText").text));
+        Assert.Equal(("SetAsIndicated", true), (studioIndication.CurrentTransition, studioIndication.gameObject.activeSelf));
+        Assert.All(cells.Values.Where(cell => cell != studio), cell => Assert.Equal("ReturnFromIndication", Get<TransitionableObject>(cell, "indcationAnimation").CurrentTransition));
 
-            Comms.SetLive(true);
-            Assert.True(FramesUntil(() => Meta(driver).Status == SerialControllerStatus.Connected));
-            Assert.True(Get<GameObject>(tty, "connectedDriverParent").activeSelf);
-            Assert.Equal(StatusIndicatiorColor.Green, Get<ControllerStatusIndicator>(tty, "statusIndicator").CurrentColor);
-            Get<StudioStringInputField>(nameSection, "nameInputField").HandleEndEdit("Arm");
-            Assert.Equal("Arm", Get<TextMeshProUGUI>(tty, "connectedDriverText").text);
-            Undo.Undo();
-            Assert.Equal("New Driver", Get<TextMeshProUGUI>(tty, "connectedDriverText").text);
-            Undo.Redo();
-            Assert.Equal("Arm", Get<TextMeshProUGUI>(tty, "connectedDriverText").text);
+        Assert.True(FramesUntil(() => Meta(driver).Status == SerialControllerStatus.Connected));
+        Assert.Equal("/dev/ttyEMU22Studio", Meta(driver).LastOpenedPort);
+        Assert.True(Get<GameObject>(studio, "connectedDriverParent").activeSelf);
+        Assert.Equal(StatusIndicatiorColor.Green, Get<ControllerStatusIndicator>(studio, "statusIndicator").CurrentColor);
+        Get<StudioStringInputField>(nameSection, "nameInputField").HandleEndEdit("Arm");
+        Assert.Equal("Arm", Get<TextMeshProUGUI>(studio, "connectedDriverText").text);
+        Undo.Undo();
+        Assert.Equal("New Driver", Get<TextMeshProUGUI>(studio, "connectedDriverText").text);
+        Undo.Redo();
+        Assert.Equal("Arm", Get<TextMeshProUGUI>(studio, "connectedDriverText").text);
 
-            Comms.SetLive(false);
-            Assert.True(FramesUntil(() => !Get<GameObject>(tty, "connectedDriverParent").activeSelf));
-        }
-        finally
-        {
-            Config.SerialMode = SerialMode.Normal;
-        }
+        Comms.SetLive(false);
+        Assert.True(FramesUntil(() => !Get<GameObject>(studio, "connectedDriverParent").activeSelf));
+    }
+
+    [Fact]
+    public void KitPortPickerPutsTheKitsBoardOnThePickedPortAndItsCancelKeepsThePath()
+    {
+        PtyPair("/dev/ttyEMU22kitBoard", "/dev/ttyEMU22kitStudio");
+        OpenBoard("/dev/ttyEMU22kitBoard");
+        ProjectDefaults.Instance.defaults.BoltKey = "Maxwell";
+        ShowDetails();
+        Wire(Make<MenuSpawner_BoltConnectionPort>(), "menuTemplate", Build<BoltConnectionPortMenu>());
+        SerialController driver = Comms.GetDefaultController();
+        SerialCommunicationType_USBSerial_MetaData usb = Meta(driver).communicationTypeMetaData as SerialCommunicationType_USBSerial_MetaData;
+        usb.SearchExactPath = "/dev/ttyEMU22missing";
+        Comms.SetLive(true);
+        statusSection.HandleBoltConnectionTypeDropdown(1);
+        Assert.True(FramesUntil(() => Meta(driver).Status == SerialControllerStatus.BadExactPort));
+
+        statusSection.HandleSelectPortBolt();
+        Shown<BoltConnectionPortMenu>().HandleCancel();
+        Assert.Null(Shown<BoltConnectionPortMenu>());
+        Assert.Equal("/dev/ttyEMU22missing", usb.SearchExactPath);
+
+        statusSection.HandleSelectPortBolt();
+        HardwareMenuPortsList list = Get<HardwareMenuPortsList>(Shown<BoltConnectionPortMenu>(), "portsList");
+        Get<Dictionary<string, HardwareMenuPortCell>>(list, "stringsToPortCells")["/dev/ttyEMU22kitStudio"].HandleClick();
+        Assert.Null(Shown<BoltConnectionPortMenu>());
+        Assert.Equal("/dev/ttyEMU22kitStudio", usb.SearchExactPath);
+        Assert.True(FramesUntil(() => Meta(driver).Status == SerialControllerStatus.Connected));
+        Assert.Equal("/dev/ttyEMU22kitStudio", Meta(driver).LastOpenedPort);
     }
 
     [Fact]

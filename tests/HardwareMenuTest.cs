@@ -11,7 +11,7 @@ using UnityEngine;
 /// The hardware menu's tests start the studio with its one default driver (master not live), and
 /// build the menu's components as the scene holds them.
 /// </summary>
-public abstract class HardwareMenuTest : EngineTest
+public abstract class HardwareMenuTest : StudioTest
 {
     protected HardwareMenuDriverDetails details;
     protected HardwareMenuDriverDetails_Name nameSection;
