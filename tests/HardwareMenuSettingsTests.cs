@@ -115,28 +115,19 @@ public class HardwareMenuSettingsTests : HardwareMenuTest
     {
         SwitchTo(SerialCommunicationType.NetworkedSockets);
         SerialCommunicationType_Networked_MetaData networked = Meta(driver).communicationTypeMetaData as SerialCommunicationType_Networked_MetaData;
-        networked.networkPort = StudioTest.FreePort();
+        networked.networkPort = FreePort();
         Comms.SetLive(true);
         Comms.SetControllerLive(driver, true);
-        Board board = new Board(), moved = new Board();
-        try
-        {
-            board.ConnectTcp("127.0.0.1", networked.networkPort);
-            Assert.True(FramesUntil(() => Meta(driver).Status == SerialControllerStatus.Connected));
-            int port = StudioTest.FreePort();
+        Board board = Connect(networked.networkPort);
+        Assert.True(FramesUntil(() => Meta(driver).Status == SerialControllerStatus.Connected));
+        int port = FreePort();
 
-            Get<StudioIntInputField>(portSection, "networkPort").HandleEndEdit(port.ToString());
+        Get<StudioIntInputField>(portSection, "networkPort").HandleEndEdit(port.ToString());
 
-            Assert.True(FramesUntil(() => board.IsClosed && Meta(driver).Status == SerialControllerStatus.WaitingForNetworkConnection));
-            moved.ConnectTcp("127.0.0.1", port);
-            Assert.True(FramesUntil(() => Meta(driver).Status == SerialControllerStatus.Connected));
-            Assert.DoesNotContain(Heard<UIEvent_ControllerStatusChanged>(), change => change.status == SerialControllerStatus.MiscError);
-        }
-        finally
-        {
-            board.Close();
-            moved.Close();
-        }
+        Assert.True(FramesUntil(() => board.IsClosed && Meta(driver).Status == SerialControllerStatus.WaitingForNetworkConnection));
+        Connect(port);
+        Assert.True(FramesUntil(() => Meta(driver).Status == SerialControllerStatus.Connected));
+        Assert.DoesNotContain(Heard<UIEvent_ControllerStatusChanged>(), change => change.status == SerialControllerStatus.MiscError);
     }
 
     [Fact]

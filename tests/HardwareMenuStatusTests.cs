@@ -166,7 +166,7 @@ public class HardwareMenuStatusTests : HardwareMenuTest
         string assets = Application.streamingAssetsPath;
         byte[] image = Enumerable.Range(0, 2000).Select(b => (byte)b).ToArray();
         File.WriteAllBytes(Path.Combine(folder, "BottangoArduinoDriver_Impulse.bin"), image);
-        Board board = new Board();
+        Board board = null;
         try
         {
             Application.streamingAssetsPath = folder;
@@ -174,10 +174,10 @@ public class HardwareMenuStatusTests : HardwareMenuTest
             BuildSpawners();
             SerialController driver = Comms.GetDefaultController();
             nameSection.HandleCommuncationTypeDropdownChanged((int)SerialCommunicationType.NetworkedSockets);
-            int port = ((SerialCommunicationType_Networked_MetaData)Meta(driver).communicationTypeMetaData).networkPort = StudioTest.FreePort();
+            int port = ((SerialCommunicationType_Networked_MetaData)Meta(driver).communicationTypeMetaData).networkPort = FreePort();
             Comms.SetLive(true);
             Comms.SetControllerLive(driver, true);
-            board.ConnectTcp("127.0.0.1", port);
+            board = Connect(port);
             Assert.True(FramesUntil(() => Meta(driver).Status == SerialControllerStatus.Connected));
             bool wholeImageAtSuccess = false;
             OnHeard(heard => wholeImageAtSuccess |= heard is UIEvent_ControllerStatusChanged { status: SerialControllerStatus.UploadingSuccess }
@@ -194,7 +194,6 @@ public class HardwareMenuStatusTests : HardwareMenuTest
         }
         finally
         {
-            board.Close();
             Application.streamingAssetsPath = assets;
             Directory.Delete(folder, true);
         }

@@ -19,7 +19,7 @@ public abstract class StudioTest : EngineTest
     private readonly List<Board> boards = new List<Board>();
     private readonly List<Process> processes = new List<Process>();
 
-    internal static int FreePort()
+    protected static int FreePort()
     {
         TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
