@@ -30,6 +30,12 @@ public class APIRequestHandler_ExportAnimations : APIRequestHandlerBase
             config.AddClips(AnimationManager.Instance.animationClips);
             // This runs after the clips are added, so it sees the full clip list.
             config.ReselectEffectorsForClips();
+            if (config.playbackClipSettings.Count == 0)
+            {
+                Utils.Log($"Received Request: Export Animations. Response: Error - No animations selected");
+                SendResponse(context, null, (int)HttpStatusCode.UnprocessableEntity, "No animations selected to export");
+                return null;
+            }
             // The first clip in the list becomes the starting clip.
             config.startingClip = config.playbackClipSettings[0].clip;
             Utils.Log($"Received Request: Export Animations. Exporting all animations with default configuration");
@@ -306,6 +312,12 @@ public class APIRequestHandler_ExportAnimations : APIRequestHandlerBase
                 config.AddClip(namedStartAnimation, 0);
             }
 
+            if (config.playbackClipSettings.Count == 0)
+            {
+                Utils.Log($"Received Request: Export Animations. Response: Error - No animations selected");
+                SendResponse(context, null, (int)HttpStatusCode.UnprocessableEntity, "No animations selected to export");
+                return null;
+            }
             // With no start given, the first clip in request order starts. Indexes [3,1] start
             // with clip 3.
             config.startingClip = config.playbackClipSettings[0].clip;

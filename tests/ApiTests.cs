@@ -197,6 +197,7 @@ public class ApiTests : StudioTest
 
     [Theory]
     [InlineData("{animationIdexes:'x'}", "Animation indexes not given")]
+    [InlineData("{animationIdexes:[]}", "No animations selected to export")]
     [InlineData("{animationIdexes:[0,7]}", "Selected animation index out of range")]
     [InlineData("{animationNames:5}", "Animation names not given")]
     [InlineData("{animationNames:['Talk','Zip']}", "No matching animation for a given name")]

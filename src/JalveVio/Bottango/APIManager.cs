@@ -96,6 +96,7 @@ namespace JalveVio.Bottango
             {
                 Utils.Log("ERROR: Unable to create HTTP Server on this platform!");
                 Debug.LogWarning("WARN: Unable to create HTTP Server on this platform!");
+                listener = null;
                 return;
             }
 
@@ -154,6 +155,7 @@ namespace JalveVio.Bottango
                         EventsManager.Instance.SendEvent(new UIEvent_ShowGenericModal(new GenericModalData(
                             "Server Start Failed",
                             $"Unable to start server even in fallback mode: {retryEx.Message}")));
+                        listener.Close();
                         listener = null;
                         return;
                     }
@@ -164,6 +166,7 @@ namespace JalveVio.Bottango
                     EventsManager.Instance.SendEvent(new UIEvent_ShowGenericModal(new GenericModalData(
                         "Server Start Failed",
                         $"Unable to start server: {ex.Message}")));
+                    listener.Close();
                     listener = null;
                     return;
                 }
