@@ -71,14 +71,15 @@ public class BoltHardwareStatusCalibrationButton : MonoBehaviour, IEventResponde
 
     public void HandleEvent(BaseEvent baseEvent)
     {
-        // When the calibration menu closes, the icons are refreshed because an offset may have
-        // been saved. The reset button is left as it was.
+        // When the calibration menu closes, the icons and the reset button are refreshed because
+        // an offset may have been saved.
         if(baseEvent is UIEvent_HideBoltCalibration)
         {
             bool calibrated = motor.boltCalibrationOffset.HasValue;
 
             calibratedCheck.SetActive(calibrated);
             calibratedX.SetActive(!calibrated);
+            resetButton.SetActive(calibrated);
         }
     }
 }

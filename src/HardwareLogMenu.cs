@@ -82,7 +82,7 @@ public class HardwareLogMenu : MonoBehaviour, IEventResponder
                     // The log is frozen while it is enumerated so new messages cannot modify the
                     // list mid-loop. The finally block always unfreezes it.
                     LogManager.Instance.FreezeForFileOutput(true);
-                    StreamWriter writer = new StreamWriter(returnedPath, false, System.Text.Encoding.UTF8, 1024 * 64);
+                    using StreamWriter writer = new StreamWriter(returnedPath, false, System.Text.Encoding.UTF8, 1024 * 64);
                     StringBuilder sb = new StringBuilder();
 
                     foreach(LogMessage message in LogManager.Instance.logMessages)
@@ -93,9 +93,10 @@ public class HardwareLogMenu : MonoBehaviour, IEventResponder
                     writer.WriteLine(sb);
                     writer.Close();
                 }
-                catch
+                catch (System.Exception e)
                 {
                     LogManager.Instance.FreezeForFileOutput(false);
+                    EventsManager.Instance.SendEvent(new UIEvent_ShowGenericModal(new GenericModalData("Log Save Failed", $"Unable to save the log: {e.Message}")));
                 }
                 finally
                 {

@@ -296,6 +296,7 @@ public class HardwareMenuDriverDetails_Advanced_CurveHandling : MonoBehaviour, I
                 allowSerialSyncParent.SetActive(false);
 
                 dynamixelInstantHzParent.SetActive(true);
+                dynamixelInstantHzInput.Clear();
                 dynamixelInstantHzInput.Configure
                 (
                     () =>

@@ -58,12 +58,12 @@ public class HardwareMenuDriverDetails_Advanced_DriverDetails : MonoBehaviour, I
                 driverLiveOnLaunchToggle.SetState(selectedMetaData.LiveOnLaunch, true);
             }
             else
-            if (undoStackChanged.commandState is ControllerDynamixeVerboseLogCommandState && undoStackChanged.stackChangeType != UIEvent_UndoStackChanged.StackChangeType.Pushed)
+            if (undoStackChanged.commandState is ControllerDynamixeVerboseLogCommandState verboseLogState && undoStackChanged.stackChangeType != UIEvent_UndoStackChanged.StackChangeType.Pushed && verboseLogState.controller == selectedController)
             {
                 dynamixelVerboseLogToggle.SetState((selectedMetaData.communicationTypeMetaData as SerialCommunicationType_Dynamixel_MetaData).verboseLog, true);
             }
             else
-            if (undoStackChanged.commandState is ControllerAudioKeyframeTypeChangedCommandState && undoStackChanged.stackChangeType != UIEvent_UndoStackChanged.StackChangeType.Pushed)
+            if (undoStackChanged.commandState is ControllerAudioKeyframeTypeChangedCommandState keyframeTypeState && undoStackChanged.stackChangeType != UIEvent_UndoStackChanged.StackChangeType.Pushed && keyframeTypeState.controller == selectedController)
             {
                 // Any keyframe type other than 0 is shown as dropdown index 1.
                 keyframeTypeDropdown.SetValueWithoutNotify((int)selectedMetaData.communicationTypeMetaData.sharedSerialAPIMetadata.audioKeyframeType == 0 ? 0 : 1);
@@ -80,10 +80,9 @@ public class HardwareMenuDriverDetails_Advanced_DriverDetails : MonoBehaviour, I
     {
         switch (communicationType)
         {
-            // Relay gets no case here, so on Relay these rows keep their previous visibility and
-            // values.
             case SerialCommunicationType.Serial:
             case SerialCommunicationType.NetworkedSockets:
+            case SerialCommunicationType.Relay:
                 versionParent.SetActive(true);
                 versionText.text = "0.7.0a1";
                 dynamixelVerboseLogParent.SetActive(false);

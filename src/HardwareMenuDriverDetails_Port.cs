@@ -461,6 +461,8 @@ public class HardwareMenuDriverDetails_Port : MonoBehaviour, IHardwareMenuDriver
 
                 manualConnectParent.SetActive(usbMetaData.UseExactPath);
                 searchConnectParent.SetActive(!usbMetaData.UseExactPath);
+                selectedPortParent.SetActive(usbMetaData.UseExactPath);
+                selectedPortText.text = usbMetaData.SearchExactPath == string.Empty ? "None" : usbMetaData.SearchExactPath;
                 // Set without notify so syncing after undo does not trigger the change handler and
                 // register a new command.
                 connectionTypeDropdown.SetValueWithoutNotify(usbMetaData.UseExactPath ? 1 : 0);

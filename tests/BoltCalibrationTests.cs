@@ -124,6 +124,12 @@ public class BoltCalibrationTests : StudioTest
         menu.HandleDone();
         Assert.Null(OpenMenu());
         Assert.Equal((false, true, false), Icons(buttons[0]));
+
+        // A calibration saved while the menu is open shows, with its reset, once it closes.
+        buttons[0].HandleClick();
+        jaw.SetBoltCalibration(20);
+        OpenMenu().HandleDone();
+        Assert.Equal((true, false, true), Icons(buttons[0]));
     }
 
     [Fact]

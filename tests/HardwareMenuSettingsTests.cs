@@ -48,8 +48,10 @@ public class HardwareMenuSettingsTests : HardwareMenuTest
         Assert.Equal(string.Empty, usb.SearchExactPath);
         Undo.Undo();
         Assert.Equal(("/dev/ttyUSB3", 1), (usb.SearchExactPath, searchType.value));
+        Assert.Equal((true, "/dev/ttyUSB3"), (Get<GameObject>(portSection, "selectedPortParent").activeSelf, Get<TextMeshProUGUI>(portSection, "selectedPortText").text));
         Undo.Undo();
         Assert.False(usb.UseExactPath);
+        Assert.False(Get<GameObject>(portSection, "selectedPortParent").activeSelf);
         Assert.True(Get<GameObject>(portSection, "searchConnectParent").activeSelf);
         Assert.Equal(0, searchType.value);
     }
@@ -285,5 +287,10 @@ public class HardwareMenuSettingsTests : HardwareMenuTest
         Assert.True((Meta(driver).communicationTypeMetaData as SerialCommunicationType_Dynamixel_MetaData).verboseLog);
         Undo.Undo();
         Assert.Equal((false, false), ((Meta(driver).communicationTypeMetaData as SerialCommunicationType_Dynamixel_MetaData).verboseLog, verbose.IsOn));
+
+        // Undone and redone while the panel shows another (USB) driver.
+        Select(Comms.CreateController("Hub"));
+        Undo.Redo();
+        Assert.True((Meta(driver).communicationTypeMetaData as SerialCommunicationType_Dynamixel_MetaData).verboseLog);
     }
 }

@@ -319,6 +319,9 @@ public class HardwareMenuStatusTests : HardwareMenuTest
             FileBrowserSingleton.Instance.SavePath = string.Empty;
             view.SaveLog();
             Assert.False(File.Exists(saved));
+            FileBrowserSingleton.Instance.SavePath = Path.Combine(saved, "log.txt");
+            view.SaveLog();
+            Assert.Equal("Log Save Failed", LastModal().titleText);
         }
         finally
         {
