@@ -66,6 +66,7 @@ public class DynamixelBridge : ISerialBridge
         else
         {
             Utils.Log("WARN: Failed set DYNAMIXEL baud rate: " + args.baudRate + " on port " + this.portName);
+            dynamixel.closePort(port_num);
             return;
         }
 
@@ -114,6 +115,8 @@ public class DynamixelBridge : ISerialBridge
                     (ushort)cachedSyncCommandDataLength) == false)
                 {
                     Utils.Log("[ID: " + syncDevice.id + " + ] groupSyncRead getdata failed");
+                    waitingForSyncRead = false;
+                    syncReadCommands = null;
                     return null;
                 }
 
@@ -239,7 +242,8 @@ public class DynamixelBridge : ISerialBridge
 
         if (exe.read)
         {
-            this.readInBuffer = true;
+            this.readInBuffer = dynamixel.getLastTxRxResult(port_num, exe.protocol_version) == COMM_SUCCESS
+                && dynamixel.getLastRxPacketError(port_num, exe.protocol_version) == 0;
         }
 
         if ((dxl_comm_result = dynamixel.getLastTxRxResult(port_num, exe.protocol_version)) != COMM_SUCCESS)
@@ -310,11 +314,18 @@ public class DynamixelBridge : ISerialBridge
             }
         }
 
+        // Bulk write is a protocol 2.0 instruction: protocol 1.0 servos get single writes.
         if (protocol1Commands != null)
         {
-            if (!BulkTxRx(protocol1Commands, 1))
+            foreach (List<IExecutableCommand> deviceCommands in protocol1Commands.Values)
             {
-                return false;
+                foreach (IExecutableCommand command in deviceCommands)
+                {
+                    if (!SingleTxRx(command as ExecutableCommand_Dynamixel))
+                    {
+                        return false;
+                    }
+                }
             }
         }
 
@@ -358,16 +369,18 @@ public class DynamixelBridge : ISerialBridge
             {
                 ExecutableCommand_Dynamixel exe = anyCommand as ExecutableCommand_Dynamixel;
 
-                ushort outDataLength = 4;
+                // A bulk write holds one register range per servo: a servo's further registers get single writes.
+                if (anyCommand != commands[id][0])
+                {
+                    if (!SingleTxRx(exe))
+                    {
+                        dynamixel.groupBulkWriteClearParam(writeId);
+                        return false;
+                    }
+                    continue;
+                }
 
-                if (exe.outData <= 255)
-                {
-                    outDataLength = 1;
-                }
-                else if (exe.outData <= 65535)
-                {
-                    outDataLength = 2;
-                }
+                ushort outDataLength = ExecutableCommand_Dynamixel.DataLengthToShort(exe.dataLength);
 
                 switch (exe.dataLength)
                 {

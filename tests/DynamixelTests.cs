@@ -56,7 +56,7 @@ public class DynamixelTests : StudioTest
     }
 
     [Fact]
-    public void ServosOfDifferentProtocolsGetBulkWrites()
+    public void ServosOfDifferentProtocolsGetBulkAndSingleWrites()
     {
         Start(BusProject(BUS, 57600, (1, "XL430-W250", 2), (3, "AX-12A", 1)));
         Assert.True(Until(() => StatusOf(Driver()) == SerialControllerStatus.Connected));
@@ -64,8 +64,23 @@ public class DynamixelTests : StudioTest
         PlaySweep();
 
         Assert.True(Until(() => dynamixel.ReadRegister(BUS, 1, 116, 4) == 1000 && dynamixel.ReadRegister(BUS, 3, 30, 2) == 1000));
-        Assert.Contains(dynamixel.Packets, p => p.PortName == BUS && p.Kind == "BulkWrite" && p.Protocol == 1);
+        Assert.Contains(dynamixel.Packets, p => p.PortName == BUS && p.Kind == "Write" && p.Protocol == 1 && p.Address == 30);
         Assert.Contains(dynamixel.Packets, p => p.PortName == BUS && p.Kind == "BulkWrite" && p.Protocol == 2);
+    }
+
+    [Fact]
+    public void AMixedWrapperWritesEveryRegisterOfAServo()
+    {
+        DynamixelBridge bridge = new DynamixelBridge(new BridgeStartArguments_Dynamixel() { portName = BUS, baudRate = 57600 }, "bus");
+        ExecutableCommand_DynamixelSyncWrapper write = new ExecutableCommand_DynamixelSyncWrapper("write", null);
+        write.AddCommand(new ExecutableCommand_Dynamixel("torque", null, 1, 2, 64, ExecutableCommand_Dynamixel.DataLength.len1, 1));
+        write.AddCommand(new ExecutableCommand_Dynamixel("goal", null, 1, 2, 116, ExecutableCommand_Dynamixel.DataLength.len4, 500));
+        write.AddCommand(new ExecutableCommand_Dynamixel("goal", null, 2, 2, 116, ExecutableCommand_Dynamixel.DataLength.len4, 600));
+
+        Assert.True(bridge.SendCommand(write));
+
+        Assert.Equal(new uint[] { 1, 500, 600 }, new[] { dynamixel.ReadRegister(BUS, 1, 64, 1), dynamixel.ReadRegister(BUS, 1, 116, 4), dynamixel.ReadRegister(BUS, 2, 116, 4) });
+        bridge.ClosePort();
     }
 
     [Fact]

@@ -158,18 +158,18 @@ namespace dynamixel_sdk
         public static void groupSyncWriteClearParam(int group_num) { lock (Sync) GroupOf(group_num, "SyncWrite")?.Params.Clear(); }
         public static void groupSyncWriteTxPacket(int group_num) => SendWrites(group_num, "SyncWrite");
 
-        // ---- bulk write: (id, address, length, data) entries; broadcast like sync write ----
+        // ---- bulk write: (id, address, length, data) entries, one per id; a protocol 2.0 instruction; broadcast like sync write ----
         public static int groupBulkWrite(int port_num, int protocol_version) => NewGroup("BulkWrite", port_num, protocol_version, 0, 0);
 
         /// <summary>data_length bytes of the register are written; data is first cut to input_length (1..4) bytes.
-        /// False for an unknown group, an (id, address) already in the group, or a register past the table.</summary>
+        /// False for an unknown group, a protocol 1.0 group, an id already in the group, or a register past the table.</summary>
         public static bool groupBulkWriteAddParam(int group_num, byte id, ushort start_address, ushort data_length, uint data, ushort input_length)
         {
             lock (Sync)
             {
                 var g = GroupOf(group_num, "BulkWrite");
-                if (g == null || !Fits(start_address, data_length) || input_length < 1 || input_length > 4
-                    || g.Params.Any(x => x.Id == id && x.Address == start_address)) return false;
+                if (g == null || g.Protocol == 1 || !Fits(start_address, data_length) || input_length < 1 || input_length > 4
+                    || g.Params.Any(x => x.Id == id)) return false;
                 g.Params.Add(new Param { Id = id, Address = start_address, Length = data_length, Data = Mask(data, input_length) });
                 return true;
             }
