@@ -416,7 +416,7 @@ public class MovementManager : MonoBehaviour, IEventResponder
                 bool newDriverSequence = true;
                 foreach (IMovementCurve existingCurve in curvesToPlay)
                 {
-                    if(existingCurve.GetAnimatableDriver() == curve.GetAnimatableDriver())
+                    if(existingCurve.GetAnimatableDriver() == curve.GetAnimatableDriver() && !danglingCurves.Contains(existingCurve))
                     {
                         newDriverSequence = false;
                         break;
@@ -426,7 +426,13 @@ public class MovementManager : MonoBehaviour, IEventResponder
                 // A carried curve is kept only for drivers the new sequence does not move, so new
                 // motion wins.
                 if (newDriverSequence)
+                {
                     curvesToPlay.Add(curve);
+                    if (!driversToCurvesInOrder.ContainsKey(curve.GetAnimatableDriver()))
+                        driversToCurvesInOrder.Add(curve.GetAnimatableDriver(), new List<IMovementCurve>());
+
+                    driversToCurvesInOrder[curve.GetAnimatableDriver()].Add(curve);
+                }
             }
         }
 
@@ -447,8 +453,7 @@ public class MovementManager : MonoBehaviour, IEventResponder
                 if (!driversToCurvesInOrder.ContainsKey(curve.GetAnimatableDriver()) ||
                     driversToCurvesInOrder[curve.GetAnimatableDriver()].Count == 0)
                 {
-                    // A driver with no curves here gets the unshifted curve.
-                    validCurvesToMerge.Add(curve);
+                    validCurvesToMerge.Add(clonedCurve);
                     hardwareMergeCurves.Add(hardwareCurve);
                 }
                 else if (clonedCurve.GetStartTimeInMS() >= driversToCurvesInOrder[curve.GetAnimatableDriver()].Last().GetStartTimeInMS() +
@@ -471,6 +476,7 @@ public class MovementManager : MonoBehaviour, IEventResponder
                     driversToCurvesInOrder.Add(validCurve.GetAnimatableDriver(), new List<IMovementCurve>());
 
                 driversToCurvesInOrder[validCurve.GetAnimatableDriver()].Add(validCurve);
+                curvesToPlay.Add(validCurve);
                 if (durationInMS < validCurve.GetStartTimeInMS() + validCurve.GetDurrationInMS())
                     durationInMS = validCurve.GetStartTimeInMS() + validCurve.GetDurrationInMS();
             }

@@ -17,17 +17,19 @@ public class MovementTests : DeviceTest
 
     [Theory]
     [InlineData(MovementManager.MergeType.ReplaceSequenceAndIgnoreExistingCurves, true, true, true, 0)]
-    [InlineData(MovementManager.MergeType.CreateNewSequenceAndKeepIncompleteCurves, true, true, false, 1)]
+    [InlineData(MovementManager.MergeType.CreateNewSequenceAndKeepIncompleteCurves, true, true, false, 2)]
     [InlineData(MovementManager.MergeType.MergeNewCurvesIntoExistingSequence, false, false, false, 0)]
     public void MoveWhileASequenceRuns(MovementManager.MergeType mergeType, bool stopSent, bool newRuns, bool firstReportedEarly, int jawCurvesResent)
     {
         StartStudio();
         List<bool> firstDone = new List<bool>();
-        var first = new MovementManager.MovementSequence(new List<IMovementCurve> { Line("Jaw", 1000, 0, 1) }, firstDone.Add, null, 0);
+        IMovementCurve jawEnd = Line("Jaw", 200, 0.8f, 1);
+        jawEnd.OffsetStartTimeInMS(800);
+        var first = new MovementManager.MovementSequence(new List<IMovementCurve> { Line("Jaw", 800, 0, 0.8f), jawEnd }, firstDone.Add, null, 0);
         var second = new MovementManager.MovementSequence(new List<IMovementCurve> { Line("Neck", 1500, 0, 1) }, null, null, 0);
         int mark = Mark();
         MovementManager.Instance.Move(first, MovementManager.MergeType.ReplaceSequenceAndIgnoreExistingCurves);
-        Assert.True(Until(b => CurvesSince(mark, 9).Count == 1));
+        Assert.True(Until(b => CurvesSince(mark, 9).Count == 2));
         RunFor(300);
 
         mark = Mark();
@@ -42,17 +44,22 @@ public class MovementTests : DeviceTest
         Assert.Equal(jawCurvesResent, jaw.Count);
         if (jawCurvesResent > 0)
         {
-            // What is left of the first second-long line, from where the jaw had got to.
-            Assert.InRange(int.Parse(jaw[0][3]), 1, 899);
-            Assert.InRange(int.Parse(jaw[0][4]), 1001, 1999);
+            // What is left of the first line, from where the jaw had got to, then the whole second one.
+            Assert.InRange(int.Parse(jaw[0][3]), 1, 799);
+            Assert.InRange(int.Parse(jaw[0][4]), 1001, 1799);
+            Assert.Equal("200", jaw[1][3]);
         }
         if (!newRuns)
         {
-            Assert.Equal(1500, first.GetDurration());
+            // The neck's line starts where the first sequence had got to.
+            Assert.InRange(first.GetDurration(), 1800, 2500);
+            Assert.Equal(3, first.curvesToPlay.Count);
         }
 
         Assert.True(Until(() => MovementManager.Instance.inProgressSequence == null));
         Assert.Equal(new[] { !firstReportedEarly }, firstDone);
+        // A replaced sequence leaves the jaw shown where it was; else it is shown at the end of its move.
+        Assert.Equal(firstReportedEarly, ((MovementDriverTarget)Driver("Jaw").GetCurrentTarget()).targetMovement < 0.99f);
     }
 
     [Theory]
