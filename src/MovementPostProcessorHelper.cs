@@ -162,7 +162,7 @@ static public class MovementPostProcessorHelper
                 {
                     // Only if needed, clone curves because we are going to modify the start and end, to only consider parts within the tangle (& allow for a known start point that may not be a direct reference to a curve's start or end points)
                     lc = lc.Clone();
-                    if (leaderEnd > followerEnd)
+                    if (leaderStart < currTime || leaderEnd > followerEnd)
                     {
                         lc.Trim(currTime, followerEnd, false);
                     }
@@ -286,11 +286,12 @@ static public class MovementPostProcessorHelper
                     }
                 }
 
+                ppcToUse.Trim(currentTime, fcEnd, false);
                 result.Add(new PostProcessedMovementCurve(currentFc, ppcToUse));
-                used = true;
 
                 // The rest of the fitted curve continues on the next follower curve.
                 currentTime = fcEnd;
+                used = currentTime >= ppcEnd;
 
                 if (currentTime < ppcEnd)
                 {

@@ -66,7 +66,8 @@ public class MovementTests : DeviceTest
     [InlineData(true, false, 1500, 0f)]
     [InlineData(true, true, 1700, 0.4f)]
     [InlineData(false, true, 1200, 0.4f)]
-    public void FollowerIsPostProcessedAgainstItsLeader(bool eyeMoves, bool lidMoves, int lidEndSignal, float lidShownAtEnd)
+    [InlineData(true, true, 1750, 0.5f, true)]
+    public void FollowerIsPostProcessedAgainstItsLeader(bool eyeMoves, bool lidMoves, int lidEndSignal, float lidShownAtEnd, bool lidInTwo = false)
     {
         StartStudio();
         List<IMovementCurve> curves = new List<IMovementCurve>();
@@ -78,6 +79,12 @@ public class MovementTests : DeviceTest
         if (lidMoves)
         {
             curves.Add(Line("Lid", 1000, 0, 0.4f));
+        }
+        if (lidInTwo)
+        {
+            // A second line of the lid, straight on from the first: one fitted line spans both.
+            curves.Add(Line("Lid", 500, 0.4f, 0.5f));
+            curves.Last().OffsetStartTimeInMS(1000);
         }
 
         int mark = Mark();
