@@ -65,10 +65,10 @@ static public class ObscuredAnimatableUtility
                     continue;
 
                 if (siblings.Contains(siblingAnimatable) &&
-                    !preservingAnimatables.Contains(mainAnimatable) &&
                     !siblingObscurableAnimatables.Contains(mainAnimatable))
                 {
-                    preservingAnimatables.Add(mainAnimatable);
+                    if (!preservingAnimatables.Contains(mainAnimatable))
+                        preservingAnimatables.Add(mainAnimatable);
 
                     if (!siblingObscurableAnimatables.Contains(siblingAnimatable))
                         siblingObscurableAnimatables.Add(siblingAnimatable);

@@ -107,4 +107,33 @@ public class AnimationTests : DeviceTest
 
         Assert.Equal(obscurer, (found as Part)?.Name);
     }
+
+    /// <summary>
+    /// An animatable whose driver moves it together with the others in the shared list.
+    /// </summary>
+    private class Sibling : IAnimatable, IAnimatableDriver
+    {
+        public List<IAnimatable> all;
+        public IAnimatableDriver GetAnimatableDriver() => this;
+        public IAnimatable GetAnimatable() => this;
+        public List<IAnimatable> GetAllSiblingAnimatables() => all;
+        public IAnimatableDriverTarget GetCurrentTarget() => null;
+        public void SetCurrentTarget(IAnimatableDriverTarget target) { }
+        public List<IHardwareEffector> GetHardwareEffectors(bool includeSubAnimatables) => null;
+        public List<IAnimatable> GetAllSubAnimatables(bool recursive, bool includeSelf) => null;
+        public List<IAnimatableDriverTarget> GetAllSubAnimatableDriverTargetsForThisAnimatableDriverTarget(IAnimatableDriverTarget target, bool recursive) => null;
+        public ISerialCurve ConvertMovementCurveToSerialCurve(IMovementCurve movementCurve) => null;
+    }
+
+    [Fact]
+    public void TheFirstOfSiblingsIsKeptAndHidesTheOthers()
+    {
+        List<IAnimatable> all = new List<IAnimatable>();
+        all.AddRange(Enumerable.Range(0, 3).Select(i => new Sibling { all = all }));
+
+        var keptAndHidden = ObscuredAnimatableUtility.GetPreservedAnimatablesAndSiblingObscured(all);
+
+        Assert.Equal(new[] { all[0] }, keptAndHidden.Item1);
+        Assert.Equal(new[] { all[1], all[2] }, keptAndHidden.Item2);
+    }
 }
