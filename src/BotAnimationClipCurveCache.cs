@@ -27,16 +27,16 @@ public class BotAnimationClipCurveCache
 
     public void MarkDirty()
     {
-        // Clearing first makes Complete false right away, so stale curves are never handed out
-        // while the rebuild runs.
-        cachedCurves = null;
-
         if (cancelTokeSource != null)
         {
             // Cancels any build already running so its output is thrown away and does not
             // overwrite the new build.
             cancelTokeSource.Cancel();
         }
+
+        // Clearing after the cancel, under the lock a build publishes with, makes Complete false
+        // right away, so stale curves are never handed out while the rebuild runs.
+        lock (this) cachedCurves = null;
 
         // Once Stop has run, the cache is cleared but no new build starts.
         if(stopped)
@@ -92,12 +92,11 @@ public class BotAnimationClipCurveCache
     /// </summary>
     public void Stop()
     {
-        cachedCurves = null;
-
         if (cancelTokeSource != null)
         {
             cancelTokeSource.Cancel();
         }
+        lock (this) cachedCurves = null;
         cancelTokeSource = null;
         cacheThread = null;
         stopped = true;
@@ -153,13 +152,16 @@ public class BotAnimationClipCurveCache
             }
         }
 
-        // Checked again so that a cancellation during the last track never publishes a partial
-        // list.
-        if (cancellationToken.IsCancellationRequested)
+        // Checked again, under the lock, so that a cancellation during or after the last track
+        // never publishes a partial or stale list.
+        lock (this)
         {
-            return;
-        }        
+            if (cancellationToken.IsCancellationRequested)
+            {
+                return;
+            }
 
-        cachedCurves = animationCurves;
+            cachedCurves = animationCurves;
+        }
     }
 }

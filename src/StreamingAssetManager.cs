@@ -53,12 +53,12 @@ public class StreamingAssetManager : MonoBehaviour
         else
         {
             AssetBundle newBundle = AssetBundle.LoadFromFile(Path.Combine(Application.streamingAssetsPath, path));
-            loadedBundlesCount++;
             if (newBundle == null)
             {
                 Debug.LogError("Failed to load AssetBundle!");
                 return null;
             }
+            loadedBundlesCount++;
             loadedBundles.Add(path, newBundle);
             checkOuts.Add(path, new List<IAssetBundleCheckOut>() { checkOut });
             return newBundle;

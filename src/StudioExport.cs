@@ -254,7 +254,7 @@ public static class StudioExport
             if (controllerNames.Contains(name))
             {
                 int nameSuffix = 1;
-                string formatString = name + "{0}";
+                string formatString = name.Replace("{", "{{").Replace("}", "}}") + "{0}";
                 string modifiedName = string.Format(formatString, nameSuffix);
                 while (controllerNames.Contains(modifiedName))
                 {

@@ -256,6 +256,8 @@ public class StudioExportConfig
         // An export needs at least one clip that still exists.
         if (playbackClipSettings.Count == 0)
         {
+            this.startingClip = null;
+            this.idleClip = null;
             return false;
         }
 
