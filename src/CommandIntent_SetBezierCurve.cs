@@ -125,8 +125,12 @@ public class CommandIntent_SetBezierCurve : ICurveCommandIntent
                         }
                         else
                         {
-                            // Before the curve has started, the end value is still sent but the
-                            // intent stays open. Only a time past the end finishes it.
+                            // Before the curve has started nothing is sent, so the motor keeps its
+                            // place. Only a time past the end sends the end value and finishes it.
+                            if (timeInMS < curve.StartTime)
+                            {
+                                return null;
+                            }
                             if (timeInMS > curve.EndTime)
                             {
                                 txCompleted = true;
@@ -345,6 +349,11 @@ public class CommandIntent_SetBezierCurve : ICurveCommandIntent
                     }
                     else
                     {
+                        // A curve yet to start sends nothing, so the servo keeps its place.
+                        if (timeInMS < curve.StartTime && !isInstant)
+                        {
+                            return null;
+                        }
                         if (timeInMS > curve.EndTime || isInstant)
                         {
                             txCompleted = true;

@@ -74,6 +74,12 @@ public class CommandIntent_SetColorCurve : ICurveCommandIntent
                         }
                         else
                         {
+                            // Before the fade begins nothing is sent, so the light keeps its colour
+                            // until the start colour is due.
+                            if (timeInMS < curve.StartTime)
+                            {
+                                return null;
+                            }
                             if (timeInMS > curve.EndTime)
                             {
                                 txCompleted = true;

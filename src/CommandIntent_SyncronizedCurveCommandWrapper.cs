@@ -47,8 +47,9 @@ public class CommandIntent_SyncronizedCurveCommandWrapper : ICommandIntent
         {
             var current = dividedSyncWrapperCommands[0];
             dividedSyncWrapperCommands.RemoveAt(0);
-            // Each chunk sent expects one good response.
+            // Each chunk sent expects one good response, so reception is open again until it comes.
             okCountOutstanding++;
+            rxComplete = false;
             if(dividedSyncWrapperCommands.Count == 0)
             {
                 txComplete = true;

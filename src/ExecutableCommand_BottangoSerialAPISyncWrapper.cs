@@ -111,8 +111,8 @@ public class ExecutableCommand_BottangoSerialAPISyncWrapper : ISyncronizableExec
     /// <summary>
     /// The result has no relay prefix, because the new packets have no childController. The limit
     /// check uses maxLength - 1, so each packet stays at least one character under maxLength. A
-    /// single command that alone exceeds the limit makes this loop endless. If every group is
-    /// empty, nextCommand stays null and the final assignment throws.
+    /// single command that alone exceeds the limit goes out in a packet of its own. If every group
+    /// is empty, nextCommand stays null and the final assignment throws.
     /// </summary>
     public List<ISyncronizableExecutableCommandBase> Split(int maxLength)
     {
@@ -138,12 +138,13 @@ public class ExecutableCommand_BottangoSerialAPISyncWrapper : ISyncronizableExec
             bool includeCommandId = true;
             while (commandIndex < commandWrapper.commands.Count)
             {
-                // When a command would overflow, the current packet is closed and the same command
-                // is retried in a fresh one, with its id written again.
+                // When a command would overflow, the current packet is closed (without a type
+                // separator left at its end) and the same command is retried in a fresh one, with
+                // its id written again; in a fresh packet it is taken whatever its length.
                 string tempString = AddCommandRaw(commandWrapper, workingString, commandIndex, includeCommandId);
-                if (tempString.Length > maxLength - 1)
+                if (tempString.Length > maxLength - 1 && workingString != GetRawStringStart())
                 {
-                    nextCommand.postSplitRaw = workingString;
+                    nextCommand.postSplitRaw = workingString.TrimEnd(SYNC_CMD_TYPE_DELINIATOR[0]);
                     output.Add(nextCommand);
                     nextCommand = new ExecutableCommand_BottangoSerialAPISyncWrapper(name, originatingIntent);
                     workingString = GetRawStringStart();

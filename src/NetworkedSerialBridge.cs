@@ -143,7 +143,11 @@ public class NetworkedSerialBridge : ISerialBridge
             // There  might be more data, so store the data received so far.  
             string input = Encoding.ASCII.GetString(
                 state.buffer, 0, bytesRead);
-            state.dataString += input;
+            // Read takes lines off the same string on the loop thread.
+            lock (state)
+            {
+                state.dataString += input;
+            }
 
             // continue, unless the port closed meanwhile
             try
@@ -158,7 +162,7 @@ public class NetworkedSerialBridge : ISerialBridge
         }
         else
         {
-            closing = true;
+            // Only this client goes; the others keep reading.
             Utils.Log("Network driver recieved socket closed signal on port :" + networkPort);
 
             try
@@ -183,7 +187,8 @@ public class NetworkedSerialBridge : ISerialBridge
 
         try
         {
-            foreach (StateObject state in stateObjects)
+            // A copy, as connections come and go on the thread pool.
+            foreach (StateObject state in stateObjects.ToArray())
             {
                 if (closing)
                 {
@@ -196,12 +201,15 @@ public class NetworkedSerialBridge : ISerialBridge
                     continue;
                 }
 
-                if (state.dataString.IndexOf('\n') > -1)
+                lock (state)
                 {
-                    // copy everything up to the index
-                    string[] split = state.dataString.Split(new char[] { '\n' }, 2);
-                    state.dataString = split[1];
-                    return split[0];
+                    if (state.dataString.IndexOf('\n') > -1)
+                    {
+                        // copy everything up to the index
+                        string[] split = state.dataString.Split(new char[] { '\n' }, 2);
+                        state.dataString = split[1];
+                        return split[0];
+                    }
                 }
             }
         }catch
@@ -221,9 +229,12 @@ public class NetworkedSerialBridge : ISerialBridge
             return;
         }
 
-        foreach (StateObject state in stateObjects)
+        foreach (StateObject state in stateObjects.ToArray())
         {
-            state.dataString = "";
+            lock (state)
+            {
+                state.dataString = "";
+            }
         }
     }
 
@@ -310,7 +321,7 @@ public class NetworkedSerialBridge : ISerialBridge
 
         byte [] byte_data = Encoding.ASCII.GetBytes(data);
 
-        foreach (StateObject state in stateObjects)
+        foreach (StateObject state in stateObjects.ToArray())
         {
             if (state.tcpClient.Connected == false)
             {

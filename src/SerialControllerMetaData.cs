@@ -89,11 +89,13 @@ public class SerialControllerMetaData
         }
 
         // The shared serial API settings are read from the old metadata so they carry over into
-        // the new serial or networked metadata.
+        // the new serial or networked metadata. A relay keeps serial or networked metadata, and
+        // takes serial metadata in place of a Dynamixel bus's, which has no shared settings.
         var sharedMetaData = communicationTypeMetaData.sharedSerialAPIMetadata;
         this.communicationType = communicationType;
         switch (this.communicationType)
         {
+            case SerialCommunicationType.Relay when sharedMetaData == null:
             case SerialCommunicationType.Serial:
                 communicationTypeMetaData = new SerialCommunicationType_USBSerial_MetaData(sharedMetaData);
                 break;

@@ -285,5 +285,8 @@ public class HardwareMenuSettingsTests : HardwareMenuTest
         Assert.True((Meta(driver).communicationTypeMetaData as SerialCommunicationType_Dynamixel_MetaData).verboseLog);
         Undo.Undo();
         Assert.Equal((false, false), ((Meta(driver).communicationTypeMetaData as SerialCommunicationType_Dynamixel_MetaData).verboseLog, verbose.IsOn));
+
+        SwitchTo(SerialCommunicationType.Relay);
+        Assert.NotNull(Meta(driver).GenerateCommandConfiguration(driver, false));
     }
 }

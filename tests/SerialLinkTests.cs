@@ -1,4 +1,6 @@
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using BotTangoSerial;
 using DeviceEmulator;
 using Newtonsoft.Json.Linq;
@@ -24,8 +26,29 @@ public class SerialLinkTests : StudioTest
         Assert.True(Got(board, l => l.StartsWith("tSYN,")));
         Assert.Equal("0.7.0a1", SerialCommsManager.Instance.controllerMetaData[Driver()].DriverVersion);
 
+        // A second board that comes and goes leaves the first one answering.
+        Board other = Connect(int.Parse(SerialCommsManager.Instance.controllerMetaData[Driver()].LastOpenedPort));
+        Thread.Sleep(200);
+        other.Close();
+        Thread.Sleep(200);
+        Driver().AddPriorityCommand(new CommandIntent_Stop());
+        Driver().AddPriorityCommand(new CommandIntent_Stop());
+        Assert.True(Until(() => board.ReceivedSnapshot().Count(l => l.StartsWith("STOP")) == 2));
+
         board.Close();
         Assert.True(Until(() => !Driver().IsStarted && StatusOf(Driver()) == SerialControllerStatus.MiscError));
+    }
+
+    [Fact]
+    public void AnUnansweredHandshakeIsResentAtEachOfItsFiveTimeouts()
+    {
+        int port = FreePort();
+        Start(NetworkedProject(port));
+        Board board = Connect(port);
+        board.AutoAnswer = false;
+
+        Assert.True(Until(() => StatusOf(Driver()) == SerialControllerStatus.HandshakeTimedOut, 15000));
+        Assert.True(board.ReceivedSnapshot().Count(l => l.StartsWith("hRQ")) >= 5);
     }
 
     [Fact]
@@ -76,7 +99,10 @@ public class SerialLinkTests : StudioTest
         }
         else
         {
-            Assert.True(Until(() => Got(board, l => l.StartsWith(expected + (precision == "Signal" ? "2000," : precision == "Float_32" ? "1," : "8192,")))));
+            string end = expected + (precision == "Signal" ? "2000," : precision == "Float_32" ? "1," : "8192,");
+            Assert.True(Until(() => Got(board, l => l.StartsWith(end))));
+            // nothing is streamed before the curve starts
+            Assert.DoesNotContain(end, board.ReceivedSnapshot().First(l => l.StartsWith(expected)));
         }
     }
 
@@ -97,10 +123,26 @@ public class SerialLinkTests : StudioTest
     }
 
     [Fact]
+    public void AColourFadeStreamedJustInTimeSendsNothingBeforeItStarts()
+    {
+        Board board = StartConnected(new JObject { ["curveStrategy"] = "JITInstant" });
+        long now = SerialTime.Now;
+
+        Driver().BeginModifyCurveSet();
+        Driver().AddCurveIntent(new CommandIntent_SetColorCurve("led", new ColorCurve(now + 300, now + 600, new UnityEngine.Color(1f, 0f, 0f), new UnityEngine.Color(0f, 0f, 1f))));
+        Driver().EndModifyCurveSet();
+
+        Assert.True(Until(() => Got(board, l => l.StartsWith("sCCI,led,0,0,255,"))));
+        Assert.DoesNotContain("sCCI,led,0,0,255,", board.ReceivedSnapshot().First(l => l.StartsWith("sCCI,")));
+    }
+
+    [Fact]
     public void SyncedCurvesAreSplitIntoPacketsUnderTheMessageLength()
     {
         Board board = StartConnected(new JObject { ["allowSyncCurves"] = true, ["maxMessageLength"] = 60 });
         SerialController driver = Driver();
+        Assert.True(Until(() => Got(board, l => l.StartsWith("rSVPin,9"))));
+        board.AutoAnswer = false;
         long now = SerialTime.Now;
 
         driver.BeginModifyCurveSet();
@@ -110,9 +152,28 @@ public class SerialLinkTests : StudioTest
         }
         driver.EndModifyCurveSet();
 
-        Assert.True(Until(() => board.ReceivedSnapshot().Count(l => l.StartsWith("sSY,")) >= 2));
+        // each packet waits for its answer, the last one too
+        Assert.True(Until(() => Got(board, l => l.StartsWith("sSY,"))));
+        driver.AddPriorityCommand(new CommandIntent_SyncTime(driver));
+        board.Send("OK");
+        Assert.True(Until(() => board.ReceivedSnapshot().Count(l => l.StartsWith("sSY,")) == 2));
+        Thread.Sleep(300);
+        Assert.Equal((2, 1), (board.ReceivedSnapshot().Count(l => l.StartsWith("sSY,")), board.ReceivedSnapshot().Count(l => l.StartsWith("tSYN,"))));
+        board.AutoAnswer = true;
+        board.Send("OK");
         Assert.All(board.ReceivedSnapshot().Where(l => l.StartsWith("sSY,")), l => Assert.True(l.Substring(0, l.LastIndexOf(",h")).Length < 60));
         Assert.True(Until(() => board.WaitFor(b => Enumerable.Range(2, 6).All(pin => b.Curves.ContainsKey(pin.ToString())), 10)));
+
+        // a type's end leaves no separator at a packet's end, and an over-long command goes alone
+        ExecutableCommand_BottangoSerialAPISyncWrapper batch = new ExecutableCommand_BottangoSerialAPISyncWrapper("sync", null);
+        batch.AddCommand(new ExecutableCommand_BottangoSerialAPI("curve", new CommandIntent_SetBezierCurve(null, null), "sC", 9, 100));
+        batch.AddCommand(new ExecutableCommand_BottangoSerialAPI("colour", new CommandIntent_SetColorCurve("led", null), "sCC", "led", 1, 2, 3));
+        foreach (int length in new[] { 20, 10 })
+        {
+            Task<string[]> split = Task.Run(() => batch.Split(length).Select(packet => packet.Dump).ToArray());
+            Assert.True(split.Wait(5000));
+            Assert.Equal(new[] { "sSY,sC,9,100;", "sSY,sCC,led,1,2,3;" }, split.Result);
+        }
     }
 
     [Fact]

@@ -20,6 +20,7 @@ namespace BotTangoSerial
         private static readonly string RELAY_PASSUP = "uR";
 
         private Thread _loopThread;
+        private Thread _stoppedThread;
         private readonly SerialController _controller;
         private ISerialBridge _bridge;
 
@@ -75,6 +76,9 @@ namespace BotTangoSerial
 
         public void Start(SerialControllerLoopConfiguration loopConfiguration, ISerialControllerCallbacks callbacks)
         {
+            // A stopped thread still finishing its pass ends (closing its bridge and clearing the
+            // stop flag) before the new one takes over.
+            _stoppedThread?.Join();
             _callbacks = callbacks;
             _loopConfig = loopConfiguration;
             Utils.Log("Starting Serial Controller " + _controller.Name + " Loop on port " + loopConfiguration.portDisplayName);
@@ -209,7 +213,8 @@ namespace BotTangoSerial
             Utils.Log("SerialControllerLoop.Stop()");
             _terminateLoopThread = true;
             // IsStarted reports false from here on, even though the old thread may still be
-            // finishing its current pass.
+            // finishing its current pass; a later Start waits for it.
+            _stoppedThread = _loopThread ?? _stoppedThread;
             _loopThread = null;
             _pendingExecutableCommand = null;
         }
@@ -278,12 +283,11 @@ namespace BotTangoSerial
                     if (_pendingExecutableCommand.IsExpired)
                     {
                         // A handshake that times out on a non-relay link is resent instead of
-                        // failing. Each timeout uses one retry, so after 5 timeouts of 2000 ms
-                        // each it becomes IsTxFailed.
+                        // failing. Each timeout uses one retry, counted by the resend, so after 5
+                        // timeouts of 2000 ms each it becomes IsTxFailed.
                         if (_pendingExecutableCommand.executableCommand.OriginatingIntent is CommandIntent_RequestHandshake && _loopConfig.serialCommunicationType != SerialCommunicationType.Relay)
                         {
                             _pendingExecutableCommand.txSuccess = false;
-                            _pendingExecutableCommand.retryCount++;
                             _pendingExecutableCommand.sendTime = SerialTime.Now;
                         }
                         else
