@@ -214,6 +214,20 @@ public class SerialLinkTests : StudioTest
     }
 
     [Fact]
+    public void ADriverStoppedAndStartedAtOnceRunsAgain()
+    {
+        Board board = StartConnected();
+        SerialController driver = Driver();
+        Assert.True(Until(() => Got(board, l => l.StartsWith("rSVPin,9"))));
+
+        driver.Stop();
+        SerialCommsManager.Instance.AttemptOpenSerialController(driver);
+
+        Board again = Connect(int.Parse(SerialCommsManager.Instance.controllerMetaData[driver].LastOpenedPort));
+        Assert.True(Until(() => Got(again, l => l.StartsWith("rSVPin,9")) && StatusOf(driver) == SerialControllerStatus.Connected));
+    }
+
+    [Fact]
     public void MasterLiveOffSendsStopAndClosesTheLink()
     {
         Board board = StartConnected();
