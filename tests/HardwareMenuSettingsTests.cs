@@ -292,5 +292,9 @@ public class HardwareMenuSettingsTests : HardwareMenuTest
         Select(Comms.CreateController("Hub"));
         Undo.Redo();
         Assert.True((Meta(driver).communicationTypeMetaData as SerialCommunicationType_Dynamixel_MetaData).verboseLog);
+
+        Select(driver);
+        SwitchTo(SerialCommunicationType.Relay);
+        Assert.NotNull(Meta(driver).GenerateCommandConfiguration(driver, false));
     }
 }
