@@ -265,17 +265,17 @@ namespace BotTangoSerial
                     // thread.
                     if(_pendingExecutableCommand.executableCommand.OriginatingIntent is CommandIntent_RequestHandshake)
                     {
-                        var ignoredPendingCommand = _pendingExecutableCommand;
+                        var droppedCommand = _pendingExecutableCommand;
                         _pendingExecutableCommand = null;
-                        Utils.Log(string.Format("ERR: Handshake Failed after {0} retries", ignoredPendingCommand.retryCount));
+                        Utils.Log(string.Format("ERR: Handshake Failed after {0} retries", droppedCommand.retryCount));
                         throw new HandshakeTimeoutException();
                     }
                     else
                     {
-                        var ignoredPendingCommand = _pendingExecutableCommand;
+                        var droppedCommand = _pendingExecutableCommand;
                         _pendingExecutableCommand = null;
-                        Utils.Log(string.Format("ERR: Command failed tx after {0} retries", ignoredPendingCommand.retryCount));
-                        throw new CommandUndeliverableException(ignoredPendingCommand.executableCommand, string.Format("Command failed hash checks after {0} retries", ignoredPendingCommand.retryCount));
+                        Utils.Log(string.Format("ERR: Command failed tx after {0} retries", droppedCommand.retryCount));
+                        throw new CommandUndeliverableException(droppedCommand.executableCommand, string.Format("Command failed hash checks after {0} retries", droppedCommand.retryCount));
                     }
                 }
                 else
@@ -292,10 +292,10 @@ namespace BotTangoSerial
                         }
                         else
                         {
-                            var ignoredPendingCommand = _pendingExecutableCommand;
+                            var droppedCommand = _pendingExecutableCommand;
                             _pendingExecutableCommand = null;
-                            Utils.Log(string.Format("ERR: Command {0} timed out response sent at {1} send time with now: {2}", ignoredPendingCommand.executableCommand.Dump, ignoredPendingCommand.sendTime, SerialTime.Now));
-                            throw new CommandUndeliverableException(ignoredPendingCommand.executableCommand, string.Format("Command {0} timed out response sent at {1} send time with now: {2}", ignoredPendingCommand.executableCommand.Dump, ignoredPendingCommand.sendTime, SerialTime.Now));
+                            Utils.Log(string.Format("ERR: Command {0} timed out response sent at {1} send time with now: {2}", droppedCommand.executableCommand.Dump, droppedCommand.sendTime, SerialTime.Now));
+                            throw new CommandUndeliverableException(droppedCommand.executableCommand, string.Format("Command {0} timed out response sent at {1} send time with now: {2}", droppedCommand.executableCommand.Dump, droppedCommand.sendTime, SerialTime.Now));
                         }
                     }
                     else
