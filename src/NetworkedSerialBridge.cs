@@ -73,9 +73,9 @@ public class NetworkedSerialBridge : ISerialBridge
         catch (Exception e)
         {
             closing = true;
-            string str = "Cannot open networked port: " + PortName + ": " + e.Message;
-            Utils.Log("ERR: " + str + e.StackTrace);
-            throw new SerialDeviceException(str);
+            string message = "Cannot open networked port: " + PortName + ": " + e.Message;
+            Utils.Log("ERR: " + message + e.StackTrace);
+            throw new SerialDeviceException(message);
         }
     }
 

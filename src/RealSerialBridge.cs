@@ -32,9 +32,9 @@ public class RealSerialBridge : ISerialBridge
         }
         catch (Exception e)
         {
-            string str = "Cannot open serial port: " + args.portName + ": " + e.Message;
-            Utils.Log("ERR: " + str);
-            throw new SerialDeviceException(str);
+            string message = "Cannot open serial port: " + args.portName + ": " + e.Message;
+            Utils.Log("ERR: " + message);
+            throw new SerialDeviceException(message);
         }
     }
 
