@@ -236,7 +236,7 @@ public class SerialControllerMetaData
             case BridgeStartArguments_Relay relayStartArgs:
                 // Relay start arguments name the parent controller, so the display shows which
                 // controller the traffic goes through.
-                config.portDisplayName = "Relay to " + (config.BridgeStartArguments as BridgeStartArguments_Relay).parentController.Name;
+                config.portDisplayName = "Relay to " + relayStartArgs.parentController.Name;
                 break;
             default:
                 config.portDisplayName = "no port";
