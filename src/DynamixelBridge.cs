@@ -447,9 +447,9 @@ public class DynamixelBridge : ISerialBridge
         bool dxl_addparam_result = false;                // addParam result
         int dxl_comm_result = COMM_TX_FAIL;               // Communication result
 
-        foreach (IExecutableCommand gcommand in commands)
+        foreach (IExecutableCommand command in commands)
         {
-            ExecutableCommand_Dynamixel exe = gcommand as ExecutableCommand_Dynamixel;
+            ExecutableCommand_Dynamixel exe = command as ExecutableCommand_Dynamixel;
 
             if (read)
             {
