@@ -112,7 +112,7 @@ public class DynamixelBridge : ISerialBridge
                 ExecutableCommand_Dynamixel syncDevice = syncReadCommands[i] as ExecutableCommand_Dynamixel;
 
                 if (dynamixel.groupSyncReadIsAvailable(cachedGroupReadNumber, syncDevice.id, syncDevice.mem_address,
-                    (ushort)cachedSyncCommandDataLength) == false)
+                    cachedSyncCommandDataLength) == false)
                 {
                     Utils.Log("[ID: " + syncDevice.id + " + ] groupSyncRead getdata failed");
                     waitingForSyncRead = false;
