@@ -182,9 +182,9 @@ public class HardwareMenuDriverDetails_Port : MonoBehaviour, IHardwareMenuDriver
                     // address wins.
                     try
                     {
-                        var host = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces();
+                        var networkInterfaces = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces();
                         bool addressFound = false;
-                        foreach (var item in host)
+                        foreach (var item in networkInterfaces)
                         {
                             if (item.OperationalStatus == System.Net.NetworkInformation.OperationalStatus.Up && item.NetworkInterfaceType != System.Net.NetworkInformation.NetworkInterfaceType.Loopback)
                             {

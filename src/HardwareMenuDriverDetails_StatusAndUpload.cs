@@ -397,9 +397,9 @@ public class HardwareMenuDriverDetails_StatusAndUpload : MonoBehaviour, IHardwar
     /// Any value other than 0 selects exact-path mode. The UI is rebuilt before the reconnect so
     /// the buttons match the new mode.
     /// </summary>
-    public void HandleBoltConnectionTypeDropdown(int val)
+    public void HandleBoltConnectionTypeDropdown(int dropdownValue)
     {
-        if (val == 0)
+        if (dropdownValue == 0)
         {
             (selectedMetaData.communicationTypeMetaData as SerialCommunicationType_USBSerial_MetaData).UseExactPath = false;
         }
