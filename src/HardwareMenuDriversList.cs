@@ -72,7 +72,7 @@ public class HardwareMenuDriversList : MonoBehaviour, JalveVio.Core.Events.IEven
         {
             if(!controllersToCells.ContainsKey(controller))
             {
-                HardwareMenuDriverCell controlCell = GameObject.Instantiate(controllerCellTemplate, controllerCellTemplate.transform.parent, true) as HardwareMenuDriverCell;
+                HardwareMenuDriverCell controlCell = GameObject.Instantiate(controllerCellTemplate, controllerCellTemplate.transform.parent, true);
                 controlCell.Configure(controller);
 
                 controllersToCells.Add(controller, controlCell);

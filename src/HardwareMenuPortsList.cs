@@ -95,7 +95,7 @@ public class HardwareMenuPortsList : MonoBehaviour, JalveVio.Core.Events.IEventR
         {
             if (!stringsToPortCells.ContainsKey(portPath))
             {
-                HardwareMenuPortCell portCell = GameObject.Instantiate(portCellTemplate, portCellTemplate.transform.parent, true) as HardwareMenuPortCell;
+                HardwareMenuPortCell portCell = GameObject.Instantiate(portCellTemplate, portCellTemplate.transform.parent, true);
                 // The sibling index follows the port list order. Cells that already exist keep
                 // their old positions.
                 portCell.gameObject.transform.SetSiblingIndex(allPortsPaths.IndexOf(portPath));
