@@ -23,12 +23,12 @@ public class HardwareLogMenu : MonoBehaviour, IEventResponder
     {
         // The template is briefly enabled so its clones are created active, then hidden again.
         driverLogCellTemplate.gameObject.SetActive(true);
-        int pairCount = 0;
+        int startIndex = 0;
         // At most the last 250 messages are shown. For example, with 300 messages display starts
         // at index 50 and the truncation notice appears.
         if(LogManager.Instance.logMessages.Count > 250)
         {
-            pairCount = LogManager.Instance.logMessages.Count - 250;
+            startIndex = LogManager.Instance.logMessages.Count - 250;
             truncatedMessage.SetActive(true);
         }
         else
@@ -36,7 +36,7 @@ public class HardwareLogMenu : MonoBehaviour, IEventResponder
             truncatedMessage.SetActive(false);
         }
 
-        for (int i = pairCount; i < LogManager.Instance.logMessages.Count; i++)
+        for (int i = startIndex; i < LogManager.Instance.logMessages.Count; i++)
         {
             AddCell(LogManager.Instance.logMessages[i]);
         }
