@@ -36,10 +36,10 @@ static public class MovementPostProcessorHelper
         if (followerStart > leaderStart)
         {
             float startingValue = (followerCurves.First().GetDriverTargetForPlaybackTimeInMS(followerStart) as MovementDriverTarget)?.targetMovement ?? 0;
-            BezierCurve leaderPadding = new BezierCurve(new BotTangoSerial.Point(leaderStart, startingValue),
-                                                        new BotTangoSerial.Point(followerStart, startingValue));
+            BezierCurve followerPadding = new BezierCurve(new BotTangoSerial.Point(leaderStart, startingValue),
+                                                          new BotTangoSerial.Point(followerStart, startingValue));
             followerCurves.Insert(0, new CurvedDriverMovementCurve(followerCurves[0].GetAnimatableDriver(),
-                                                                   leaderPadding,
+                                                                   followerPadding,
                                                                    followerCurves[0].GetHardwareEffectors()));
         }
 
