@@ -16,7 +16,7 @@ public static class AnimationTimeUtils
     /// <returns></returns>
     public static long FrameToMS(int frame, int fps)
     {
-        return Convert.ToInt64(Math.Round(((double)frame / (double)fps) * 1000));
+        return Convert.ToInt64(Math.Round(((double)frame / fps) * 1000));
     }
 
     /// <summary>

@@ -125,7 +125,7 @@ public class BotAnimationClipCurveCache
             // of 20 keyframes gives 0.25.
             if (numKeyframes > 0)
             {
-                preCacheProgress = (float)keyframeProgress / (float)numKeyframes;
+                preCacheProgress = (float)keyframeProgress / numKeyframes;
                 // Capped at 1 in case the callbacks outnumber the keyframes counted.
                 if (preCacheProgress > 1f)
                     preCacheProgress = 1f;
