@@ -57,6 +57,6 @@ public class StudioExportGenerator_CPPCode : IStudioExportGenerator
 
     private static string Value(object value)
     {
-        return value is bool flag ? (flag ? "true" : "false") : Convert.ToString(value, CultureInfo.InvariantCulture);
+        return value is bool boolValue ? (boolValue ? "true" : "false") : Convert.ToString(value, CultureInfo.InvariantCulture);
     }
 }

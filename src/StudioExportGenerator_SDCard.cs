@@ -39,13 +39,13 @@ public class StudioExportGenerator_SDCard : IStudioExportGenerator
             WriteFile(folder, "setup.txt", StudioExport.GetSetupCommandString(exportConfig, effectors, controller, false));
             string clipSettings = Line("start", clips.IndexOf(exportConfig.startingClip)) + Line("idle", clips.IndexOf(exportConfig.idleClip))
                 + Line("playOnStart", exportConfig.playOnStart ? 1 : 0) + Line("loopOnStart", exportConfig.loopOnStart ? 1 : 0);
-            for (int clip = 0; clip < settings.Count; clip++)
+            for (int clipIndex = 0; clipIndex < settings.Count; clipIndex++)
             {
-                StudioExportConfig.PlaybackClipSetting setting = settings[clip];
-                clipSettings += Line("clip", clip, StudioExport.GetAnimationDurationInMs(setting.clip), (int)setting.triggerType,
+                StudioExportConfig.PlaybackClipSetting setting = settings[clipIndex];
+                clipSettings += Line("clip", clipIndex, StudioExport.GetAnimationDurationInMs(setting.clip), (int)setting.triggerType,
                     setting.pin, setting.analogLow, setting.analogHigh, setting.loop ? 1 : 0);
-                WriteFile(folder, "clip" + clip + ".txt", StudioExport.GetAnimationCommandString(setting.clip, effectors, controller, false));
-                WriteFile(folder, "loop" + clip + ".txt", StudioExport.GetAnimationLoopCommandString(setting.clip, effectors, controller, false));
+                WriteFile(folder, "clip" + clipIndex + ".txt", StudioExport.GetAnimationCommandString(setting.clip, effectors, controller, false));
+                WriteFile(folder, "loop" + clipIndex + ".txt", StudioExport.GetAnimationLoopCommandString(setting.clip, effectors, controller, false));
             }
             WriteFile(folder, "clips.txt", clipSettings);
         }
