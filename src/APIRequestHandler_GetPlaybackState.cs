@@ -55,7 +55,7 @@ public class APIRequestHandler_GetPlaybackState : APIRequestHandlerBase
                     effectorItem.Add("movement", (target as MovementDriverTarget).targetMovement);
                     // Example: min 1000, max 2000 and movement 0.25 lerp to 1250, then round to an
                     // int.
-                    effectorItem.Add("signal", Mathf.RoundToInt( Mathf.Lerp((float)(part as Motor).GetMinSignal(), (float)(part as Motor).GetMaxSignal(), (target as MovementDriverTarget).targetMovement)));
+                    effectorItem.Add("signal", Mathf.RoundToInt( Mathf.Lerp((part as Motor).GetMinSignal(), (part as Motor).GetMaxSignal(), (target as MovementDriverTarget).targetMovement)));
                 }
                 else if ( part is CurvedEventCaster)
                 {
