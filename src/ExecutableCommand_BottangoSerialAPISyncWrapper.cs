@@ -71,12 +71,12 @@ public class ExecutableCommand_BottangoSerialAPISyncWrapper : ISyncronizableExec
             foreach (IExecutableCommand cmd in wrapper.commands)
             {
                 if (!(cmd.OriginatingIntent is CommandIntent_SetBezierCurve)) { continue; }
-                string observer_id = (cmd.OriginatingIntent as CommandIntent_SetBezierCurve).GetEffectorIdentifier();
-                if (!wrappedCommandsById.ContainsKey(observer_id))
+                string effectorIdentifier = (cmd.OriginatingIntent as CommandIntent_SetBezierCurve).GetEffectorIdentifier();
+                if (!wrappedCommandsById.ContainsKey(effectorIdentifier))
                 {
-                    wrappedCommandsById.Add(observer_id, new List<IExecutableCommand>());
+                    wrappedCommandsById.Add(effectorIdentifier, new List<IExecutableCommand>());
                 }
-                wrappedCommandsById[observer_id].Add(cmd);
+                wrappedCommandsById[effectorIdentifier].Add(cmd);
             }
         }
 

@@ -209,16 +209,16 @@ static public class MovementPostProcessorHelper
                                                                                         followerCurve,
                                                                                         originalFollowerCurve.GetHardwareEffectors());
 
-        float leaderMovement = (samples[0].driverTarget as MovementDriverTarget)?.targetMovement ?? 0;
-        BezierCurve leaderCurve = new BezierCurve(new BotTangoSerial.Point(sampleStartMs, leaderMovement),
-                                                  new BotTangoSerial.Point(sampleStartMs, leaderMovement));
-        CurvedDriverMovementCurve leaderMovementCurve = new CurvedDriverMovementCurve(originalFollowerCurve.GetAnimatableDriver(),
-                                                                                      leaderCurve,
-                                                                                      originalFollowerCurve.GetHardwareEffectors());
+        float postProcessedMovement = (samples[0].driverTarget as MovementDriverTarget)?.targetMovement ?? 0;
+        BezierCurve postProcessedCurve = new BezierCurve(new BotTangoSerial.Point(sampleStartMs, postProcessedMovement),
+                                                         new BotTangoSerial.Point(sampleStartMs, postProcessedMovement));
+        CurvedDriverMovementCurve postProcessedMovementCurve = new CurvedDriverMovementCurve(originalFollowerCurve.GetAnimatableDriver(),
+                                                                                             postProcessedCurve,
+                                                                                             originalFollowerCurve.GetHardwareEffectors());
 
         return new List<IMovementCurve>()
         {
-            new PostProcessedMovementCurve(followerMovementCurve, leaderMovementCurve),
+            new PostProcessedMovementCurve(followerMovementCurve, postProcessedMovementCurve),
         };
     }
 

@@ -230,8 +230,8 @@ public class SerialControllerMetaData
             case BridgeStartArguments_Networked socketStartArgs:
                 config.portDisplayName = socketStartArgs.port.ToString();
                 break;
-            case BridgeStartArguments_Dynamixel serialStartArgumentsBolt:
-                config.portDisplayName = serialStartArgumentsBolt.portName;
+            case BridgeStartArguments_Dynamixel dynamixelStartArgs:
+                config.portDisplayName = dynamixelStartArgs.portName;
                 break;
             case BridgeStartArguments_Relay relayStartArgs:
                 // Relay start arguments name the parent controller, so the display shows which
